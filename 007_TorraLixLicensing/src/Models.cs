@@ -1,0 +1,48 @@
+using System.Text.Json.Serialization;
+
+namespace TorraLix.Licensing;
+
+// Wrapped offset key envelope returned by the backend on activation.
+public sealed record WrappedOffsetKeyDto(string ServerPublicKey, string Nonce, string Ciphertext, string Tag);
+
+// Request to activate a license key bound to a device.
+public sealed record ActivateRequestDto(string LicenseKey, string Hwid, string EphPublicKey, string? ClientVersion = null);
+
+// Request to activate through account e-mail and password, bound to a device.
+public sealed record AccountActivateRequestDto(
+    string Email,
+    string Password,
+    string Hwid,
+    string EphPublicKey,
+    string? ClientVersion = null);
+
+// Backend response on successful activation.
+public sealed record ActivateResponseDto(
+    string SessionToken,
+    int ExpiresInSeconds,
+    WrappedOffsetKeyDto WrappedOffsetKey,
+    string? Signature = null);
+
+// Backend response on successful heartbeat refresh.
+public sealed record HeartbeatResponseDto(
+    string SessionToken,
+    int ExpiresInSeconds,
+    string? Signature = null);
+
+// Error envelope for 4xx/5xx responses.
+public sealed record ErrorResponseDto(string Error, string Message);
+
+// Result wrapper that reports failures without exceptions.
+public sealed record AuthCallResult<T>(bool Ok, T? Value, AuthFailure Failure, string Message)
+{
+    /// <summary>
+    /// Successful results always carry AuthFailure.None and an empty message, so callers can branch
+    /// on Ok alone.
+    /// </summary>
+    public static AuthCallResult<T> Success(T value) => new(true, value, AuthFailure.None, string.Empty);
+    /// <summary>
+    /// Value is left at default, which is null for reference types and zero for value types, so
+    /// check Ok before reading Value.
+    /// </summary>
+    public static AuthCallResult<T> Fail(AuthFailure f, string msg) => new(false, default, f, msg);
+}

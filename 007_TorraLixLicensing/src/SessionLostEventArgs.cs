@@ -1,0 +1,3 @@
+namespace TorraLix.Licensing;
+
+public sealed record SessionLostEventArgs(AuthFailure Reason, string Message);
