@@ -36,6 +36,6 @@ public static class ProcessMemoryReaderExtensions
     /// Must lie above the null page, below the user ceiling, and be 8-byte aligned. For example,
     /// 0x1234560 passes and 0x1234561 fails.
     /// </summary>
-    public static bool IsPlausibleUserPointer(long value)
+    public static bool IsPlausibleUserPointer(this long value)
         => value > 0x10000 && value < 0x7FF0_0000_0000 && (value & 7) == 0;
 }
