@@ -7,6 +7,11 @@ internal static class Program
     /// </summary>
     private static readonly (string Name, Func<int> Run)[] SelfTests =
     [
+        (nameof(CursorExactSeedProtocol), CursorExactSeedProtocol.RunSelfTest),
+        (nameof(InventoryCardArrivalDetector), InventoryCardArrivalDetector.RunSelfTest),
+        (nameof(InventorySelectionFailurePolicy), InventorySelectionFailurePolicy.RunSelfTest),
+        (nameof(CurrentLootCardReaderTests), CurrentLootCardReaderTests.Run),
+        (nameof(CampaignLandmarks), CampaignLandmarks.SelfTest),
     ];
 
     private static int Main(string[] args)
