@@ -132,8 +132,10 @@ public static class IntegrityCheck
 
         try
         {
-            // A JSON literal null also yields a null pin, the same as malformed JSON.
-            return JsonSerializer.Deserialize<Pin>(stream, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            // A JSON literal null also yields a null pin, the same as malformed JSON, and so does a
+            // pin without its offsets digest.
+            Pin? pin = JsonSerializer.Deserialize<Pin>(stream, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            return pin?.OffsetsSha256 is null ? null : pin;
         }
         catch (JsonException)
         {

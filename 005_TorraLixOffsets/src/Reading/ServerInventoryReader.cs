@@ -482,8 +482,11 @@ public static class ServerInventoryReader
                     return true;
                 }
 
-                fallbackHeader ??= header;
-                fallbackLayout = layout;
+                if (fallbackHeader is null)
+                {
+                    fallbackHeader = header;
+                    fallbackLayout = layout;
+                }
             }
         }
 
@@ -1162,7 +1165,7 @@ public static class ServerInventoryReader
         return ReadStdWString(reader, entityDetails + GameHelperInventoryOffsets.EntityDetailsPathOffset);
     }
 
-    private static string ReadStdWString(ProcessMemoryReader reader, nint address)
+    internal static string ReadStdWString(ProcessMemoryReader reader, nint address)
     {
         Span<byte> header = stackalloc byte[0x20];
         if (!reader.TryRead(address, header))

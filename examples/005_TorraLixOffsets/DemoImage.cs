@@ -1,0 +1,193 @@
+using System.Buffers.Binary;
+using System.Text;
+using O = TorraLix.Offsets.Reading.GameHelperInventoryOffsets;
+
+namespace TorraLix.Offsets.Example;
+
+/// <summary>
+/// The memory image of a game holding eight inventories, two of them filled (the 12x5 backpack and
+/// a 12x12 stash tab), laid out with the offsets and anchor signatures this build compiles with.
+/// Records are (address, bytes); the stand-in game copies module records into its image section
+/// and maps the heap record at its own address.
+/// </summary>
+public sealed class DemoImage
+{
+    /// <summary>Where the stand-in game's module starts.</summary>
+    public const long ModuleBase = 0x1000_0000;
+    public const long HeapBase = 0x100_0000_0000;
+
+    private const long CodeRva = 0x20000;
+    private const long GlobalsRva = 0x30000;
+
+    private readonly byte[] _heap = new byte[0x10000];
+    private readonly List<(long Address, byte[] Bytes)> _module = [];
+    private readonly List<long> _entities = [];
+    private int _used;
+
+    public DemoImage(long moduleBase = ModuleBase)
+    {
+        IngameState = Alloc(0x200);
+        var areaInstance = Alloc(0x1000);
+        var serverData = Alloc(0x200);
+        PlayerData = Alloc(0x400);
+        WriteInt64(IngameState + O.InGameStateAreaInstanceOffset, areaInstance);
+        WriteInt64(areaInstance + O.AreaInstancePlayerInfoOffset, serverData);
+        WriteVector(serverData + O.ServerDataPlayerServerDataVectorOffset, Store([PlayerData]), 1, 8);
+
+        (int Id, int Width, int Height, (string Path, int X, int Y, int W, int H, int Stack, int Rarity)[] Items)[] inventories =
+        [
+            (1, 12, 5, [("Metadata/Items/Currency/CurrencyAddModToRare", 0, 0, 1, 1, 12, 0), ("Metadata/Items/Rings/Ring1", 3, 1, 1, 1, 1, 1)]),
+            (2, 2, 2, []), (3, 2, 3, []), (4, 2, 4, []), (5, 1, 1, []), (6, 1, 1, []), (7, 2, 1, []),
+            (40, 12, 12, [("Metadata/Items/Currency/CurrencyModValues", 0, 0, 1, 1, 2, 0), ("Metadata/Items/Armours/BodyArmours/BodyStr1", 8, 0, 2, 3, 1, 2)]),
+        ];
+        var table = Alloc(inventories.Length * O.InventoryArrayStructSize);
+        for (var i = 0; i < inventories.Length; i++)
+        {
+            var entry = table + i * O.InventoryArrayStructSize;
+            WriteInt32(entry, inventories[i].Id);
+            WriteInt64(entry + O.InventoryArrayInventoryPtr0Offset, Inventory(inventories[i].Width, inventories[i].Height, inventories[i].Items, moduleBase));
+        }
+
+        WriteVector(PlayerData + O.PlayerDataInventoriesVectorOffset, table, inventories.Length, O.InventoryArrayStructSize);
+
+        var gameState = Alloc(0x100);
+        var anchors = OffsetCatalog.Active.Anchors;
+        for (var i = 0; i < anchors.Count; i++)
+        {
+            var global = moduleBase + GlobalsRva + i * 8;
+            var code = moduleBase + CodeRva + i * 0x100;
+            _module.Add((global, BitConverter.GetBytes(anchors[i].Name == "GameState" ? gameState : IngameState)));
+            _module.Add((code, Code(anchors[i], code, global)));
+        }
+    }
+
+    public long IngameState { get; }
+
+    public long PlayerData { get; }
+
+    /// <summary>Item entities in the order the inventories list them.</summary>
+    public IReadOnlyList<long> Entities => _entities;
+
+    public IEnumerable<(long Address, byte[] Bytes)> Records => _module.Append((HeapBase, _heap));
+
+    public void WriteInt64(long address, long value) => BinaryPrimitives.WriteInt64LittleEndian(_heap.AsSpan((int)(address - HeapBase)), value);
+
+    public void WriteInt32(long address, int value) => BinaryPrimitives.WriteInt32LittleEndian(_heap.AsSpan((int)(address - HeapBase)), value);
+
+    public long ReadInt64(long address) => BinaryPrimitives.ReadInt64LittleEndian(_heap.AsSpan((int)(address - HeapBase)));
+
+    /// <summary>Each record: u64 address, u64 length, u32 protection (read-write), then its bytes.</summary>
+    public void WriteFile(string path)
+    {
+        using var writer = new BinaryWriter(File.Create(path));
+        foreach (var (address, bytes) in Records)
+        {
+            writer.Write(address);
+            writer.Write((long)bytes.Length);
+            writer.Write(4u);
+            writer.Write(bytes);
+        }
+    }
+
+    /// <summary>
+    /// The signature with its wildcards zeroed, and the 7-byte RIP-relative load at its pattern
+    /// offset aimed at the global.
+    /// </summary>
+    private static byte[] Code(AnchorSignature anchor, long code, long global)
+    {
+        var bytes = anchor.ToPattern().Bytes.Select(static b => b ?? 0).ToArray();
+        BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(anchor.PatternOffset + 3), (int)(global - (code + anchor.PatternOffset + 7)));
+        return bytes;
+    }
+
+    /// <summary>A stash-like grid gets one item slot per cell, each cell of an item naming its entry.</summary>
+    private long Inventory(int width, int height, (string Path, int X, int Y, int W, int H, int Stack, int Rarity)[] items, long moduleBase)
+    {
+        var inventory = Alloc(512);
+        WriteInt32(inventory + O.InventoryTotalBoxesOffset, width);
+        WriteInt32(inventory + O.InventoryTotalBoxesYOffset, height);
+        WriteInt32(inventory + O.InventoryServerRequestCounterOffset, 7);
+        if (items.Length == 0)
+        {
+            return inventory;
+        }
+
+        var slots = Alloc(width * height * 8);
+        foreach (var item in items)
+        {
+            var entry = Item(item.Path, item.X, item.Y, item.W, item.H, item.Stack, item.Rarity, moduleBase);
+            for (var y = item.Y; y < item.Y + item.H; y++)
+            {
+                for (var x = item.X; x < item.X + item.W; x++)
+                {
+                    WriteInt64(slots + (y * width + x) * 8, entry);
+                }
+            }
+        }
+
+        WriteVector(inventory + O.InventoryItemListVectorOffset, slots, width * height, 8);
+        return inventory;
+    }
+
+    private long Item(string path, int x, int y, int w, int h, int stack, int rarity, long moduleBase)
+    {
+        var entity = Alloc(0x40);
+        var details = Alloc(0x40);
+        var text = Store(Encoding.Unicode.GetBytes(path));
+        WriteInt64(entity + O.EntityDetailsPtrOffset, details);
+        WriteInt64(details + O.EntityDetailsPathOffset, text);
+        WriteInt64(details + O.EntityDetailsPathOffset + 0x10, path.Length);
+        WriteInt64(details + O.EntityDetailsPathOffset + 0x18, path.Length);
+
+        var stackComponent = Alloc(0x100);
+        var modsComponent = Alloc(0x100);
+        WriteInt64(stackComponent, moduleBase + O.StackComponentVtableRva);
+        WriteInt32(stackComponent + O.StackComponentSizeOffset, stack);
+        WriteInt64(modsComponent, moduleBase + O.ModsComponentVtableRva);
+        WriteInt32(modsComponent + O.ModsComponentRarityOffset, rarity);
+        var components = Store([stackComponent, modsComponent]);
+        WriteInt64(entity + O.EntityComponentListOffset, components);
+        WriteInt64(entity + O.EntityComponentListOffset + 8, components + 16);
+        _entities.Add(entity);
+
+        var entry = Alloc(24);
+        WriteInt64(entry, entity);
+        WriteInt32(entry + 8, x);
+        WriteInt32(entry + 12, y);
+        WriteInt32(entry + 16, x + w);
+        WriteInt32(entry + 20, y + h);
+        return entry;
+    }
+
+    private void WriteVector(long at, long first, int count, int elementSize)
+    {
+        WriteInt64(at, first);
+        WriteInt64(at + 8, first + count * elementSize);
+        WriteInt64(at + 16, first + count * elementSize);
+    }
+
+    private long Store(long[] values)
+    {
+        var at = Alloc(values.Length * 8);
+        for (var i = 0; i < values.Length; i++)
+        {
+            WriteInt64(at + i * 8, values[i]);
+        }
+
+        return at;
+    }
+
+    private long Store(byte[] bytes)
+    {
+        var at = Alloc(bytes.Length);
+        bytes.CopyTo(_heap, at - HeapBase);
+        return at;
+    }
+
+    private long Alloc(int size)
+    {
+        var at = HeapBase + _used;
+        _used += (size + 15) & ~15;
+        return at;
+    }
+}

@@ -1,0 +1,21 @@
+using TorraLix.Offsets.Example;
+
+// --write-image FILE writes the stand-in game's memory image with two filled inventories;
+// --pid N reads the inventories of the running (stand-in) game.
+for (var i = 0; i + 1 < args.Length; i++)
+{
+    if (args[i] == "--write-image")
+    {
+        new DemoImage().WriteFile(args[i + 1]);
+        Console.WriteLine($"wrote {args[i + 1]}");
+        return 0;
+    }
+
+    if (args[i] == "--pid" && int.TryParse(args[i + 1], out var pid))
+    {
+        return OffsetsExample.Run(pid, Console.Out);
+    }
+}
+
+Console.Error.WriteLine("usage: --write-image FILE | --pid N");
+return 2;
