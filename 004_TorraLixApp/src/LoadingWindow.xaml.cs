@@ -72,6 +72,7 @@ public partial class LoadingWindow : Window
     DispatcherTimer _anim;
     int _tick;
     bool _victory;
+    bool _closed;
     int _victoryTick = -1;
     readonly Stopwatch _shown = new(); // fight clock, started when the arena is built
     const double FightMs = 3600;
@@ -98,7 +99,7 @@ public partial class LoadingWindow : Window
         _anim.Tick += (_, _) => { _tick++; RenderArena(); };
         _anim.Start();
         // The timer keeps ticking after Close unless it is stopped here.
-        Closed += (_, _) => _anim?.Stop();
+        Closed += (_, _) => { _closed = true; _anim?.Stop(); };
         RenderArena();
     }
 
@@ -249,6 +250,8 @@ public partial class LoadingWindow : Window
         _victory = true; // goblin dissolves
         // This leaves the victory text and the dissolve on screen before closing.
         await Task.Delay(1200);
+        // Closed early by the user: ShowDialog has returned, and DialogResult would throw.
+        if (_closed) return;
         DialogResult = true;
         Close();
     }

@@ -203,7 +203,7 @@ float4 CompositePS(FSOut i) : SV_TARGET {
         if (error is null) return null;
         try
         {
-            int len = (int)error.BufferSize;
+            int len = (int)(uint)error.BufferSize;
             // Any failure reading the text yields null, so a missing detail never replaces the
             // compile error itself.
             return len > 0 ? System.Runtime.InteropServices.Marshal.PtrToStringAnsi(error.BufferPointer, len) : null;
@@ -316,7 +316,7 @@ float4 CompositePS(FSOut i) : SV_TARGET {
         ctx.VSSetShader(_glowVs);
         ctx.PSSetShader(_glowPs);
         ctx.GSSetShader(null);
-        ctx.Draw(verts, 0);
+        ctx.Draw((uint)verts, 0);
     }
 
     /// <summary>One 1-D blur pass from <paramref name="src"/> into <paramref name="dst"/>, blending disabled.</summary>
@@ -389,7 +389,7 @@ float4 CompositePS(FSOut i) : SV_TARGET {
         {
             var texDesc = new Texture2DDescription
             {
-                Format = Format.R8G8B8A8_UNorm, Width = w, Height = h, ArraySize = 1, MipLevels = 1,
+                Format = Format.R8G8B8A8_UNorm, Width = (uint)w, Height = (uint)h, ArraySize = 1, MipLevels = 1,
                 SampleDescription = new SampleDescription(1, 0),
                 BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource, Usage = ResourceUsage.Default,
                 CPUAccessFlags = CpuAccessFlags.None, MiscFlags = ResourceOptionFlags.None,
@@ -427,7 +427,7 @@ float4 CompositePS(FSOut i) : SV_TARGET {
         // At least 256 vertices (5120 bytes), enough for 42 quads; above that it is sized to the
         // exact request.
         _vbufVerts = Math.Max(verts, 256);
-        _vbuf = _device.CreateBuffer(new BufferDescription(_vbufVerts * Stride, BindFlags.VertexBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
+        _vbuf = _device.CreateBuffer(new BufferDescription((uint)(_vbufVerts * Stride), BindFlags.VertexBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
     }
 
     private void DisposeBloomTargets()
