@@ -46,12 +46,12 @@ public static class LootValueClassifier
                  "/SplinterSimulacrum");
 
     private static bool IsGem(string p)
-        => Has(p, "/Metadata/Items/Gems/SkillGem", "/Metadata/Items/Gems/SupportGem", "/SupportGem",
-                 "/Metadata/Items/Gems/Gem");
+        => Has(p, "Metadata/Items/Gems/SkillGem", "Metadata/Items/Gems/SupportGem", "/SupportGem",
+                 "Metadata/Items/Gems/Gem");
 
     private static bool IsHighBase(string p)
-        => Has(p, "/Metadata/Items/Armours/", "/Metadata/Items/Armour/", "/Metadata/Items/Weapons/",
-                 "/Metadata/Items/Jewelry/", "/Metadata/Items/Amulets/", "/Metadata/Items/Rings/");
+        => Has(p, "Metadata/Items/Armours/", "Metadata/Items/Armour/", "Metadata/Items/Weapons/",
+                 "Metadata/Items/Jewelry/", "Metadata/Items/Amulets/", "Metadata/Items/Rings/");
 
     private static bool Has(string p, params string[] needles)
     {

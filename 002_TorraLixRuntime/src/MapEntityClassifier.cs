@@ -80,14 +80,14 @@ public static class MapEntityClassifier
 
         // Monsters are tested after chests and before checkpoints, so a monster path containing
         // "Checkpoint" stays a Monster.
-        if (path.Contains("/Metadata/Monsters/", StringComparison.OrdinalIgnoreCase))
+        if (path.Contains("Metadata/Monsters/", StringComparison.OrdinalIgnoreCase))
             return ClassifyResult.Of(MapEntityKind.Monster);
 
         if (Includes(path, CheckpointPathSegments))
             return ClassifyResult.Of(MapEntityKind.Checkpoint);
 
-        // Both plural "NPCs/" and singular "/Metadata/NPC/" folders count as NPCs.
-        if (Includes(path, NpcPathSegments) || path.Contains("/Metadata/NPC/", StringComparison.OrdinalIgnoreCase))
+        // Both plural "NPCs/" and singular "Metadata/NPC/" folders count as NPCs.
+        if (Includes(path, NpcPathSegments) || path.Contains("Metadata/NPC/", StringComparison.OrdinalIgnoreCase))
             return ClassifyResult.Of(MapEntityKind.Npc);
 
         // A non-blank path that matches nothing is still included, as Other.

@@ -1,5 +1,3 @@
-using TorraLix.Core;
-
 namespace TorraLix.Runtime.Simulation;
 
 /// <summary>A synthetic walkability grid with a spawn cell and an optional static hazard mask.</summary>
@@ -195,6 +193,13 @@ public static class SimMaps
         for (var y = 4; y < rows - 4; y++)
         {
             w[y * cols + midX] = 1;            // vertical arm
+            // 1-wide spurs on the rooms' centre columns and rows cross the wall bands and the arms,
+            // so every room is joined to the cross.
+            w[y * cols + cols / 4] = w[y * cols + cols * 3 / 4] = 1;
+        }
+        for (var x = 4; x < cols - 4; x++)
+        {
+            w[rows / 4 * cols + x] = w[rows * 3 / 4 * cols + x] = 1;
         }
         return new SimMap("cross", w, cols, rows, 10, 10);
     }
