@@ -29,6 +29,6 @@ public enum UpdatePhase { Downloading, Verifying, Extracting, Launching }
 
 public interface IUpdateTransport
 {
-    Task<UpdateManifestDto> FetchManifestAsync(CancellationToken ct);
-    Task<byte[]> DownloadAsync(IProgress<double> progress, CancellationToken ct);
+    Task<UpdateManifestDto?> FetchManifestAsync(CancellationToken ct);
+    Task<byte[]> DownloadAsync(IProgress<double>? progress, CancellationToken ct);
 }

@@ -31,18 +31,3 @@ public sealed record HeartbeatResponseDto(
 
 // Error envelope for 4xx/5xx responses.
 public sealed record ErrorResponseDto(string Error, string Message);
-
-// Result wrapper that reports failures without exceptions.
-public sealed record AuthCallResult<T>(bool Ok, T? Value, AuthFailure Failure, string Message)
-{
-    /// <summary>
-    /// Successful results always carry AuthFailure.None and an empty message, so callers can branch
-    /// on Ok alone.
-    /// </summary>
-    public static AuthCallResult<T> Success(T value) => new(true, value, AuthFailure.None, string.Empty);
-    /// <summary>
-    /// Value is left at default, which is null for reference types and zero for value types, so
-    /// check Ok before reading Value.
-    /// </summary>
-    public static AuthCallResult<T> Fail(AuthFailure f, string msg) => new(false, default, f, msg);
-}

@@ -47,7 +47,7 @@ public static class UpdateManifestVerifier
 public static class UpdateVersion
 {
     public static bool IsValid(string? version) =>
-        !string.IsNullOrEmpty(version) && Regex.IsMatch(version, @"^\d+\.\d+\.\d+$");
+        !string.IsNullOrEmpty(version) && Regex.IsMatch(version, @"^[0-9]+\.[0-9]+\.[0-9]+\z");
     /// <summary>
     /// Assumes both inputs passed IsValid; a non-numeric part makes int.Parse throw, and a part
     /// above int.MaxValue overflows.

@@ -83,9 +83,9 @@ public sealed class UpdateService
         // An update is offered only when the installed version is valid (an invalid one never
         // reaches UpdateVersion.Compare) and the manifest version sorts above it.
         return new UpdateCheckResult(
-            UpdateAvailable: UpdateVersion.IsValid(_currentVersion) && UpdateVersion.Compare(manifest.Version, _currentVersion) > 0,
+            IsUpdateAvailable: UpdateVersion.IsValid(_currentVersion) && UpdateVersion.Compare(manifest.Version, _currentVersion) > 0,
             Manifest: manifest,
-            AppliedThisRun: null);
+            Error: null);
     }
 
     public async Task<StagedUpdate> DownloadAndStageAsync(
@@ -135,7 +135,7 @@ public sealed class UpdateService
         // The trailing separator means the root itself fails the check, so an empty version is
         // rejected. A sibling such as "C:\s-x" also fails against root "C:\s".
         if (!targetDir.StartsWith(
-                Path.GetFullPath(stagingRoot) + Path.DirectorySeparatorChar,
+                Path.TrimEndingDirectorySeparator(Path.GetFullPath(stagingRoot)) + Path.DirectorySeparatorChar,
                 StringComparison.Ordinal))
         {
             throw new InvalidOperationException("Staging target escapes staging root");
