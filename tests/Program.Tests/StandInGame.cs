@@ -93,6 +93,6 @@ public sealed class StandInGame : IDisposable
             }
         }
 
-        throw new FileNotFoundException("stubs/game/bin/game is built with TorraLix.Memory on non-Windows");
+        throw new FileNotFoundException("stubs/game/bin/game is built with TorraLix.Memory on Linux");
     }
 }
