@@ -36,12 +36,6 @@ public static class OffsetCanaryScanner
 {
     public const string InventoryAnchorName = "IngameState.Data.ServerData";
 
-    private static readonly ServerInventoryHeaderLayout FixedHeaderLayout = new(
-        GameHelperInventoryOffsets.InventoryTotalBoxesOffset,
-        GameHelperInventoryOffsets.InventoryTotalBoxesYOffset,
-        GameHelperInventoryOffsets.InventoryItemListVectorOffset,
-        GameHelperInventoryOffsets.InventoryServerRequestCounterOffset);
-
     /// <summary>The process's main module, or null when the process or its module can't be read.</summary>
     public static ProcessInfo? FindGameModule(int processId)
     {
@@ -109,7 +103,7 @@ public static class OffsetCanaryScanner
 
         var header = ReadFirstInventoryHeader(reader, inventoryArray);
         Check("InventoryHeaderLayout",
-            header?.Layout == FixedHeaderLayout,
+            header?.Layout == ServerInventoryOffsetHealth.FixedHeaderLayout,
             header is null ? "no inventory header parsed" : $"width at 0x{header.Layout.WidthOffset:X}, items at 0x{header.Layout.ItemPointerVectorOffset:X}");
         return results;
     }

@@ -23,7 +23,7 @@ public sealed record OffsetSelfTestReport(bool Healthy, string Summary);
 /// </summary>
 public static class ServerInventoryOffsetHealth
 {
-    private static readonly ServerInventoryHeaderLayout FixedHeaderLayout = new(
+    internal static readonly ServerInventoryHeaderLayout FixedHeaderLayout = new(
         GameHelperInventoryOffsets.InventoryTotalBoxesOffset,
         GameHelperInventoryOffsets.InventoryTotalBoxesYOffset,
         GameHelperInventoryOffsets.InventoryItemListVectorOffset,

@@ -129,3 +129,38 @@ public class InventoryProcessTests
         Assert.Contains("stash target 0: inv#40 (inventory 40, slot 7), 2 items", text);
     }
 }
+
+public class StashStateProcessTests
+{
+    [Fact]
+    public void TabLabelsAndTheActiveInventoryAreReadFromTheStashState()
+    {
+        const long root = 0x100_0000_0000;
+        var heap = new byte[0x400];
+        void Put(int offset, long value) => BitConverter.GetBytes(value).CopyTo(heap, offset);
+        Put(0x40, root + 0x100);
+        Put(0x48, root + 0x110);
+        Put(0x50, root + 0x110);
+        Put(0x80, root + 0x380);
+        Put(0x100, root + 0x200);
+        Put(0x108, root + 0x300);
+        foreach (var (tab, label) in new[] { (0x200, "Maps"), (0x300, "Gems") })
+        {
+            System.Text.Encoding.Unicode.GetBytes(label).CopyTo(heap, tab + 0x20);
+            Put(tab + 0x30, label.Length);
+            Put(tab + 0x38, 7);
+        }
+
+        using var game = new StandInGame([new ImageRecord(root, heap)]);
+        using var reader = ProcessMemoryReader.Attach(game.Process);
+
+        var tabs = StashTabReader.TryReadFromIngameUi(reader, (nint)root)!;
+        var active = StashActiveInventoryResolver.TryResolve(reader, (nint)root,
+            [InventoryRulesTests.Inventory(40, 12, 12, 0) with { InventoryPointer = (nint)(root + 0x380) }, InventoryRulesTests.Inventory(41, 12, 12, 1)]);
+
+        Assert.Equal([(0x20, "Maps", root + 0x200), (0x20, "Gems", root + 0x300)], tabs.Tabs.Select(t => (t.ScanOffset, t.Name, t.StructAddress)));
+        Assert.Equal(-1, tabs.VisibleStashIndex);
+        Assert.Equal((40, 0x80), (active!.InventoryId, active.StateOffset));
+        Assert.Null(StashTabReader.TryReadVisibleLabelsNear(reader, (nint)(root + 0x200)));
+    }
+}
