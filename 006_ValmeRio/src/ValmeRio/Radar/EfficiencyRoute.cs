@@ -163,7 +163,7 @@ internal static class CurrencyMarkerRules
             return CurrencyMarkerKind.Divine;
         }
 
-        return match switch
+        return ExchangeCurrencyCatalog.Find(match)!.Id switch
         {
             "CurrencyRerollRare" or "CurrencyRerollRare2" or "CurrencyRerollRare3" => CurrencyMarkerKind.Chaos,
             _ => CurrencyMarkerKind.Generic,

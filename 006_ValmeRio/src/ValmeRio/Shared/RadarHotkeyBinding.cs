@@ -36,6 +36,10 @@ public static class RadarHotkeyBinding
         ["Up"] = ("Up Arrow", 0x26),
         ["Right"] = ("Right Arrow", 0x27),
         ["Down"] = ("Down Arrow", 0x28),
+        ["LeftArrow"] = ("Left Arrow", 0x25),
+        ["UpArrow"] = ("Up Arrow", 0x26),
+        ["RightArrow"] = ("Right Arrow", 0x27),
+        ["DownArrow"] = ("Down Arrow", 0x28),
         ["Print"] = ("Print Screen", 0x2C),
         ["Snapshot"] = ("Print Screen", 0x2C),
         ["PrintScreen"] = ("Print Screen", 0x2C),
@@ -46,8 +50,13 @@ public static class RadarHotkeyBinding
         ["Subtract"] = ("Numpad -", 0x6D),
         ["Decimal"] = ("Numpad .", 0x6E),
         ["Divide"] = ("Numpad /", 0x6F),
+        ["Numpad*"] = ("Numpad *", 0x6A),
+        ["Numpad-"] = ("Numpad -", 0x6D),
+        ["Numpad."] = ("Numpad .", 0x6E),
+        ["Numpad/"] = ("Numpad /", 0x6F),
         ["NumLock"] = ("Num Lock", 0x90),
         ["Scroll"] = ("Scroll Lock", 0x91),
+        ["ScrollLock"] = ("Scroll Lock", 0x91),
         ["OemSemicolon"] = (";", 0xBA),
         ["Oem1"] = (";", 0xBA),
         ["OemPlus"] = ("=", 0xBB),
@@ -62,12 +71,23 @@ public static class RadarHotkeyBinding
         ["Oem4"] = ("[", 0xDB),
         ["OemPipe"] = ("\\", 0xDC),
         ["Oem5"] = ("\\", 0xDC),
-        ["OemBackslash"] = ("\\", 0xDC),
-        ["Oem102"] = ("\\", 0xDC),
+        ["OemBackslash"] = ("Oem102", 0xE2),
+        ["Oem102"] = ("Oem102", 0xE2),
         ["OemCloseBrackets"] = ("]", 0xDD),
         ["Oem6"] = ("]", 0xDD),
         ["OemQuotes"] = ("'", 0xDE),
-        ["Oem7"] = ("'", 0xDE)
+        ["Oem7"] = ("'", 0xDE),
+        [";"] = (";", 0xBA),
+        ["="] = ("=", 0xBB),
+        [","] = (",", 0xBC),
+        ["-"] = ("-", 0xBD),
+        ["."] = (".", 0xBE),
+        ["/"] = ("/", 0xBF),
+        ["`"] = ("`", 0xC0),
+        ["["] = ("[", 0xDB),
+        ["\\"] = ("\\", 0xDC),
+        ["]"] = ("]", 0xDD),
+        ["'"] = ("'", 0xDE)
     };
 
     public static bool TryCreate(string keyName, bool control, bool alt, bool shift, out RadarHotkeySpec spec)
@@ -91,7 +111,8 @@ public static class RadarHotkeyBinding
         if (string.IsNullOrWhiteSpace(value))
             return TryCreate(Default, false, false, false, out spec);
 
-        var parts = value.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // The "Numpad +" label holds the separator, so it is read as its key name first.
+        var parts = value.Replace("Numpad +", "Add", StringComparison.OrdinalIgnoreCase).Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // Input made only of separators, such as "+", fails here.
         if (parts.Length == 0)
             return false;
