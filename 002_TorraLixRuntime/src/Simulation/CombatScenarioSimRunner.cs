@@ -370,7 +370,7 @@ public static class CombatScenarioSimRunner
         return hazards;
     }
 
-    private static AreaMonsterSnapshot Area(Player player, IReadOnlyList<Monster> monsters, IReadOnlyList<HazardPoint> hazards, TerrainSnapshot terrain)
+    private static AreaMonsterSnapshot Area(Player player, IReadOnlyList<Monster> monsters, IReadOnlyList<HazardPoint> hazards, TerrainSnapshot? terrain)
     {
         var dtos = monsters.Where(monster => monster.Alive).Select(monster => monster.ToDto()).ToArray();
         return new AreaMonsterSnapshot(true, "sim", "area", 1, (float)player.GridX, (float)player.GridY, dtos, terrain)
