@@ -111,7 +111,7 @@ public static class LiveStashScanner
         return canaries is null || !OffsetCanaryGate.CanTrustInventoryOffsets(canaries);
     }
 
-    public static string InventoryCanaryBlockSummary(OffsetCanaryReport canaries)
+    public static string InventoryCanaryBlockSummary(OffsetCanaryReport? canaries)
     {
         return canaries is not null
             ? ya.abq.LN() + canaries.Summary

@@ -240,7 +240,7 @@ h1{font-family:Cambria,Georgia,serif;color:var(--goldb);font-size:30px;margin:0 
 .tvrow{display:flex;align-items:center;padding:3px 0}
 .tvname{width:130px;flex:none;color:var(--parch);font-size:13px;overflow:hidden;text-overflow:ellipsis;white-space:nowrap}
 .tvbarwrap{flex:1;background:#0c0a07;border-radius:3px;height:14px;margin:0 10px;overflow:hidden}
-.tvbar{height:100%;background:linear-gradient(90deg,#3fb5a8,#c8a24b)}
+.tvbar{display:block;height:100%;background:linear-gradient(90deg,#3fb5a8,#c8a24b)}
 .tvval{width:74px;flex:none;text-align:right;color:#e8c074;font-size:12px}
 .tvn{width:62px;flex:none;text-align:right;color:var(--muted);font-size:11px}
 .cat-Currency{background:#d0a84e}.cat-Essence{background:#3fb5a8}.cat-DistilledEmotion{background:#9b6fcf}
@@ -253,14 +253,14 @@ h1{font-family:Cambria,Georgia,serif;color:var(--goldb);font-size:30px;margin:0 
 </style></head><body>
 <h1>TORRALIX</h1><div class=""sub"">Stash export · {{CAPTURED}} · {{TABS}} tabs · {{ITEMS}} items</div>
 <div class=""summary"">Stash value: <b>{{VALUE}}</b><span class=""m"">{{LEAGUE}}</span></div>
-<div id=""top""></div>
-<div id=""tabsval""></div>
+<div id=""top"" class=""top""></div>
+<div id=""tabsval"" class=""tabsval""></div>
 <input id=""q"" placeholder=""Filter items…"" oninput=""render()"">
 <div id=""out""></div>
 <script>
-const DATA=/*DATA*/null;
-const TOP=/*TOP*/null;
-const TABV=/*TABVALS*/null;
+const DATA={{DATA}};
+const TOP={{TOP}};
+const TABV={{TABVALS}};
 const DIVP={{DIVPRICE}};
 function fmtVal(ex){if(!ex||ex<=0)return '';
 if(DIVP>0 && ex/DIVP>=0.2){const d=ex/DIVP;return (d<10?d.toFixed(1):Math.round(d)+'').replace(/\.0$/,'')+'div';}

@@ -4,7 +4,7 @@ namespace TorraLix.Runtime;
 public sealed record StashExportResult(
     bool Success,
     string Error,
-    StashSnapshot Snapshot,
+    StashSnapshot? Snapshot,
     string DbPath,
     string JsonPath,
     string HtmlPath);

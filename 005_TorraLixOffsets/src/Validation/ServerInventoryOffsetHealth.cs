@@ -14,7 +14,15 @@ public sealed record ServerInventoryOffsetHealthReport(
     bool MetadataPathsHealthy);
 
 /// <summary>Whether the last read went through the fixed offsets or needed the fallback scans.</summary>
-public sealed record OffsetSelfTestReport(bool Healthy, string Summary);
+public sealed record OffsetSelfTestReport(bool Healthy, string Summary)
+{
+    /// <summary>Healthy when the chain, every inventory header and every item entry were read at the fixed offsets.</summary>
+    public static OffsetSelfTestReport From(ServerInventoryOffsetHealthReport health)
+        => new(
+            health.ChainUsesExpectedOffsets && health.MovedHeaderLayoutCount == 0 && health.MovedItemLayoutCount == 0,
+            $"offset self-test: {health.ChainSummary}; headers moved {health.MovedHeaderLayoutCount}/{health.FixedHeaderLayoutCount + health.MovedHeaderLayoutCount}"
+            + $", item entries moved {health.MovedItemLayoutCount}/{health.FixedItemLayoutCount + health.MovedItemLayoutCount}");
+}
 
 /// <summary>
 /// Compares a server-inventory read with this build's fixed offsets: the chain offsets, each
