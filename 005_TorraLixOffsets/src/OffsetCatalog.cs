@@ -11,6 +11,12 @@ public sealed record OffsetCatalog(IReadOnlyList<AnchorSignature> Anchors)
 {
     public static OffsetCatalog Active { get; } = Parse(OffsetCatalogSeal.ReadEmbeddedBlob());
 
+    /// <summary>The Actor → avatar → name-info → name chain; unset offsets when the blob lacks it.</summary>
+    public PlayerIdentityOffsets PlayerIdentity { get; init; } = PlayerIdentityOffsets.Unset;
+
+    /// <summary>This game build's slot of IngameState inside GameState, when it differs from the default.</summary>
+    public int? InGameStateOffsetFromGameState { get; init; }
+
     /// <summary>A missing or unreadable blob gives an empty catalogue, so nothing resolves.</summary>
     internal static OffsetCatalog Parse(byte[] blob)
     {
@@ -19,7 +25,7 @@ public sealed record OffsetCatalog(IReadOnlyList<AnchorSignature> Anchors)
             var catalog = blob.Length == 0
                 ? null
                 : JsonSerializer.Deserialize<OffsetCatalog>(blob, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            return catalog?.Anchors is null ? new OffsetCatalog([]) : catalog;
+            return catalog?.Anchors is null ? new OffsetCatalog([]) : catalog with { PlayerIdentity = catalog.PlayerIdentity ?? PlayerIdentityOffsets.Unset };
         }
         catch (JsonException)
         {
@@ -40,6 +46,21 @@ public sealed record AnchorSignature(string Name, string Pattern, int PatternOff
             .Select(token => token.Contains('?') ? (byte?)null : Convert.ToByte(token, 16))
             .ToArray(),
         PatternOffset);
+}
+
+/// <summary>
+/// Offsets of the character-name chain. Unset carries the out-of-range value of
+/// <see cref="GroundEffectOffsets"/> in every field, so no read lands inside an object.
+/// </summary>
+public sealed record PlayerIdentityOffsets(int AvatarStructOffset, int AvatarInfoOffset, int NameStrOffset)
+{
+    public static PlayerIdentityOffsets Unset { get; } = new(0x7F000000, 0x7F000000, 0x7F000000);
+}
+
+/// <summary>Offsets the sealed catalogue overrides for one game build; null where it keeps the default.</summary>
+public static class GameBuildOffsetOverrides
+{
+    public static int? InGameStateOffsetFromGameState => OffsetCatalog.Active.InGameStateOffsetFromGameState;
 }
 
 public static class OffsetCatalogSeal

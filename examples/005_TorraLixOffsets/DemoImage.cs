@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using TorraLix.Offsets.Reading;
 using O = TorraLix.Offsets.Reading.GameHelperInventoryOffsets;
 
 namespace TorraLix.Offsets.Example;
@@ -8,7 +9,8 @@ namespace TorraLix.Offsets.Example;
 /// The memory image of a game holding eight inventories, two of them filled (the 12x5 backpack and
 /// a 12x12 stash tab), laid out with the offsets and anchor signatures this build compiles with.
 /// Records are (address, bytes); the stand-in game copies module records into its image section
-/// and maps the heap record at its own address.
+/// and maps the heap record at its own address. The heap grows as callers allocate more, so
+/// images of areas and their entities are built on top of this one.
 /// </summary>
 public sealed class DemoImage
 {
@@ -19,7 +21,7 @@ public sealed class DemoImage
     private const long CodeRva = 0x20000;
     private const long GlobalsRva = 0x30000;
 
-    private readonly byte[] _heap = new byte[0x10000];
+    private byte[] _heap = new byte[0x10000];
     private readonly List<(long Address, byte[] Bytes)> _module = [];
     private readonly List<long> _entities = [];
     private int _used;
@@ -27,7 +29,8 @@ public sealed class DemoImage
     public DemoImage(long moduleBase = ModuleBase)
     {
         IngameState = Alloc(0x200);
-        var areaInstance = Alloc(0x1000);
+        AreaInstance = Alloc(0x1000);
+        var areaInstance = AreaInstance;
         var serverData = Alloc(0x200);
         PlayerData = Alloc(0x400);
         WriteInt64(IngameState + O.InGameStateAreaInstanceOffset, areaInstance);
@@ -51,6 +54,7 @@ public sealed class DemoImage
         WriteVector(PlayerData + O.PlayerDataInventoriesVectorOffset, table, inventories.Length, O.InventoryArrayStructSize);
 
         var gameState = Alloc(0x100);
+        WriteInt64(gameState + SiftInventoryOffsets.InGameStateOffsetFromGameState, IngameState);
         var anchors = OffsetCatalog.Active.Anchors;
         for (var i = 0; i < anchors.Count; i++)
         {
@@ -63,6 +67,8 @@ public sealed class DemoImage
 
     public long IngameState { get; }
 
+    public long AreaInstance { get; }
+
     public long PlayerData { get; }
 
     /// <summary>Item entities in the order the inventories list them.</summary>
@@ -73,6 +79,8 @@ public sealed class DemoImage
     public void WriteInt64(long address, long value) => BinaryPrimitives.WriteInt64LittleEndian(_heap.AsSpan((int)(address - HeapBase)), value);
 
     public void WriteInt32(long address, int value) => BinaryPrimitives.WriteInt32LittleEndian(_heap.AsSpan((int)(address - HeapBase)), value);
+
+    public void WriteBytes(long address, byte[] bytes) => bytes.CopyTo(_heap, address - HeapBase);
 
     public long ReadInt64(long address) => BinaryPrimitives.ReadInt64LittleEndian(_heap.AsSpan((int)(address - HeapBase)));
 
@@ -131,23 +139,13 @@ public sealed class DemoImage
 
     private long Item(string path, int x, int y, int w, int h, int stack, int rarity, long moduleBase)
     {
-        var entity = Alloc(0x40);
-        var details = Alloc(0x40);
-        var text = Store(Encoding.Unicode.GetBytes(path));
-        WriteInt64(entity + O.EntityDetailsPtrOffset, details);
-        WriteInt64(details + O.EntityDetailsPathOffset, text);
-        WriteInt64(details + O.EntityDetailsPathOffset + 0x10, path.Length);
-        WriteInt64(details + O.EntityDetailsPathOffset + 0x18, path.Length);
-
         var stackComponent = Alloc(0x100);
         var modsComponent = Alloc(0x100);
         WriteInt64(stackComponent, moduleBase + O.StackComponentVtableRva);
         WriteInt32(stackComponent + O.StackComponentSizeOffset, stack);
         WriteInt64(modsComponent, moduleBase + O.ModsComponentVtableRva);
         WriteInt32(modsComponent + O.ModsComponentRarityOffset, rarity);
-        var components = Store([stackComponent, modsComponent]);
-        WriteInt64(entity + O.EntityComponentListOffset, components);
-        WriteInt64(entity + O.EntityComponentListOffset + 8, components + 16);
+        var entity = Entity(path, 0, (O.StackComponentTypeName, stackComponent), (O.ModsComponentTypeName, modsComponent));
         _entities.Add(entity);
 
         var entry = Alloc(24);
@@ -159,14 +157,46 @@ public sealed class DemoImage
         return entry;
     }
 
-    private void WriteVector(long at, long first, int count, int elementSize)
+    /// <summary>
+    /// An entity with its id, its details (metadata path, and the by-name lookup of its
+    /// components: name pointer and index per entry) and its component-pointer array.
+    /// </summary>
+    public long Entity(string path, uint id, params (string Name, long Component)[] components)
+    {
+        var entity = Alloc(0x100);
+        var details = Alloc(0x40);
+        WriteInt64(entity + O.EntityDetailsPtrOffset, details);
+        WriteInt32(entity + AreaEntityOffsets.EntityIdOffset, (int)id);
+        WriteWString(details + O.EntityDetailsPathOffset, path);
+        WriteVector(entity + O.EntityComponentListOffset, Store(components.Select(c => c.Component).ToArray()), components.Length, 8);
+        var lookup = Alloc(components.Length * AreaEntityOffsets.ComponentLookupEntrySize);
+        for (var i = 0; i < components.Length; i++)
+        {
+            var entry = lookup + i * AreaEntityOffsets.ComponentLookupEntrySize;
+            WriteInt64(entry, Store(Encoding.ASCII.GetBytes(components[i].Name + "\0")));
+            WriteInt32(entry + AreaEntityOffsets.ComponentLookupIndexOffset, i);
+        }
+
+        WriteVector(details + AreaEntityOffsets.EntityDetailsComponentLookupOffset, lookup, components.Length, AreaEntityOffsets.ComponentLookupEntrySize);
+        return entity;
+    }
+
+    /// <summary>A std::wstring whose text lies behind a data pointer: length and capacity at +0x10 and +0x18.</summary>
+    public void WriteWString(long at, string text)
+    {
+        WriteInt64(at, Store(Encoding.Unicode.GetBytes(text)));
+        WriteInt64(at + 0x10, text.Length);
+        WriteInt64(at + 0x18, text.Length);
+    }
+
+    public void WriteVector(long at, long first, int count, int elementSize)
     {
         WriteInt64(at, first);
         WriteInt64(at + 8, first + count * elementSize);
         WriteInt64(at + 16, first + count * elementSize);
     }
 
-    private long Store(long[] values)
+    public long Store(long[] values)
     {
         var at = Alloc(values.Length * 8);
         for (var i = 0; i < values.Length; i++)
@@ -177,17 +207,22 @@ public sealed class DemoImage
         return at;
     }
 
-    private long Store(byte[] bytes)
+    public long Store(byte[] bytes)
     {
         var at = Alloc(bytes.Length);
         bytes.CopyTo(_heap, at - HeapBase);
         return at;
     }
 
-    private long Alloc(int size)
+    public long Alloc(int size)
     {
         var at = HeapBase + _used;
         _used += (size + 15) & ~15;
+        if (_used > _heap.Length)
+        {
+            Array.Resize(ref _heap, Math.Max(_used, _heap.Length * 2));
+        }
+
         return at;
     }
 }

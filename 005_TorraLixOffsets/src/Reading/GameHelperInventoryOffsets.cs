@@ -86,3 +86,9 @@ public static class GameHelperInventoryOffsets
         return true;
     }
 }
+
+/// <summary>The default slot of the IngameState pointer inside GameState; a build override may replace it.</summary>
+public static class SiftInventoryOffsets
+{
+    public const int InGameStateOffsetFromGameState = 0x30;
+}
