@@ -173,6 +173,12 @@ public sealed class ProcessMemoryReader : IDisposable
         => EnumerateReadableRegions(0L, long.MaxValue);
 
     public IReadOnlyList<MemoryRegionInfo> EnumerateReadableRegions(long startAddress, long endAddress)
+        => EnumerateReadableRegions(processHandle, startAddress, endAddress);
+
+    /// <summary>
+    /// The region walk over any handle with query rights; NativeProcessMemory uses it for raw handles.
+    /// </summary>
+    internal static IReadOnlyList<MemoryRegionInfo> EnumerateReadableRegions(SafeProcessHandle processHandle, long startAddress, long endAddress)
     {
         var regions = new List<MemoryRegionInfo>();
 

@@ -16,5 +16,8 @@ public class SelfTestRoutineTests
     public void CurrentLootCardReaderTestsPass() => Assert.Equal(0, CurrentLootCardReaderTests.Run());
 
     [Fact]
+    public void CurrentInventoryUiReaderTestsPass() => Assert.Equal(0, CurrentInventoryUiReaderTests.Run());
+
+    [Fact]
     public void CampaignLandmarksSelfTestPasses() => Assert.Equal(0, CampaignLandmarks.SelfTest());
 }

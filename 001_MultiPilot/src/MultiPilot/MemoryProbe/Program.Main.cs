@@ -11,6 +11,7 @@ internal static class Program
         (nameof(InventoryCardArrivalDetector), InventoryCardArrivalDetector.RunSelfTest),
         (nameof(InventorySelectionFailurePolicy), InventorySelectionFailurePolicy.RunSelfTest),
         (nameof(CurrentLootCardReaderTests), CurrentLootCardReaderTests.Run),
+        (nameof(CurrentInventoryUiReaderTests), CurrentInventoryUiReaderTests.Run),
         (nameof(CampaignLandmarks), CampaignLandmarks.SelfTest),
     ];
 
