@@ -102,6 +102,63 @@ internal sealed class CompanionMonsterModifierReader
         _structuralSuccesses = _nonEmptySuccesses = _invalidReads = 0;
     }
 
+    /// <summary>
+    /// The modifier ids of a Magic or Rare entity, read from its object-magic-properties component.
+    /// A cached read of the same identity is reused; at most UncachedReadsPerFrame reads a frame go
+    /// to memory, and a failed address waits for its retry frame unless its slot now holds another
+    /// identity. The component must hold the same rarity at +0x148 before its +0x168 vector is read.
+    /// </summary>
+    public CompanionMonsterModifierReadResult Read(ProcessMemoryReader reader, nint entity,
+        CompanionMonsterEntityIdentity identity, EntityRarity rarity, nint component)
+    {
+        long address = entity.ToInt64();
+        if (rarity is not (EntityRarity.Magic or EntityRarity.Rare))
+            return Skipped("only Magic or Rare entities are read");
+        if (_cache.TryGet(address, identity, out var cached))
+            return cached with { Cached = true };
+        if (_retryAfterFrame.TryGetValue(address, out var retry) && retry.Identity == identity && _frame < retry.Frame)
+            return Skipped($"failed read waits for frame {retry.Frame}");
+        if (_remainingBudget <= 0)
+            return Skipped("uncached read budget spent for this frame");
+        _remainingBudget--;
+        _retryAfterFrame.Remove(address);
+
+        if (component == 0)
+            return Failed(address, identity, rarity, "object magic properties component was not resolved");
+        if (!reader.TryRead(component + ObjectMagicPropertiesRarityOffset, out int componentRarity) || componentRarity != (int)rarity)
+            return FailedAndProbe("component rarity at +0x148 did not match");
+        nint vectorAddress = component + RolledModsVectorOffset;
+        if (!TryReadVectorHeader(reader, vectorAddress, out CompanionMonsterModifierVectorHeader header, out string failure))
+            return FailedAndProbe(failure, vectorAddress);
+
+        var ids = new List<string>();
+        for (int index = 0; index < header.Count; index++)
+        {
+            nint element = (nint)(header.First + (index * ModElementStride));
+            if (TryReadPackedAddress(reader, element + ModRecordPointerOffset, out nint record)
+                && TryReadPackedAddress(reader, record + ModIdPointerOffset, out nint textBuffer)
+                && TryReadModifierId(reader, textBuffer, out string id))
+                ids.Add(id);
+        }
+        IReadOnlyList<string> modifierIds = DeduplicateValidIds(ids);
+        _structuralSuccesses++;
+        if (modifierIds.Count > 0) _nonEmptySuccesses++;
+        var result = new CompanionMonsterModifierReadResult(true, rarity, modifierIds, component, vectorAddress, header, false,
+            modifierIds.Count > 0 ? $"{modifierIds.Count} modifier ids at +0x{RolledModsVectorOffset:X}" : "modifier vector holds no ids");
+        _cache.Store(address, identity, result);
+        return result;
+
+        CompanionMonsterModifierReadResult Skipped(string status) =>
+            new(false, null, Array.Empty<string>(), component, 0, null, false, status);
+
+        CompanionMonsterModifierReadResult FailedAndProbe(string status, nint vector = 0)
+        {
+            var failed = Failed(address, identity, rarity, status, component, vector);
+            if (ShouldProbeCandidates(rarity)) ProbeCandidateOffsets(reader, component);
+            return failed;
+        }
+    }
+
     internal static bool TryValidateVectorHeader(long first, long last, long end,
         out int count, out string failure)
     {

@@ -1,5 +1,3 @@
-using TorraLix.Memory.Contracts;
-
 /// <summary>
 /// Only strings and ints, so record equality compares every field's value.
 /// </summary>

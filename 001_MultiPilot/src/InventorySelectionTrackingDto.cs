@@ -1,5 +1,3 @@
-using TorraLix.Memory.Contracts;
-
 /// <summary>
 /// Record equality includes Arrival and RetainedSelection through their own Equals.
 /// </summary>

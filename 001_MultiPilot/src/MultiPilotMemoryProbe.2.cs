@@ -21,7 +21,11 @@ internal sealed record InteractionItemCardObject(
     bool? IsTargetable,
     double? Distance,
     int? Player,
-    InventoryCardChildFingerprint? ChildFingerprint = null);
+    InventoryCardChildFingerprint? ChildFingerprint = null)
+{
+    /// <summary>Prompt-UI candidates whose text matched this card; empty when none was scanned.</summary>
+    public IReadOnlyList<InteractionPromptUiCandidate> PromptUiTextMatches { get; init; } = [];
+}
 
 /// <summary>
 /// As a record struct, two fingerprints are equal whenever all three values match.

@@ -17,4 +17,10 @@ public class SelfTestRoutineTests
 
     [Fact]
     public void CampaignLandmarksSelfTestPasses() => Assert.Equal(0, CampaignLandmarks.SelfTest());
+
+    [Fact]
+    public void StrictInventoryChainResolverSelfTestPasses() => Assert.Equal(0, StrictInventoryChainResolver.RunSelfTest());
+
+    [Fact]
+    public void InventoryFeedDecoderSelfTestPasses() => Assert.Equal(0, InventoryFeedDecoder.RunSelfTest());
 }

@@ -12,6 +12,8 @@ internal static class Program
         (nameof(InventorySelectionFailurePolicy), InventorySelectionFailurePolicy.RunSelfTest),
         (nameof(CurrentLootCardReaderTests), CurrentLootCardReaderTests.Run),
         (nameof(CampaignLandmarks), CampaignLandmarks.SelfTest),
+        (nameof(StrictInventoryChainResolver), StrictInventoryChainResolver.RunSelfTest),
+        (nameof(InventoryFeedDecoder), InventoryFeedDecoder.RunSelfTest),
     ];
 
     private static int Main(string[] args)
