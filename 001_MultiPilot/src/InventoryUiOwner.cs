@@ -8,3 +8,15 @@ internal sealed record InventoryUiOwner(
     long PlayerEntity,
     long Inventory,
     IReadOnlyList<InventoryUiItem> Items);
+
+/// <summary>
+/// The backpack UI's part of an inventory feed: the reader's status and the retained selection.
+/// Error stays null while the UI read itself reports through Status.
+/// </summary>
+internal sealed record InventoryUiAuthorityDto(
+    string Status,
+    string? Error,
+    string? Inventory,
+    InventoryUiSelectedItemDto? Selected);
+
+internal sealed record InventoryUiSelectedItemDto(string Entity, int X, int Y);

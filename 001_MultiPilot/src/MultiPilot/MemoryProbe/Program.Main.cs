@@ -13,6 +13,8 @@ internal static class Program
         (nameof(CurrentLootCardReaderTests), CurrentLootCardReaderTests.Run),
         (nameof(CurrentInventoryUiReaderTests), CurrentInventoryUiReaderTests.Run),
         (nameof(CampaignLandmarks), CampaignLandmarks.SelfTest),
+        (nameof(StrictInventoryChainResolver), StrictInventoryChainResolver.RunSelfTest),
+        (nameof(InventoryFeedDecoder), InventoryFeedDecoder.RunSelfTest),
     ];
 
     private static int Main(string[] args)
