@@ -18,3 +18,13 @@ internal sealed record PlayerDto(
     double WorldY,
     double WorldZ,
     VitalDto Vitals);
+
+/// <summary>
+/// A player's vitals, current and maximum; null where the Life component or its field was unreadable.
+/// </summary>
+internal sealed record VitalDto(int? Health, int? MaxHealth, int? Mana, int? MaxMana, int? EnergyShield, int? MaxEnergyShield)
+{
+    public static VitalDto From(TorraLix.Offsets.Reading.PlayerVitals vitals)
+        => new(vitals.Health?.Current, vitals.Health?.Maximum, vitals.Mana?.Current, vitals.Mana?.Maximum,
+            vitals.EnergyShield?.Current, vitals.EnergyShield?.Maximum);
+}

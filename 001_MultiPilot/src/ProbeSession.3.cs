@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using TorraLix.Offsets.Discovery;
 using TorraLix.Offsets.Reading;
 using TorraLix.Offsets.Scanning;
 using TorraLix.Offsets.Validation;
@@ -188,7 +187,21 @@ internal sealed partial class ProbeSession
             var playerEntityId = MonsterEntityReader.ReadId(_reader!, player);
             var playerPath = _pathCache!.GetOrRead(_reader!, player, playerEntityId);
             _cache!.BeginScan();
-            MonsterEntityReader.TryReadGridPosition(_reader!, player, out var playerX, out var playerY, playerPath, _cache);
+            if (!MonsterEntityReader.TryReadGridPosition(_reader!, player, out var playerX, out var playerY, playerPath, _cache))
+            {
+                return new
+                {
+                    Action = "interaction",
+                    Ready = false,
+                    ReadOnly = true,
+                    TickMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                    TickSequence = ++_interactionSequence,
+                    AreaInstance = Hex(_areaInstance),
+                    Synthetic = false,
+                    PlayerOrigin = playerSlots.Source,
+                    Error = "P1 position could not be read."
+                };
+            }
             MonsterEntityReader.TryReadWorldPosition(_reader!, player, out var playerWorldX, out var playerWorldY, out var playerWorldZ, playerPath, _cache);
             var pointerAliases = new Dictionary<long, InteractionPointerAlias>();
             var candidates = new List<InteractionLootCandidate>();
@@ -274,7 +287,7 @@ internal sealed partial class ProbeSession
             var itemCardPromptContracts = itemCardReport == null ? null : itemCardReport.Objects
                 .Where(item => item.PromptUiTextMatches.Count > 0 &&
                                item.PromptUiTextMatches[0].PassReasons.Contains("vector-handler-source-slot", StringComparer.Ordinal))
-                .Select(item => new { item.ObjectPointer, item.PromptUiTextMatches[0].NearbyNodes })
+                .Select(item => new { ObjectPointer = item.Object, item.PromptUiTextMatches[0].NearbyNodes })
                 .ToArray();
             var promptUiReport = _options.InteractionPromptDiagnostics
                 ? ScanPromptUiCandidates("Ritual Stash")

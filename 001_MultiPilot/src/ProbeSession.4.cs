@@ -1,11 +1,8 @@
 using System.Diagnostics;
 using System.Text.Json;
-using TorraLix.Memory.Game;
 using TorraLix.Memory.Reading;
 using TorraLix.Offsets;
-using TorraLix.Offsets.Models;
 using TorraLix.Offsets.Reading;
-using TorraLix.Offsets.Verification;
 
 internal sealed partial class ProbeSession
 {

@@ -1,6 +1,5 @@
 using TorraLix.Memory.Processes;
 using TorraLix.Memory.Reading;
-using TorraLix.Offsets.Memory;
 using System.Diagnostics;
 
 internal sealed partial class ProbeSession

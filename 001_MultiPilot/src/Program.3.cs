@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TorraLix.Memory;
-using TorraLix.Memory.Classification;
 using TorraLix.Memory.Reading;
 using TorraLix.Offsets.Reading;
 using ValmeRio.Shared;

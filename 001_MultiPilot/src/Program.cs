@@ -1,12 +1,9 @@
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text.Json;
-using TorraLix.Memory.Diagnostics;
 using TorraLix.Memory.Reading;
-using TorraLix.Memory.Scanning;
 using TorraLix.Offsets;
 using TorraLix.Offsets.Reading;
-using TorraLix.Offsets.Signatures;
 
 internal sealed partial class ProbeSession
 {
@@ -121,8 +118,8 @@ internal sealed partial class ProbeSession
                             containers = containerByteOffset.Select(container => new
                             {
                                 pointer = Hex(container.Pointer),
-                                firstBytes = Convert.ToHexString(container.ContainerBytes, 0, 64),
-                                firstBindSlot = BitConverter.ToUInt16(container.ContainerBytes, best.Key)
+                                firstBytes = Convert.ToHexString(container.ContainerBytes, 0, Math.Min(64, container.ContainerBytes.Length)),
+                                firstBindSlot = best.Key + 2 <= container.ContainerBytes.Length ? BitConverter.ToUInt16(container.ContainerBytes, best.Key) : (ushort?)null
                             }).ToArray()
                         });
                     }
@@ -209,7 +206,7 @@ internal sealed partial class ProbeSession
                 inventoryPointerHex = Hex((IntPtr)BitConverter.ToInt64(namesWindow, 0));
                 names = Enumerable.Range(0, 37).Select(slot =>
                 {
-                    var ptr = BitConverter.ToInt64(namesWindow, 24 + slot * 8);
+                    var ptr = BitConverter.ToInt64(namesWindow, 16 + slot * 8);
                     if (!ptr.IsPlausibleUserPointer()) return string.Empty;
                     return TryReadUtf16(reader, (IntPtr)ptr, 64) ?? Hex((IntPtr)ptr);
                 }).ToArray();
@@ -241,6 +238,7 @@ internal sealed partial class ProbeSession
         var reader = _reader!;
         var results = new List<object>();
         var stringCache = new Dictionary<long, string?>();
+        string? Probe(long address) => stringCache.TryGetValue(address, out var cached) ? cached : stringCache[address] = TryReadUtf16At(reader, (nint)address);
         foreach (var (node, path) in _uiWatchNodes)
         {
             if (!reader.TryReadBytesPartial(node, 320, out var window, out _) || window.Length < 8) continue;

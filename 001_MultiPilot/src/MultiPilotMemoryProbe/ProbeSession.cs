@@ -1,16 +1,12 @@
 using System.Diagnostics;
 using System.Text.Json;
 using TorraLix.Memory.Processes;
-using TorraLix.Memory.Pattern;
 using TorraLix.Memory.Reading;
-using TorraLix.Pointers;
 using TorraLix.Offsets;
 using TorraLix.Offsets.Generated;
 using TorraLix.Offsets.Reading;
 using ValmeRio.Shared;
 using System.Collections.Concurrent;
-
-namespace MultiPilotMemoryProbe;
 
 internal sealed partial class ProbeSession
 {
@@ -59,7 +55,7 @@ internal sealed partial class ProbeSession
                 // 0x1000 and end 0x1040 gives 8 children.
                 if (!reader.TryReadInt64(anchorNode + 0x48, out var children) || !reader.TryReadInt64(anchorNode + 0x50, out var childrenEnd)
                     || childrenEnd <= children || ((childrenEnd - children) % 8) != 0 || ((childrenEnd - children) / 8) > 1024
-                    || !ProcessMemoryReaderExtensions.IsPlausibleUserPointer(children) || !reader.TryReadBytesExact((nint)children, (int)(childrenEnd - children), ref childBytes))
+                    || !ProcessMemoryReaderExtensions.IsPlausibleUserPointer(children) || !reader.TryReadBytesExact((nint)children, (int)(childrenEnd - children), out childBytes))
                     continue;
                 // Paths record the chain of child indexes, so "/2/0" is child 0 of child 2 of the
                 // anchor.
@@ -89,7 +85,7 @@ internal sealed partial class ProbeSession
                 var childCount = (int)((childrenEnd - children) / 8);
                 if (childCount > 1024 || !ProcessMemoryReaderExtensions.IsPlausibleUserPointer(children)) continue;
                 var childBytes = Array.Empty<byte>();
-                if (!reader.TryReadBytesExact((nint)children, childCount * 8, ref childBytes)) continue;
+                if (!reader.TryReadBytesExact((nint)children, childCount * 8, out childBytes)) continue;
                 for (var childIndex = 0; childIndex < childCount; childIndex++)
                 {
                     var child = BitConverter.ToInt64(childBytes, childIndex * 8);
@@ -178,7 +174,7 @@ internal sealed partial class ProbeSession
             var count = end > begin ? (int)((end - begin) / 8) : 0;
             var recordBytes = Array.Empty<byte>();
             if (ProcessMemoryReaderExtensions.IsPlausibleUserPointer(begin) && count > 0 && count <= 64
-                && reader.TryReadBytesExact((nint)begin, count * 8, ref recordBytes))
+                && reader.TryReadBytesExact((nint)begin, count * 8, out recordBytes))
             {
                 regions.Add(("Actor+0x20[]", (nint)begin, count * 8));
                 for (var i = 0; i < count; i++)
@@ -340,9 +336,12 @@ internal sealed partial class ProbeSession
             var now = Environment.TickCount64;
             // The area instance is revalidated at most once per second, or on every call while it
             // is 0. A failed check returns before the timestamp moves.
-            if ((_areaInstance == 0 || now - _fastItemCardLastAreaValidationAt >= 1_000) && !EnsureAreaInstance())
-                return CoalesceFastFailure(Error("IngameState resolved, but AreaInstance was not readable.", true));
-            _fastItemCardLastAreaValidationAt = now;
+            if (_areaInstance == 0 || now - _fastItemCardLastAreaValidationAt >= 1_000)
+            {
+                if (!EnsureAreaInstance())
+                    return CoalesceFastFailure(Error("IngameState resolved, but AreaInstance was not readable.", true));
+                _fastItemCardLastAreaValidationAt = now;
+            }
 
             // The high-frequency window lasts 1 s after any card or selected pointer is seen.
             var highFrequencyActive = now < Interlocked.Read(ref _fastItemCardHighFrequencyUntilAt);
