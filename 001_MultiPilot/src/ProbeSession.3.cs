@@ -167,41 +167,28 @@ internal sealed partial class ProbeSession
                 _reader!, _areaInstance, areaEntities.Entities, _pathCache!);
             // OrderedPlayers[0] is taken as P1, so without a reliable ordering the tick reports
             // not-ready instead of guessing.
-            if (!playerSlots.IsReliable || playerSlots.OrderedPlayers.Count == 0)
+            object NotReady(string error) => new
             {
-                return new
-                {
-                    Action = "interaction",
-                    Ready = false,
-                    ReadOnly = true,
-                    TickMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                    TickSequence = ++_interactionSequence,
-                    AreaInstance = Hex(_areaInstance),
-                    Synthetic = false,
-                    PlayerOrigin = playerSlots.Source,
-                    Error = "P1 could not be resolved safely."
-                };
-            }
+                Action = "interaction",
+                Ready = false,
+                ReadOnly = true,
+                TickMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                TickSequence = ++_interactionSequence,
+                AreaInstance = Hex(_areaInstance),
+                Synthetic = false,
+                PlayerOrigin = playerSlots.Source,
+                Error = error
+            };
+            if (!playerSlots.IsReliable || playerSlots.OrderedPlayers.Count == 0)
+                return NotReady("P1 could not be resolved safely.");
 
             var player = playerSlots.OrderedPlayers[0];
             var playerEntityId = MonsterEntityReader.ReadId(_reader!, player);
             var playerPath = _pathCache!.GetOrRead(_reader!, player, playerEntityId);
             _cache!.BeginScan();
+            // Without P1's position every distance would be measured from the map origin.
             if (!MonsterEntityReader.TryReadGridPosition(_reader!, player, out var playerX, out var playerY, playerPath, _cache))
-            {
-                return new
-                {
-                    Action = "interaction",
-                    Ready = false,
-                    ReadOnly = true,
-                    TickMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                    TickSequence = ++_interactionSequence,
-                    AreaInstance = Hex(_areaInstance),
-                    Synthetic = false,
-                    PlayerOrigin = playerSlots.Source,
-                    Error = "P1 position could not be read."
-                };
-            }
+                return NotReady("P1 position could not be read.");
             MonsterEntityReader.TryReadWorldPosition(_reader!, player, out var playerWorldX, out var playerWorldY, out var playerWorldZ, playerPath, _cache);
             var pointerAliases = new Dictionary<long, InteractionPointerAlias>();
             var candidates = new List<InteractionLootCandidate>();

@@ -154,12 +154,5 @@ internal sealed partial class ProbeSession
 
     /// <summary>NUL-terminated UTF-16 of at most maxChars characters; null when nothing readable.</summary>
     private static string? TryReadUtf16(ProcessMemoryReader reader, nint address, int maxChars)
-    {
-        if (!reader.TryReadBytesPartial(address, maxChars * 2, out var bytes, out _))
-            return null;
-        var length = 0;
-        while (length * 2 + 1 < bytes.Length && BitConverter.ToUInt16(bytes, length * 2) != 0)
-            length++;
-        return length == 0 ? null : Encoding.Unicode.GetString(bytes, 0, length * 2);
-    }
+        => TerrainPlacementReader.TryReadUtf16(reader, address, maxChars);
 }

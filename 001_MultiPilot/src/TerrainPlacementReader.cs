@@ -66,7 +66,7 @@ internal static class TerrainPlacementReader
     }
 
     /// <summary>NUL-terminated UTF-16 of at most maxChars characters; null when nothing readable.</summary>
-    private static string? TryReadUtf16(ProcessMemoryReader reader, nint address, int maxChars)
+    internal static string? TryReadUtf16(ProcessMemoryReader reader, nint address, int maxChars)
     {
         if (!reader.TryReadBytesPartial(address, maxChars * 2, out var bytes, out _)) return null;
         var length = 0;

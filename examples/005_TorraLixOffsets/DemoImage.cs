@@ -24,15 +24,20 @@ public sealed class DemoImage
     private byte[] _heap = new byte[0x10000];
     private readonly List<(long Address, byte[] Bytes)> _module = [];
     private readonly List<long> _entities = [];
+    private readonly List<long> _playerData = [];
+    private readonly long _moduleBase;
+    private readonly long _serverData;
     private int _used;
 
     public DemoImage(long moduleBase = ModuleBase)
     {
+        _moduleBase = moduleBase;
         IngameState = Alloc(0x200);
         AreaInstance = Alloc(0x1000);
         var areaInstance = AreaInstance;
-        var serverData = Alloc(0x200);
+        var serverData = _serverData = Alloc(0x200);
         PlayerData = Alloc(0x400);
+        _playerData.Add(PlayerData);
         WriteInt64(IngameState + O.InGameStateAreaInstanceOffset, areaInstance);
         WriteInt64(areaInstance + O.AreaInstancePlayerInfoOffset, serverData);
         WriteVector(serverData + O.ServerDataPlayerServerDataVectorOffset, Store([PlayerData]), 1, 8);
@@ -71,6 +76,9 @@ public sealed class DemoImage
 
     public long PlayerData { get; }
 
+    /// <summary>Every local player's PlayerData, in the order of the server data's player vector.</summary>
+    public IReadOnlyList<long> AllPlayerData => _playerData;
+
     /// <summary>Item entities in the order the inventories list them.</summary>
     public IReadOnlyList<long> Entities => _entities;
 
@@ -83,6 +91,22 @@ public sealed class DemoImage
     public void WriteBytes(long address, byte[] bytes) => bytes.CopyTo(_heap, address - HeapBase);
 
     public long ReadInt64(long address) => BinaryPrimitives.ReadInt64LittleEndian(_heap.AsSpan((int)(address - HeapBase)));
+
+    /// <summary>
+    /// A further local player's PlayerData holding one inventory, a 12x5 backpack with the given
+    /// items; the server data's player vector then lists every PlayerData in the order made.
+    /// </summary>
+    public long AddPlayerData(params (string Path, int X, int Y, int W, int H, int Stack, int Rarity)[] backpack)
+    {
+        var playerData = Alloc(0x400);
+        var table = Alloc(O.InventoryArrayStructSize);
+        WriteInt32(table, 1);
+        WriteInt64(table + O.InventoryArrayInventoryPtr0Offset, Inventory(12, 5, backpack, _moduleBase));
+        WriteVector(playerData + O.PlayerDataInventoriesVectorOffset, table, 1, O.InventoryArrayStructSize);
+        _playerData.Add(playerData);
+        WriteVector(_serverData + O.ServerDataPlayerServerDataVectorOffset, Store(_playerData.ToArray()), _playerData.Count, 8);
+        return playerData;
+    }
 
     /// <summary>Each record: u64 address, u64 length, u32 protection (read-write), then its bytes.</summary>
     public void WriteFile(string path)

@@ -96,3 +96,10 @@ public sealed class StandInGame : IDisposable
         throw new FileNotFoundException("stubs/game/bin/game is built with TorraLix.Memory on Linux");
     }
 }
+
+public static class ImageRecordExtensions
+{
+    /// <summary>An example image's records (address, bytes) as read-write stand-in records.</summary>
+    public static IEnumerable<ImageRecord> AsImageRecords(this IEnumerable<(long Address, byte[] Bytes)> records)
+        => records.Select(record => new ImageRecord(record.Address, record.Bytes));
+}

@@ -3,7 +3,8 @@ using TorraLix.Offsets;
 using TorraLix.Offsets.Generated;
 using TorraLix.Offsets.Reading;
 using E = TorraLix.Offsets.Reading.AreaEntityOffsets;
-using Map = Program.Tests.Offsets.AreaImage.EntityMap;
+using TorraLix.Offsets.Example;
+using Map = TorraLix.Offsets.Example.AreaImage.EntityMap;
 
 namespace Program.Tests.Offsets;
 
@@ -49,7 +50,7 @@ public sealed class AreaFixture : IDisposable
 
         HighId = Area.Add(0x4000_0001, "Metadata/Effects/Spark", Map.HighId);
         Sleeper = Area.Add(40, "Metadata/Monsters/Sleeper", Map.Sleeping, "Positioned");
-        Game = new StandInGame(Area.Records);
+        Game = new StandInGame(Area.Records.AsImageRecords());
         Reader = ProcessMemoryReader.Attach(Game.Process);
     }
 

@@ -2,7 +2,8 @@ using TorraLix.Memory.Reading;
 using TorraLix.Offsets;
 using TorraLix.Offsets.Reading;
 using E = TorraLix.Offsets.Reading.AreaEntityOffsets;
-using Map = Program.Tests.Offsets.AreaImage.EntityMap;
+using TorraLix.Offsets.Example;
+using Map = TorraLix.Offsets.Example.AreaImage.EntityMap;
 using O = TorraLix.Offsets.Reading.GameHelperInventoryOffsets;
 
 namespace Program.Tests.Offsets;
@@ -18,7 +19,7 @@ public class AreaEntityRulesTests
         var monster = area.Add(20, "Metadata/Monsters/Bandit", Map.Live, "Positioned");
         var sleeper = area.Add(40, "Metadata/Monsters/Sleeper", Map.Sleeping);
         area.SetLocalPlayers(p1, p2);
-        using var game = new StandInGame(area.Records);
+        using var game = new StandInGame(area.Records.AsImageRecords());
         using var reader = ProcessMemoryReader.Attach(game.Process);
         var areaAddress = (nint)area.Area;
         var paths = new EntityPathCache();
@@ -27,7 +28,7 @@ public class AreaEntityRulesTests
         string Refusal(params AreaEntity[] players)
         {
             area.SetLocalPlayers(players);
-            game.Apply(area.Records);
+            game.Apply(area.Records.AsImageRecords());
             return PlayerSlotVectorResolver.Resolve(reader, areaAddress, entities, paths) is { IsReliable: false } refused ? refused.Source : "reliable";
         }
 
@@ -39,7 +40,7 @@ public class AreaEntityRulesTests
         Assert.False(PlayerSlotVectorResolver.TryRevalidate(reader, slots, paths, out _));
 
         // A map whose size disagrees with its nodes, or whose nodes loop, is not read at all.
-        var records = area.Records.ToList();
+        var records = area.Records.AsImageRecords().ToList();
         var header = area.Area + E.EntityListOffset;
         area.Image.WriteInt64(header + 8, 4);
         game.Apply(records);
@@ -58,7 +59,7 @@ public class AreaEntityRulesTests
         var area = new AreaImage();
         const string path = "Metadata/Monsters/Bandit";
         var monster = area.Add(20, path, Map.Live, "Positioned", "Life");
-        var records = area.Records.ToList();
+        var records = area.Records.AsImageRecords().ToList();
         using var game = new StandInGame(records);
         using var reader = ProcessMemoryReader.Attach(game.Process);
         var cache = new ComponentIndexCache();

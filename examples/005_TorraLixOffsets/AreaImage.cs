@@ -1,8 +1,7 @@
-using TorraLix.Offsets.Example;
 using TorraLix.Offsets.Reading;
 using E = TorraLix.Offsets.Reading.AreaEntityOffsets;
 
-namespace Program.Tests.Offsets;
+namespace TorraLix.Offsets.Example;
 
 /// <summary>
 /// An area for the stand-in game, built on the example's image (anchors, GameState → IngameState →
@@ -16,6 +15,9 @@ namespace Program.Tests.Offsets;
 public sealed class AreaImage
 {
     public const int ComponentSize = 0x200;
+
+    /// <summary>PlayerData's owner field: the player entity the probe joins that player's backpack to.</summary>
+    public const int PlayerDataOwnerOffset = 0x300;
 
     private readonly Dictionary<EntityMap, List<(uint Id, long Entity)>> _maps = new() { [EntityMap.Live] = [], [EntityMap.HighId] = [], [EntityMap.Sleeping] = [] };
 
@@ -53,15 +55,39 @@ public sealed class AreaImage
     public void SetLocalPlayers(params AreaEntity[] players)
         => Image.WriteVector(Area + E.LocalPlayerVectorOffset, Image.Store(players.Select(p => p.Address).ToArray()), players.Length, 8);
 
-    public IEnumerable<ImageRecord> Records
+    public IEnumerable<(long Address, byte[] Bytes)> Records
     {
         get
         {
             WriteMap(Area + E.EntityListOffset, _maps[EntityMap.Live]);
             WriteMap(Area + E.EntityListOffset + E.HighIdEntityMapDelta, _maps[EntityMap.HighId]);
             WriteMap(Area + E.EntityListOffset + E.SleepingEntityMapDelta, _maps[EntityMap.Sleeping]);
-            return Image.Records.Select(record => new ImageRecord(record.Address, record.Bytes));
+            return Image.Records;
         }
+    }
+
+    /// <summary>
+    /// Two local players, Alda and Brin, in slot order, each with a 12x5 backpack whose PlayerData
+    /// names its player in the owner field: Alda's is the example's backpack, Brin's holds two
+    /// Chaos Orbs and a claw.
+    /// </summary>
+    public static AreaImage TwoPlayers(out AreaEntity p1, out AreaEntity p2)
+    {
+        var area = new AreaImage();
+        p1 = area.AddPlayer(10, "Alda", 100, 200);
+        p2 = area.AddPlayer(11, "Brin", 104, 203);
+        area.SetLocalPlayers(p1, p2);
+        area.Image.WriteInt64(area.Image.PlayerData + PlayerDataOwnerOffset, p1.Address);
+        var brin = area.Image.AddPlayerData(("Metadata/Items/Currency/CurrencyRerollRare", 0, 0, 1, 1, 2, 0), ("Metadata/Items/Weapons/OneHandWeapons/Claws/Claw1", 5, 2, 1, 3, 1, 2));
+        area.Image.WriteInt64(brin + PlayerDataOwnerOffset, p2.Address);
+        return area;
+    }
+
+    /// <summary>The image file of <see cref="Records"/>, in the stand-in game's format.</summary>
+    public void WriteFile(string path)
+    {
+        _ = Records;
+        Image.WriteFile(path);
     }
 
     /// <summary>Head node (nil, parent = root), then each node: left = head, parent = the one before, right = the next.</summary>
