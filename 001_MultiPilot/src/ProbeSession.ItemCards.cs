@@ -134,11 +134,12 @@ internal sealed partial class ProbeSession
             {
                 for (var offset = (int)((8 - (address & 7)) & 7); offset + 8 <= bytes.Length && references.Count < 512; offset += 8)
                 {
-                    if (!aliases.TryGetValue(BitConverter.ToInt64(bytes, offset), out var alias))
+                    var value = BitConverter.ToInt64(bytes, offset);
+                    if (!aliases.TryGetValue(value, out var alias))
                         continue;
                     var slot = address + offset;
                     FindNearestModuleOwner(slot, out var owner, out var ownerOffset, out var ownerRva);
-                    references.Add(new InteractionLootReverseReference(Hex((nint)slot), alias.Pointer, alias.Kind, alias.BaseId ?? "", alias.Loot?.Name ?? "",
+                    references.Add(new InteractionLootReverseReference(Hex((nint)slot), Hex((nint)value), alias.Kind, alias.BaseId ?? "", alias.Loot?.Name ?? "",
                         owner == 0 ? null : Hex(owner), owner == 0 ? null : ownerOffset, owner == 0 ? null : ownerRva));
                 }
             }
@@ -193,7 +194,7 @@ internal sealed partial class ProbeSession
             {
                 var value = BitConverter.ToInt64(window, offset);
                 if (aliases.TryGetValue(value, out var alias))
-                    references.Add(new InteractionPointerReference(Hex(node.Address), node.Path, node.Depth, offset, alias.Pointer, alias.Kind, alias.BaseId ?? "", alias.Loot?.Name ?? ""));
+                    references.Add(new InteractionPointerReference(Hex(node.Address), node.Path, node.Depth, offset, Hex((nint)value), alias.Kind, alias.BaseId ?? "", alias.Loot?.Name ?? ""));
                 else if (node.Depth < 3 && value.IsPlausibleUserPointer() && seen.Add((nint)value))
                     queue.Enqueue(new InteractionGraphNode((nint)value, $"{node.Path}+0x{offset:X}", node.Depth + 1));
             }
@@ -223,8 +224,8 @@ internal sealed partial class ProbeSession
             return [];
         var focused = new List<InteractionPointerReference>();
         for (var offset = 0; offset + 8 <= window.Length; offset += 8)
-            if (aliases.TryGetValue(BitConverter.ToInt64(window, offset), out var alias))
-                focused.Add(new InteractionPointerReference(Hex(owner), "", 0, offset, alias.Pointer, alias.Kind, alias.BaseId ?? "", alias.Loot?.Name ?? ""));
+            if (BitConverter.ToInt64(window, offset) is var value && aliases.TryGetValue(value, out var alias))
+                focused.Add(new InteractionPointerReference(Hex(owner), "", 0, offset, Hex((nint)value), alias.Kind, alias.BaseId ?? "", alias.Loot?.Name ?? ""));
         return focused;
     }
 

@@ -19,6 +19,17 @@ public sealed class AreaImage
     /// <summary>PlayerData's owner field: the player entity the probe joins that player's backpack to.</summary>
     public const int PlayerDataOwnerOffset = 0x300;
 
+    /// <summary>
+    /// The item-card allocator: a 32 MiB slot of private memory beside the heap whose page record
+    /// (slot + (page + 3) * 0x60) gives the cell stride (+0x28) and the page base (+0x30); cards are
+    /// 1792-byte cells of one 64 KiB page, each with its sub-object 800 bytes in.
+    /// </summary>
+    public const long CardSlotBase = DemoImage.HeapBase + 0x4000_0000, CardVtableRva = 0x60000;
+    public const int CardPageIndex = 1, CardStride = 1792, CardSubobjectOffset = 800;
+
+    private readonly List<(long Address, byte[] Bytes)> _regions = [];
+    private int _cards;
+
     private readonly Dictionary<EntityMap, List<(uint Id, long Entity)>> _maps = new() { [EntityMap.Live] = [], [EntityMap.HighId] = [], [EntityMap.Sleeping] = [] };
 
     public enum EntityMap { Live, HighId, Sleeping }
@@ -55,6 +66,45 @@ public sealed class AreaImage
     public void SetLocalPlayers(params AreaEntity[] players)
         => Image.WriteVector(Area + E.LocalPlayerVectorOffset, Image.Store(players.Select(p => p.Address).ToArray()), players.Length, 8);
 
+    /// <summary>
+    /// A ground item: a wrapper entity at the position whose WorldItem component holds the item
+    /// entity (an item path) and the local player it is allocated to (none: anyone).
+    /// </summary>
+    public (AreaEntity Wrapper, long Item) AddGroundItem(uint id, string itemPath, float gridX, float gridY, AreaEntity? allocatedTo)
+    {
+        var wrapper = Add(id, "Metadata/MiscellaneousObjects/WorldItem", EntityMap.Live, "Positioned", "Render", "Targetable", E.WorldItemComponentName);
+        Position(wrapper, gridX, gridY);
+        var item = Image.Entity(itemPath, 0);
+        Image.WriteInt64(wrapper[E.WorldItemComponentName] + E.WorldItemInnerItemOffset, item);
+        Image.WriteInt64(wrapper[E.WorldItemComponentName] + E.WorldItemAllocatedToOffset, allocatedTo?.Address ?? 0);
+        return (wrapper, item);
+    }
+
+    /// <summary>
+    /// An item card in the next cell of the allocator page: its sub-object starts with a module
+    /// vtable, names the owner (a PlayerData, whose +0x300 is its player) at +0x10 and the item it
+    /// shows at +0x100. Returns the sub-object.
+    /// </summary>
+    public long AddItemCard(long item, long owner)
+    {
+        const long page = CardSlotBase + CardPageIndex * 0x10000L;
+        if (_cards == 0)
+        {
+            var slot = new byte[0x1000];
+            BitConverter.GetBytes((long)CardStride).CopyTo(slot, (CardPageIndex + 3) * 0x60 + 0x28);
+            BitConverter.GetBytes(page).CopyTo(slot, (CardPageIndex + 3) * 0x60 + 0x30);
+            _regions.Add((CardSlotBase, slot));
+            _regions.Add((page, new byte[0x10000]));
+        }
+
+        var cell = _cards++ * CardStride;
+        var bytes = _regions[^1].Bytes;
+        BitConverter.GetBytes(DemoImage.ModuleBase + CardVtableRva).CopyTo(bytes, cell + CardSubobjectOffset);
+        BitConverter.GetBytes(owner).CopyTo(bytes, cell + CardSubobjectOffset + 0x10);
+        BitConverter.GetBytes(item).CopyTo(bytes, cell + CardSubobjectOffset + 0x100);
+        return page + cell + CardSubobjectOffset;
+    }
+
     public IEnumerable<(long Address, byte[] Bytes)> Records
     {
         get
@@ -62,7 +112,7 @@ public sealed class AreaImage
             WriteMap(Area + E.EntityListOffset, _maps[EntityMap.Live]);
             WriteMap(Area + E.EntityListOffset + E.HighIdEntityMapDelta, _maps[EntityMap.HighId]);
             WriteMap(Area + E.EntityListOffset + E.SleepingEntityMapDelta, _maps[EntityMap.Sleeping]);
-            return Image.Records;
+            return Image.Records.Concat(_regions);
         }
     }
 
@@ -83,11 +133,35 @@ public sealed class AreaImage
         return area;
     }
 
+    /// <summary>
+    /// TwoPlayers with loot near Alda (100,200): a ring allocated to her at (101,201), an Orb of Alchemy
+    /// allocated to Brin at (103,204), and a stash at (110,200); Alda's interaction client (+48)
+    /// names the ring as its world entity (+40) and its target (+304); an item card on screen for
+    /// each of the two ground items and for each backpack item, owned by its player's PlayerData.
+    /// </summary>
+    public static AreaImage WithLoot(out AreaEntity p1, out AreaEntity p2)
+    {
+        var area = TwoPlayers(out p1, out p2);
+        var ring = area.AddGroundItem(20, "Metadata/Items/Rings/Ring2", 101, 201, p1);
+        var orb = area.AddGroundItem(21, "Metadata/Items/Currency/CurrencyUpgradeToRare", 103, 204, p2);
+        area.Position(area.Add(22, "Metadata/MiscellaneousObjects/Stash", EntityMap.Live, "Positioned", "Render", "Targetable"), 110, 200);
+        var client = area.Image.Alloc(0x200);
+        area.Image.WriteInt64(p1.Address + 48, client);
+        area.Image.WriteInt64(client + 40, ring.Wrapper.Address);
+        area.Image.WriteInt64(client + 304, ring.Wrapper.Address);
+        area.AddItemCard(ring.Item, area.Image.AllPlayerData[0]);
+        area.AddItemCard(orb.Item, area.Image.AllPlayerData[1]);
+        foreach (var item in area.Image.Entities.Take(2))
+            area.AddItemCard(item, area.Image.AllPlayerData[0]);
+        foreach (var item in area.Image.Entities.Skip(4))
+            area.AddItemCard(item, area.Image.AllPlayerData[1]);
+        return area;
+    }
+
     /// <summary>The image file of <see cref="Records"/>, in the stand-in game's format.</summary>
     public void WriteFile(string path)
     {
-        _ = Records;
-        Image.WriteFile(path);
+        Image.WriteFile(path, Records);
     }
 
     /// <summary>Head node (nil, parent = root), then each node: left = head, parent = the one before, right = the next.</summary>

@@ -109,10 +109,10 @@ public sealed class DemoImage
     }
 
     /// <summary>Each record: u64 address, u64 length, u32 protection (read-write), then its bytes.</summary>
-    public void WriteFile(string path)
+    public void WriteFile(string path, IEnumerable<(long Address, byte[] Bytes)>? records = null)
     {
         using var writer = new BinaryWriter(File.Create(path));
-        foreach (var (address, bytes) in Records)
+        foreach (var (address, bytes) in records ?? Records)
         {
             writer.Write(address);
             writer.Write((long)bytes.Length);

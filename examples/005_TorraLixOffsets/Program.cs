@@ -2,15 +2,16 @@ using TorraLix.Offsets.Example;
 
 // --write-image FILE writes the stand-in game's memory image with two filled inventories;
 // --write-area-image FILE writes one with an area holding two local players and their backpacks;
+// --write-loot-image FILE adds two ground items, a stash and item cards to that area;
 // --pid N reads the inventories of the running (stand-in) game.
 for (var i = 0; i + 1 < args.Length; i++)
 {
-    if (args[i] is "--write-image" or "--write-area-image")
+    if (args[i] is "--write-image" or "--write-area-image" or "--write-loot-image")
     {
         if (args[i] == "--write-image")
             new DemoImage().WriteFile(args[i + 1]);
         else
-            AreaImage.TwoPlayers(out _, out _).WriteFile(args[i + 1]);
+            (args[i] == "--write-area-image" ? AreaImage.TwoPlayers(out _, out _) : AreaImage.WithLoot(out _, out _)).WriteFile(args[i + 1]);
         Console.WriteLine($"wrote {args[i + 1]}");
         return 0;
     }
@@ -21,5 +22,5 @@ for (var i = 0; i + 1 < args.Length; i++)
     }
 }
 
-Console.Error.WriteLine("usage: --write-image FILE | --write-area-image FILE | --pid N");
+Console.Error.WriteLine("usage: --write-image FILE | --write-area-image FILE | --write-loot-image FILE | --pid N");
 return 2;

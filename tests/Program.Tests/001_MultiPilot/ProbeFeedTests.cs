@@ -9,7 +9,7 @@ namespace Program.Tests.MultiPilot;
 /// <summary>The probe's streaming feed against the stand-in game: two local players and their backpacks.</summary>
 public class ProbeFeedTests
 {
-    private static JsonElement[] Run(params string[] args)
+    internal static JsonElement[] Run(params string[] args)
     {
         var output = new StringWriter();
         Assert.Equal(0, ProbeProgram.Run(args, output));
