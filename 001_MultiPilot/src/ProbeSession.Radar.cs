@@ -8,18 +8,19 @@ internal sealed partial class ProbeSession
         ["Abyss", "Breach", "Brequel", "Delirium", "Affliction", "Ritual", "Expedition", "SummoningCircle", "SummonCircle", "RuneRock_Controller", "StoneCircle"];
 
     /// <summary>
-    /// Radar entries of the given entities, each read once (seen collects them): monsters,
-    /// navigation markers, essences, quest objects and league objects; players and other objects
-    /// are left out. Live entries count as awake, the others as sleeping. A live entry beyond the
-    /// radius stays only when the map-wide rules show it. Magic and rare monsters get their
-    /// modifiers read into the modifier cache.
+    /// Radar entries of the given entities (seen collects the pointers read; the dormant scan puts
+    /// its candidate there before the call): monsters, navigation markers, essences, quest objects
+    /// and league objects; players and other objects are left out. Live entries count as awake, the
+    /// others as sleeping. A live entry beyond the radius stays only when the map-wide rules show
+    /// it. Magic and rare monsters carry their modifier ids, transitions their destination name.
     /// </summary>
     private IEnumerable<RadarEntityDto> ReadRadarEntities(IReadOnlyList<nint> pointers, HashSet<nint> seen, IReadOnlyList<PlayerDto> players, PlayerDto primary, bool live)
     {
         var playerEntities = players.Select(player => player.Entity).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var pointer in pointers)
         {
-            if (!seen.Add(pointer) || playerEntities.Contains(Hex(pointer)))
+            seen.Add(pointer);
+            if (playerEntities.Contains(Hex(pointer)))
                 continue;
             _cache!.BeginScan();
             var read = MonsterEntityReader.Read(_reader!, pointer, _cache, _pathCache!);
@@ -33,11 +34,14 @@ internal sealed partial class ProbeSession
             if (live && distance > _options.Radius && !MapwideRadarTestPolicy.Allows(read.Path, rarity, monster, read.IsFriendly)
                 && !RadarMarkerRules.IsMapwideNavigationCategory(category) && !RadarMarkerRules.IsMapwideBossEntity(read.Path, rarity, isBoss, monster))
                 continue;
-            if (monster && read.RarityId is 1 or 2)
-                _companionModifiers.Read(_reader!, pointer, new CompanionMonsterEntityIdentity(read.Id, read.Path), (EntityRarity)read.RarityId,
-                    AreaEntityListReader.ResolveComponentByName(_reader!, pointer, AreaEntityOffsets.ObjectMagicPropertiesComponentName, read.Path, _cache));
+            var modifiers = monster && read.RarityId is 1 or 2
+                ? _companionModifiers.Read(_reader!, pointer, new CompanionMonsterEntityIdentity(read.Id, read.Path), (EntityRarity)read.RarityId,
+                    AreaEntityListReader.ResolveComponentByName(_reader!, pointer, AreaEntityOffsets.ObjectMagicPropertiesComponentName, read.Path, _cache))
+                : null;
+            var label = category == "transition" ? TransitionDestinationResolver.TryReadDestinationName(_reader!, pointer, read.Path, _cache) : null;
             yield return new RadarEntityDto(Hex(pointer), read.Path, category, rarity, isBoss, read.IsFriendly,
-                read.HpCurrent is null or > 0, !live, true, Round(read.GridX), Round(read.GridY), distance, read.HpCurrent);
+                read.HpCurrent is null or > 0, !live, true, Round(read.GridX), Round(read.GridY), distance, read.HpCurrent,
+                label, modifiers is { Success: true } ? modifiers.ModifierIds : null);
         }
     }
 
@@ -90,9 +94,9 @@ internal sealed partial class ProbeSession
         }
 
         return (_lastTerrain?.Markers ?? []).Select(marker => new RadarEntityDto(
-            Hex(marker.Entity), marker.Label ?? marker.Path, marker.Kind == TerrainPlacementKind.Campaign ? "campaign" : "quest", "normal",
+            Hex(marker.Entity), marker.Path, marker.Kind == TerrainPlacementKind.Campaign ? "campaign" : "quest", "normal",
             marker.Kind == TerrainPlacementKind.QuestBossArena, false, true, false, true, marker.GridX, marker.GridY,
-            Math.Round(Distance(primary.GridX, primary.GridY, marker.GridX, marker.GridY), 1), null));
+            Math.Round(Distance(primary.GridX, primary.GridY, marker.GridX, marker.GridY), 1), null, marker.Label));
     }
 
     private void ResetTerrainPlacementDiscovery()

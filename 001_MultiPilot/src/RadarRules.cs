@@ -2,7 +2,8 @@
 /// One radar marker: a live or dormant entity, a remembered one, or a terrain marker (negative
 /// Entity handle). Entity is hex text; Category is lower-case ("monster", "campaign", "league",
 /// "essence", or a map-wide navigation category) and so is Rarity ("normal", "magic", "rare",
-/// "unique"). Distance is in grid units from P1.
+/// "unique"). Distance is in grid units from P1. Label is a terrain marker's label or a
+/// transition's destination name; ModifierIds are a magic or rare monster's modifiers.
 /// </summary>
 internal sealed record RadarEntityDto(
     string Entity,
@@ -17,7 +18,9 @@ internal sealed record RadarEntityDto(
     double GridX,
     double GridY,
     double Distance,
-    int? HpCurrent);
+    int? HpCurrent,
+    string? Label = null,
+    IReadOnlyList<string>? ModifierIds = null);
 
 /// <summary>
 /// When a transient monster was last seen awake, and how far from P1 it was then.
