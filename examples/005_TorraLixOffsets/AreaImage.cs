@@ -1,3 +1,4 @@
+using System.Text;
 using TorraLix.Offsets.Reading;
 using E = TorraLix.Offsets.Reading.AreaEntityOffsets;
 
@@ -18,6 +19,16 @@ public sealed class AreaImage
 
     /// <summary>PlayerData's owner field: the player entity the probe joins that player's backpack to.</summary>
     public const int PlayerDataOwnerOffset = 0x300;
+
+    // The probe's terrain layout (TerrainPlacementReader): area + 0xA8 points at the area id; area +
+    // 0x9E0 holds columns, rows and the tile vector; each 0x20-byte tile points at +8 to its
+    // details, whose first field points at the tile file's path.
+    public const int AreaIdPointerOffset = 0xA8, TerrainOffset = 0x9E0, TileStride = 0x20, TileDetailsOffset = 0x08;
+
+    // The probe's modifier layout (CompanionMonsterModifierReader): the magic-properties component's
+    // vector at +0x168 of 0x40-byte elements, each pointing at +0x28 to a record whose first field
+    // points at the modifier id.
+    public const int ModifierVectorOffset = 0x168, ModifierElementSize = 0x40, ModifierRecordOffset = 0x28;
 
     private readonly Dictionary<EntityMap, List<(uint Id, long Entity)>> _maps = new() { [EntityMap.Live] = [], [EntityMap.HighId] = [], [EntityMap.Sleeping] = [] };
 
@@ -82,6 +93,55 @@ public sealed class AreaImage
         area.Image.WriteInt64(brin + PlayerDataOwnerOffset, p2.Address);
         return area;
     }
+
+    /// <summary>A monster at a grid position with its rarity (0..3), health and modifier ids.</summary>
+    public AreaEntity AddMonster(uint id, string path, EntityMap map, float gridX, float gridY, int rarity, int health, params string[] modifierIds)
+    {
+        var monster = Add(id, path, map, "Positioned", "Render", "Life", "Targetable", E.ObjectMagicPropertiesComponentName);
+        Position(monster, gridX, gridY);
+        Image.WriteInt32(monster["Life"] + E.LifeHealthOffset, health);
+        Image.WriteInt32(monster["Life"] + E.LifeHealthOffset + 4, health);
+        var magic = monster[E.ObjectMagicPropertiesComponentName];
+        Image.WriteInt32(magic + E.ObjectMagicPropertiesRarityOffset, rarity);
+        var elements = Image.Alloc(modifierIds.Length * ModifierElementSize);
+        for (var i = 0; i < modifierIds.Length; i++)
+            Image.WriteInt64(elements + i * ModifierElementSize + ModifierRecordOffset, Image.Store([Text(modifierIds[i])]));
+        Image.WriteVector(magic + ModifierVectorOffset, elements, modifierIds.Length, ModifierElementSize);
+        return monster;
+    }
+
+    /// <summary>The area's id and its terrain grid of columns x rows tiles; the given tiles name their tile files.</summary>
+    public void SetTerrain(string areaId, int columns, int rows, params (int Tile, string Path)[] tiles)
+    {
+        var grid = Image.Alloc(columns * rows * TileStride);
+        foreach (var (tile, path) in tiles)
+            Image.WriteInt64(grid + tile * TileStride + TileDetailsOffset, Image.Store([Text(path)]));
+        Image.WriteInt64(Area + AreaIdPointerOffset, Text(areaId));
+        Image.WriteInt32(Area + TerrainOffset, columns);
+        Image.WriteInt32(Area + TerrainOffset + 4, rows);
+        Image.WriteVector(Area + TerrainOffset + 8, grid, columns * rows, TileStride);
+    }
+
+    /// <summary>
+    /// Radar content around TwoPlayers' Alda (100,200): a rare archer close by with two modifiers,
+    /// a rat beside her and another out of range, a unique boss far away, a rare totem asleep after
+    /// 300 sleeping rocks (so the dormant scan takes two passes), and the terrain of MapTrenches,
+    /// whose tile 23 is its boss arena.
+    /// </summary>
+    public AreaImage AddRadarScene()
+    {
+        AddMonster(20, "Metadata/Monsters/Skeletons/SkeletonArcher", EntityMap.Live, 110, 200, 2, 300, "MonsterColdResist", "MonsterHasteAura");
+        AddMonster(21, "Metadata/Monsters/Rats/Rat", EntityMap.Live, 103, 206, 0, 40);
+        AddMonster(22, "Metadata/Monsters/Rats/Rat", EntityMap.Live, 600, 200, 0, 40);
+        AddMonster(23, "Metadata/Monsters/Lord/LordBoss", EntityMap.Live, 400, 500, 3, 9000);
+        for (uint id = 1000; id < 1300; id++)
+            Add(id, "Metadata/Terrain/Doodads/Rock", EntityMap.Sleeping);
+        AddMonster(2000, "Metadata/Monsters/Totems/Totem", EntityMap.Sleeping, 160, 260, 2, 500);
+        SetTerrain("MapTrenches", 10, 5, (23, "Metadata/Terrain/Maps/Trenches/Tiles/mudburrow_devourertrap_01.tdt"));
+        return this;
+    }
+
+    private long Text(string text) => Image.Store(Encoding.Unicode.GetBytes(text + "\0"));
 
     /// <summary>The image file of <see cref="Records"/>, in the stand-in game's format.</summary>
     public void WriteFile(string path)
