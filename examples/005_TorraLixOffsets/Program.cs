@@ -1,8 +1,9 @@
 using TorraLix.Offsets.Example;
 
 // --write-image FILE writes the stand-in game's memory image with two filled inventories;
-// --write-area-image FILE writes one with an area holding two local players and their backpacks;
-// --write-loot-image FILE adds two ground items, a stash and item cards to that area;
+// --write-area-image FILE writes one with an area holding two local players and their backpacks,
+// monsters awake and asleep, and terrain tiles;
+// --write-loot-image FILE writes the two players' area with two ground items, a stash and item cards;
 // --pid N reads the inventories of the running (stand-in) game.
 for (var i = 0; i + 1 < args.Length; i++)
 {
@@ -11,7 +12,7 @@ for (var i = 0; i + 1 < args.Length; i++)
         if (args[i] == "--write-image")
             new DemoImage().WriteFile(args[i + 1]);
         else
-            (args[i] == "--write-area-image" ? AreaImage.TwoPlayers(out _, out _) : AreaImage.WithLoot(out _, out _)).WriteFile(args[i + 1]);
+            (args[i] == "--write-area-image" ? AreaImage.TwoPlayers(out _, out _).AddRadarScene() : AreaImage.WithLoot(out _, out _)).WriteFile(args[i + 1]);
         Console.WriteLine($"wrote {args[i + 1]}");
         return 0;
     }
