@@ -2,6 +2,7 @@ using System.Text.Json;
 using ProbeProgram = global::MultiPilot.MemoryProbe.Program;
 using TorraLix.Offsets.Example;
 using E = TorraLix.Offsets.Reading.AreaEntityOffsets;
+using O = TorraLix.Offsets.Reading.GameHelperInventoryOffsets;
 
 namespace Program.Tests.MultiPilot;
 
@@ -77,10 +78,18 @@ public class ProbeInteractionTests
         game.Apply([new ImageRecord(Convert.ToInt64(ringCard, 16), new byte[8])]);
         Assert.Equal(["P2 CurrencyUpgradeToRare"], Cards(Json(probe.CaptureFastItemCard())));
 
-        // Failing again and again, the feed says so once.
-        var detached = new ProbeSession(ProbeOptions.Parse([]));
-        Assert.Equal("item-card-fast no process id: pass --pid N", $"item-card-fast {Json(detached.CaptureFastItemCard()).GetProperty("error")}");
-        Assert.Null(detached.CaptureFastItemCard());
+        // Once the area is gone the next check, a second after the last, says so; repeats stay quiet.
+        game.Apply([new ImageRecord(area.Image.IngameState + O.InGameStateAreaInstanceOffset, new byte[8])]);
+        var stop = Environment.TickCount64 + 3_000;
+        var failure = default(JsonElement);
+        while (failure.ValueKind != JsonValueKind.Object && Environment.TickCount64 < stop)
+        {
+            Thread.Sleep(20);
+            if (probe.CaptureFastItemCard() is { } payload && Json(payload) is var line && line.TryGetProperty("error", out _))
+                failure = line;
+        }
+        Assert.Equal("IngameState resolved, but AreaInstance was not readable.", failure.GetProperty("error").GetString());
+        Assert.Null(probe.CaptureFastItemCard());
     }
 
     [Fact]
