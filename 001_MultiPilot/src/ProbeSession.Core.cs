@@ -18,10 +18,11 @@ internal sealed partial class ProbeSession
 {
     // Bind-slot discovery inside PlayerData: the number of (id, container) pairs in one bind-slot
     // run, the table of the 37 bind-slot inventory ids and the table of the 37 inventory-name
-    // pointers (16 bytes into the window read before it). Placeholders of this build.
-    private const int BindSlotFirstInventoryId = 13;
-    private const int BindSlotIdTableOffset = 0x3A0;
-    private const int InventoryByIdTableOffset = 0x450;
+    // pointers (16 bytes into the window read before it), both before the owner field at +0x300.
+    // Placeholders of this build.
+    internal const int BindSlotFirstInventoryId = 13;
+    internal const int BindSlotIdTableOffset = 0x100;
+    internal const int InventoryByIdTableOffset = 0x1B0;
 
     private readonly ProbeOptions _options;
     private ProcessInfo? _process;

@@ -1,3 +1,4 @@
+using System.Text;
 using TorraLix.Offsets.Reading;
 using E = TorraLix.Offsets.Reading.AreaEntityOffsets;
 
@@ -18,6 +19,17 @@ public sealed class AreaImage
 
     /// <summary>PlayerData's owner field: the player entity the probe joins that player's backpack to.</summary>
     public const int PlayerDataOwnerOffset = 0x300;
+
+    /// <summary>A character-select row: its class's vtable (module RVA) at +0, its name's text pointer and its selected byte.</summary>
+    public const long CharacterRowVtableRva = 0x50000;
+    public const int CharacterRowNameOffset = 0x10, CharacterRowSelectedOffset = 456;
+
+    /// <summary>
+    /// The UI tree: the module slot naming its root, the root's in-game UI node (class id 0xEB8), and
+    /// per node its class id, its children (begin/end) and, here, a pointer to its text.
+    /// </summary>
+    public const long UiRootSlotRva = 0x04510090;
+    public const int UiRootNodeOffset = 0x648, UiClassIdOffset = 0x88, UiChildrenOffset = 0x48, UiTextOffset = 0x100, InGameUiClassId = 0xEB8;
 
     private readonly Dictionary<EntityMap, List<(uint Id, long Entity)>> _maps = new() { [EntityMap.Live] = [], [EntityMap.HighId] = [], [EntityMap.Sleeping] = [] };
 
@@ -55,6 +67,77 @@ public sealed class AreaImage
     public void SetLocalPlayers(params AreaEntity[] players)
         => Image.WriteVector(Area + E.LocalPlayerVectorOffset, Image.Store(players.Select(p => p.Address).ToArray()), players.Length, 8);
 
+    /// <summary>
+    /// The rows of a character-select list, one object of one class per name, in order; the
+    /// selected row's byte is 1. 4 KiB of heap follow, so a window of 4 KiB either side reads whole.
+    /// </summary>
+    public long[] AddCharacterRows(string? selected, params string[] names)
+    {
+        var rows = names.Select(name =>
+        {
+            var row = Image.Alloc(0x200);
+            Image.WriteInt64(row, DemoImage.ModuleBase + CharacterRowVtableRva);
+            Image.WriteInt64(row + CharacterRowNameOffset, Text(name));
+            Image.WriteBytes(row + CharacterRowSelectedOffset, [(byte)(name == selected ? 1 : 0)]);
+            return row;
+        }).ToArray();
+        Image.Alloc(0x1000);
+        return rows;
+    }
+
+    /// <summary>A UI node with its children and, when given, a pointer to its text.</summary>
+    public long AddUiNode(string? text, params long[] children)
+    {
+        var node = Image.Alloc(0x140);
+        if (children.Length > 0)
+            Image.WriteVector(node + UiChildrenOffset, Image.Store(children), children.Length, 8);
+        if (text is not null)
+            Image.WriteInt64(node + UiTextOffset, Text(text));
+        return node;
+    }
+
+    /// <summary>Makes the node the in-game UI under the tree's root, which the module's root slot names.</summary>
+    public void SetUiRoot(long inGameUi)
+    {
+        var root = Image.Alloc(UiRootNodeOffset + 8);
+        Image.WriteInt64(root + UiRootNodeOffset, inGameUi);
+        Image.WriteInt32(inGameUi + UiClassIdOffset, InGameUiClassId);
+        Image.WriteModule(DemoImage.ModuleBase + UiRootSlotRva, BitConverter.GetBytes(root));
+    }
+
+    /// <summary>The skills of the player's Actor, in order, each with its bar slot and internal id.</summary>
+    public long[] AddSkills(AreaEntity player, params (int Slot, string Id)[] skills)
+    {
+        var objects = skills.Select(skill =>
+        {
+            var at = Image.Alloc(0x100);
+            Image.WriteInt32(at + E.SkillBarSlotOffset, skill.Slot);
+            Image.WriteWString(at + E.SkillInternalIdOffset, skill.Id);
+            return at;
+        }).ToArray();
+        Image.WriteVector(player["Actor"] + E.ActorSkillsVectorOffset, Image.Store(objects), objects.Length, 8);
+        return objects;
+    }
+
+    /// <summary>
+    /// A player's bind slots in its PlayerData: a run of (id, 0xFFFF) pairs holding the ids in
+    /// order, then zeros; and at each slot's index, its id (u32) in the id table and a pointer to
+    /// its inventory name in the name table.
+    /// </summary>
+    public void AddBindSlots(long playerData, (int Offset, int Pairs) run, int idTableOffset, int nameTableOffset, params (int Index, ushort Id, string Name)[] slots)
+    {
+        for (var i = 0; i < run.Pairs; i++)
+            Image.WriteBytes(playerData + run.Offset + i * 4, [.. BitConverter.GetBytes(i < slots.Length ? slots[i].Id : (ushort)0), 0xFF, 0xFF]);
+        foreach (var slot in slots)
+        {
+            Image.WriteInt32(playerData + idTableOffset + slot.Index * 4, slot.Id);
+            Image.WriteInt64(playerData + nameTableOffset + slot.Index * 8, Text(slot.Name));
+        }
+    }
+
+    /// <summary>NUL-terminated UTF-16 text on the heap.</summary>
+    public long Text(string text) => Image.Store(Encoding.Unicode.GetBytes(text + "\0"));
+
     public IEnumerable<(long Address, byte[] Bytes)> Records
     {
         get
@@ -81,6 +164,30 @@ public sealed class AreaImage
         var brin = area.Image.AddPlayerData(("Metadata/Items/Currency/CurrencyRerollRare", 0, 0, 1, 1, 2, 0), ("Metadata/Items/Weapons/OneHandWeapons/Claws/Claw1", 5, 2, 1, 3, 1, 2));
         area.Image.WriteInt64(brin + PlayerDataOwnerOffset, p2.Address);
         return area;
+    }
+
+    /// <summary>
+    /// Writes TwoPlayers with what the probe's diagnostics read: character-select rows (Alda
+    /// selected, Brin), a UI tree whose node /0 shows a skill icon and /1/0 a bind prompt, P1's three
+    /// skills and its bind slots (at the probe's placeholder offsets, ProbeSession.Core.cs). The file
+    /// "path.next" holds the same area a moment later, for the watches: Brin selected instead, another
+    /// icon, P1's health at 30 and a flipped state byte in the IngameState.
+    /// </summary>
+    public static void WriteProbeSample(string path)
+    {
+        var area = TwoPlayers(out var p1, out _);
+        var rows = area.AddCharacterRows("Alda", "Alda", "Brin");
+        var icon = area.AddUiNode("Art/2DArt/SkillIcons/frostbolt.dds");
+        area.SetUiRoot(area.AddUiNode(null, icon, area.AddUiNode(null, area.AddUiNode("Select button to bind this skill"))));
+        area.AddSkills(p1, (0, "BasicAttackPlayer"), (1, "FrostboltPlayer"), (2, "DodgeRollPlayer"));
+        area.AddBindSlots(area.Image.PlayerData, (0x40, 13), 0x100, 0x1B0, (0, 1, "Flask1"), (1, 2, "Flask2"), (36, 3, "Weapon"));
+        area.WriteFile(path);
+        area.Image.WriteBytes(rows[0] + CharacterRowSelectedOffset, [0]);
+        area.Image.WriteBytes(rows[1] + CharacterRowSelectedOffset, [1]);
+        area.Image.WriteInt64(icon + UiTextOffset, area.Text("Art/2DArt/SkillIcons/fireball.dds"));
+        area.Image.WriteInt32(p1["Life"] + E.LifeHealthOffset, 30);
+        area.Image.WriteBytes(area.Image.IngameState + 0x1F8, [1]);
+        area.WriteFile(path + ".next");
     }
 
     /// <summary>The image file of <see cref="Records"/>, in the stand-in game's format.</summary>

@@ -92,6 +92,9 @@ public sealed class DemoImage
 
     public long ReadInt64(long address) => BinaryPrimitives.ReadInt64LittleEndian(_heap.AsSpan((int)(address - HeapBase)));
 
+    /// <summary>Bytes at a module address (inside the stand-in's image section), such as a global slot.</summary>
+    public void WriteModule(long address, byte[] bytes) => _module.Add((address, bytes));
+
     /// <summary>
     /// A further local player's PlayerData holding one inventory, a 12x5 backpack with the given
     /// items; the server data's player vector then lists every PlayerData in the order made.

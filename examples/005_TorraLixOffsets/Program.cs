@@ -1,7 +1,8 @@
 using TorraLix.Offsets.Example;
 
 // --write-image FILE writes the stand-in game's memory image with two filled inventories;
-// --write-area-image FILE writes one with an area holding two local players and their backpacks;
+// --write-area-image FILE writes one with an area holding two local players and their backpacks,
+// with what the probe's diagnostics read, and FILE.next with that area a moment later;
 // --pid N reads the inventories of the running (stand-in) game.
 for (var i = 0; i + 1 < args.Length; i++)
 {
@@ -10,7 +11,7 @@ for (var i = 0; i + 1 < args.Length; i++)
         if (args[i] == "--write-image")
             new DemoImage().WriteFile(args[i + 1]);
         else
-            AreaImage.TwoPlayers(out _, out _).WriteFile(args[i + 1]);
+            AreaImage.WriteProbeSample(args[i + 1]);
         Console.WriteLine($"wrote {args[i + 1]}");
         return 0;
     }
