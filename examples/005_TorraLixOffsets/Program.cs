@@ -2,6 +2,7 @@ using TorraLix.Offsets.Example;
 
 // --write-image FILE writes the stand-in game's memory image with two filled inventories;
 // --write-area-image FILE writes one with an area holding two local players and their backpacks,
+// monsters awake and asleep, and terrain tiles,
 // with what the probe's diagnostics read, and FILE.next with that area a moment later;
 // --pid N reads the inventories of the running (stand-in) game.
 for (var i = 0; i + 1 < args.Length; i++)
