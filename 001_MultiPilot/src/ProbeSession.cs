@@ -164,6 +164,8 @@ internal sealed partial class ProbeSession
         seedX = s.SeedX, seedY = s.SeedY, seedAcceptedTickMs = s.SeedAcceptedTickMs,
         seedRevision = s.SeedRevision, candidateCount = s.CandidateCount,
         scanning = s.Scanning };
+    /// <summary>The environment variable that switches cursor acquisition off when it is "0".</summary>
+    internal const string CursorAcquireVariable = "POE2_CURSOR_ACQUIRE";
     /// <summary>
     /// Returns null while there is no process or no read handle. A failed open leaves the handle at
     /// 0, so the next call tries again.
@@ -182,7 +184,7 @@ internal sealed partial class ProbeSession
         if (_cursorTracker is null) return null!;
         // Setting this variable to "0" returns a fixed disabled status. The emission signature and
         // fast-health flag are left unchanged on this path.
-        if (string.Equals(Environment.GetEnvironmentVariable("POE2_CURSOR_ACQUIRE"), "0", StringComparison.Ordinal))
+        if (string.Equals(Environment.GetEnvironmentVariable(CursorAcquireVariable), "0", StringComparison.Ordinal))
         {
             var input = Volatile.Read(ref _cursorSeedInputState);
             return new { status = "acquisition-disabled", locked = false, structuralValid = false,

@@ -1,5 +1,6 @@
 using TorraLix.Offsets.Reading;
 using E = TorraLix.Offsets.Reading.AreaEntityOffsets;
+using O = TorraLix.Offsets.Reading.GameHelperInventoryOffsets;
 
 namespace TorraLix.Offsets.Example;
 
@@ -9,7 +10,8 @@ namespace TorraLix.Offsets.Example;
 /// - the area's live, high-id and sleeping entity maps (std::map headers at EntityListOffset and
 ///   the deltas after it; each map's nodes form one chain in id order), and its local-player vector;
 /// - entities (id, metadata path) with named components, each a zeroed block of ComponentSize bytes
-///   that the helpers below and the callers fill (Positioned grid, Render world, Life vitals, ...).
+///   that the helpers below and the callers fill (Positioned grid, Render world, Life vitals, ...);
+/// - backpack grids in the UI tree, laid out as the probe's backpack UI reader walks it.
 /// Add entities, then start the game on <see cref="Records"/>; the maps are written there.
 /// </summary>
 public sealed class AreaImage
@@ -18,6 +20,14 @@ public sealed class AreaImage
 
     /// <summary>PlayerData's owner field: the player entity the probe joins that player's backpack to.</summary>
     public const int PlayerDataOwnerOffset = 0x300;
+
+    // The UI tree: IngameState + 784 → gui, gui + 1672 → scene, scene + 144 = gui. Every node: +0 a vtable inside the
+    // module, +8 itself, +16/+24 its children, +136 its size, +184 its parent, bit 0x800 at +360. A grid: +792 PlayerData,
+    // +848 the selected card, +856/+860 the cursor cell mirrored at +864/+868, +992 the focus byte, +1784 the inventory.
+    // A card: +1248 the item entity, +1256 PlayerData, +1576 the highlight byte, +1856 the inventory.
+    private const int IngameStateGuiOffset = 784, GuiSceneOffset = 1672, SceneGuiOffset = 144, UiNodeVtableRva = 0x40000;
+    private readonly List<long> _uiGrids = [];
+    private readonly Dictionary<long, (long Card, int X, int Y, int EndX, int EndY)[]> _uiCards = [];
 
     private readonly Dictionary<EntityMap, List<(uint Id, long Entity)>> _maps = new() { [EntityMap.Live] = [], [EntityMap.HighId] = [], [EntityMap.Sleeping] = [] };
 
@@ -67,9 +77,67 @@ public sealed class AreaImage
     }
 
     /// <summary>
+    /// The backpack grid of the player whose PlayerData is given, under the UI tree's scene, with one card per item of
+    /// that PlayerData's first inventory (the 12x5 backpack). Cards carry the module base as their vtable: the stand-in's
+    /// executable is no PE file, so the probe looks for card vtables at RVA 0. (IngameState's 512 bytes end before
+    /// +784, so the gui pointer lies in AreaInstance's block, at a field nothing else reads.)
+    /// </summary>
+    public long AddBackpackGrid(long playerData)
+    {
+        var gui = Image.ReadInt64(Image.IngameState + IngameStateGuiOffset);
+        if (gui == 0)
+        {
+            gui = Image.Alloc(GuiSceneOffset + 8);
+            var root = UiNode(0, 0x180, UiNodeVtableRva);
+            Image.WriteInt64(Image.IngameState + IngameStateGuiOffset, gui);
+            Image.WriteInt64(gui + GuiSceneOffset, root);
+            Image.WriteInt64(root + SceneGuiOffset, gui);
+        }
+
+        var scene = Image.ReadInt64(gui + GuiSceneOffset);
+        var inventory = Image.ReadInt64(Image.ReadInt64(playerData + O.PlayerDataInventoriesVectorOffset) + O.InventoryArrayInventoryPtr0Offset);
+        var grid = UiNode(scene, 0x800, UiNodeVtableRva);
+        Image.WriteInt64(grid + 792, playerData);
+        Image.WriteInt64(grid + 1784, inventory);
+        var slots = Image.ReadInt64(inventory + O.InventoryItemListVectorOffset);
+        var cards = Enumerable.Range(0, slots == 0 ? 0 : (int)(Image.ReadInt64(inventory + O.InventoryItemListVectorOffset + 8) - slots) / 8)
+            .Select(i => Image.ReadInt64(slots + i * 8)).Where(entry => entry != 0).Distinct().Select(entry =>
+            {
+                var card = UiNode(grid, 0x760, 0);
+                Image.WriteInt64(card + 1248, Image.ReadInt64(entry));
+                Image.WriteInt64(card + 1256, playerData);
+                Image.WriteInt64(card + 1856, inventory);
+                long cell = Image.ReadInt64(entry + 8), end = Image.ReadInt64(entry + 16);
+                return (card, (int)cell, (int)(cell >> 32), (int)end, (int)(end >> 32));
+            }).ToArray();
+        _uiCards[grid] = cards;
+        Image.WriteVector(grid + 16, Image.Store(cards.Select(c => c.card).ToArray()), cards.Length, 8);
+        _uiGrids.Add(grid);
+        Image.WriteVector(scene + 16, Image.Store(_uiGrids.ToArray()), _uiGrids.Count, 8);
+        return grid;
+    }
+
+    /// <summary>Moves a grid's cursor; while focused, the card whose item covers the cell is selected and highlighted.</summary>
+    public void SetBackpackCursor(long grid, int x, int y, bool focused = true)
+    {
+        var selected = focused ? _uiCards[grid].FirstOrDefault(c => x >= c.X && x < c.EndX && y >= c.Y && y < c.EndY).Card : 0;
+        Image.WriteInt64(grid + 848, selected);
+        foreach (var cell in (int[])[856, 864])
+        {
+            Image.WriteInt32(grid + cell, x);
+            Image.WriteInt32(grid + cell + 4, y);
+        }
+
+        Image.WriteBytes(grid + 992, [(byte)(focused ? 1 : 0)]);
+        foreach (var card in _uiCards[grid])
+            Image.WriteBytes(card.Card + 1576, [(byte)(card.Card == selected ? 1 : 0)]);
+    }
+
+    /// <summary>
     /// Two local players, Alda and Brin, in slot order, each with a 12x5 backpack whose PlayerData
     /// names its player in the owner field: Alda's is the example's backpack, Brin's holds two
-    /// Chaos Orbs and a claw.
+    /// Chaos Orbs and a claw. Both backpacks are open in the UI: Alda's cursor is on her ring at
+    /// (3,1), focused; Brin's grid is unfocused at (0,0).
     /// </summary>
     public static AreaImage TwoPlayers(out AreaEntity p1, out AreaEntity p2)
     {
@@ -80,6 +148,8 @@ public sealed class AreaImage
         area.Image.WriteInt64(area.Image.PlayerData + PlayerDataOwnerOffset, p1.Address);
         var brin = area.Image.AddPlayerData(("Metadata/Items/Currency/CurrencyRerollRare", 0, 0, 1, 1, 2, 0), ("Metadata/Items/Weapons/OneHandWeapons/Claws/Claw1", 5, 2, 1, 3, 1, 2));
         area.Image.WriteInt64(brin + PlayerDataOwnerOffset, p2.Address);
+        area.SetBackpackCursor(area.AddBackpackGrid(area.Image.PlayerData), 3, 1);
+        area.SetBackpackCursor(area.AddBackpackGrid(brin), 0, 0, focused: false);
         return area;
     }
 
@@ -88,6 +158,18 @@ public sealed class AreaImage
     {
         _ = Records;
         Image.WriteFile(path);
+    }
+
+    /// <summary>A UI node of the given size under its parent; vtable RVA 0 marks a card.</summary>
+    private long UiNode(long parent, int size, long vtableRva)
+    {
+        var node = Image.Alloc(size);
+        Image.WriteInt64(node, DemoImage.ModuleBase + vtableRva);
+        Image.WriteInt64(node + 8, node);
+        Image.WriteInt64(node + 136, size);
+        Image.WriteInt64(node + 184, parent);
+        Image.WriteInt32(node + 360, 0x800);
+        return node;
     }
 
     /// <summary>Head node (nil, parent = root), then each node: left = head, parent = the one before, right = the next.</summary>
