@@ -2,7 +2,8 @@ using TorraLix.Offsets.Example;
 
 // --write-image FILE writes the stand-in game's memory image with two filled inventories;
 // --write-area-image FILE writes one with an area holding two local players and their backpacks,
-// monsters awake and asleep, and terrain tiles;
+// monsters awake and asleep, and terrain tiles,
+// with what the probe's diagnostics read, and FILE.next with that area a moment later;
 // --pid N reads the inventories of the running (stand-in) game.
 for (var i = 0; i + 1 < args.Length; i++)
 {
@@ -11,7 +12,7 @@ for (var i = 0; i + 1 < args.Length; i++)
         if (args[i] == "--write-image")
             new DemoImage().WriteFile(args[i + 1]);
         else
-            AreaImage.TwoPlayers(out _, out _).AddRadarScene().WriteFile(args[i + 1]);
+            AreaImage.WriteProbeSample(args[i + 1]);
         Console.WriteLine($"wrote {args[i + 1]}");
         return 0;
     }
