@@ -15,8 +15,8 @@ public class CatalogueTests
         var rings = RadarIconCatalog.Search("ring").Select(icon => icon.Name).ToArray();
         Assert.Contains("Ring", rings);
         Assert.Contains("Orb of Scouring", rings);
-        Assert.Contains("Divine Orb", RadarIconCatalog.Search(" orb  poe").Select(icon => icon.Name));
-        Assert.DoesNotContain("Orb", RadarIconCatalog.Search("orb poe").Select(icon => icon.Name));
+        Assert.Contains("Divine Orb", RadarIconCatalog.Search(" orb  divine").Select(icon => icon.Name));
+        Assert.DoesNotContain("Orb", RadarIconCatalog.Search("orb divine").Select(icon => icon.Name));
         Assert.Equal(RadarIconCatalog.All, RadarIconCatalog.Search(""));
         Assert.Equal(["restore", "built", "in", "original"], RadarIconCatalog.All[0].SearchTags);
     }
