@@ -162,7 +162,7 @@ internal sealed partial class ProbeSession
             if (!EnsureAreaInstance())
                 return Error("IngameState resolved, but AreaInstance was not readable.", true);
 
-            var areaEntities = AreaEntityListReader.ReadEntities(_reader!, _areaInstance);
+            var areaEntities = _usableAreaEntities!;
             var playerSlots = PlayerSlotVectorResolver.Resolve(
                 _reader!, _areaInstance, areaEntities.Entities, _pathCache!);
             // OrderedPlayers[0] is taken as P1, so without a reliable ordering the tick reports

@@ -31,6 +31,9 @@ internal sealed partial class ProbeSession
     private nint _ingameState;
     private string? _ingameStateSelection;
     private nint _areaInstance;
+    // The live entity list the last IsUsableArea check read: once EnsureAreaInstance returns true,
+    // the current area's list, so its caller need not walk the map again.
+    private AreaEntityList? _usableAreaEntities;
     private ComponentIndexCache? _cache;
     private EntityPathCache? _pathCache;
     private long _interactionSequence;
@@ -197,7 +200,7 @@ internal sealed partial class ProbeSession
 
     /// <summary>
     /// Revalidates IngameState and its area on every call (callers throttle); a new area resets the
-    /// per-area state.
+    /// per-area state. On true, _usableAreaEntities holds the area's live entity list.
     /// </summary>
     private bool EnsureAreaInstance()
     {
@@ -256,9 +259,9 @@ internal sealed partial class ProbeSession
     private static ResolvedAnchor? FindAnchor(AnchorScanResult scan, string name)
         => scan.Anchors.FirstOrDefault(anchor => anchor.Name == name);
 
-    /// <summary>An area whose live entity list reads.</summary>
+    /// <summary>An area whose live entity list reads; the list is kept in _usableAreaEntities.</summary>
     private bool IsUsableArea(nint area)
-        => ((long)area).IsPlausibleUserPointer() && AreaEntityListReader.ReadEntities(_reader!, area).Success;
+        => ((long)area).IsPlausibleUserPointer() && (_usableAreaEntities = AreaEntityListReader.ReadEntities(_reader!, area)).Success;
 
     private static bool IsCharacterPath(string? path)
         => path?.StartsWith(AreaEntityOffsets.CharacterPathPrefix, StringComparison.Ordinal) == true;

@@ -22,9 +22,7 @@ internal sealed partial class ProbeSession
                 return (error!, null);
             if (!EnsureAreaInstance())
                 return (Error("IngameState resolved, but AreaInstance was not readable.", running: true), null);
-            var list = AreaEntityListReader.ReadEntities(_reader!, _areaInstance);
-            if (!list.Success)
-                return (Error("the area's entity list was not readable.", running: true), null);
+            var list = _usableAreaEntities!;
 
             var tickMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var slots = ResolveNormalPlayerSlots(list.Entities);
