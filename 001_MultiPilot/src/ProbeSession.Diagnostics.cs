@@ -8,9 +8,6 @@ internal sealed partial class ProbeSession
     /// <summary>Bytes read around a character row: 4096 before its owner and 4096 from it.</summary>
     private const int CharacterRowWindowBefore = 4096, CharacterRowWindowBytes = 8192;
 
-    /// <summary>Fields of a UI owner searched for other strings.</summary>
-    private const int PromptOwnerWindowBytes = 0x400;
-
     public object CaptureLootMetadataDiagnostics()
         => Diagnostic("loot-metadata-diag", false, _ => ReadLootMetadataDiagnostics());
 
