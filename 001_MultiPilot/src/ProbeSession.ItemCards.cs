@@ -85,6 +85,7 @@ internal sealed partial class ProbeSession
         var objects = new List<InventoryAllocatorCardObject>();
         var slabs = new HashSet<long>();
         var superblocks = new HashSet<long>();
+        var players = orderedPlayers.Take(2).ToList();
         foreach (var (subobject, rva, link) in CardSlots(WritableChunks(0, long.MaxValue, stats), stats))
         {
             if (!aliases.TryGetValue(link, out var alias))
@@ -97,7 +98,7 @@ internal sealed partial class ProbeSession
             nint contextPlayer = 0;
             if (context != 0)
                 TryReadPlausiblePointer(context + InventoryFeedDecoder.OwnerEntityOffset, out contextPlayer);
-            var player = contextPlayer == 0 ? 0 : orderedPlayers.Take(2).ToList().IndexOf(contextPlayer) + 1;
+            var player = contextPlayer == 0 ? 0 : players.IndexOf(contextPlayer) + 1;
             _reader!.TryReadInt64((nint)(subobject + 8), out var self);
             _reader.TryReadInt64((nint)(subobject + 0xB8), out var parent);
             _reader.TryRead<uint>((nint)(subobject + 0x168), out var flags);
