@@ -84,8 +84,7 @@ public sealed class ComponentIndexCache
             return known;
         }
 
-        if (!reader.TryReadBytesExact(details + E.EntityDetailsComponentLookupOffset, 24, out var header)
-            || !GameHelperInventoryOffsets.TryParseStdVectorHeader(header, E.ComponentLookupEntrySize, E.MaxComponents, out var vector)
+        if (!ServerInventoryReader.TryReadStdVector(reader, details + E.EntityDetailsComponentLookupOffset, E.ComponentLookupEntrySize, E.MaxComponents, out var vector)
             || vector.Count == 0
             || !reader.TryReadBytesExact(vector.First, vector.Count * E.ComponentLookupEntrySize, out var entries))
         {

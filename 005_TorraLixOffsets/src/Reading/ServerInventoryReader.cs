@@ -1216,7 +1216,7 @@ public static class ServerInventoryReader
         return true;
     }
 
-    private static bool TryReadStdVector(
+    internal static bool TryReadStdVector(
         ProcessMemoryReader reader,
         nint address,
         int minStructAlignment,
@@ -1291,7 +1291,7 @@ public static class ServerInventoryReader
         return maxSlots >= 1 && maxSlots <= MaxInventorySlots;
     }
 
-    private static bool TryReadPlausibleStdVectorHeader(
+    internal static bool TryReadPlausibleStdVectorHeader(
         ReadOnlySpan<byte> bytes,
         int vectorOffset,
         int maxAlignment,

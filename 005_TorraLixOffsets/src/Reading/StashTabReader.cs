@@ -90,9 +90,8 @@ public static class StashTabReader
     private static bool TryReadTabs(ProcessMemoryReader reader, ReadOnlySpan<byte> vectorBytes, out IReadOnlyList<StashTabEntry> tabs)
     {
         tabs = [];
-        if (!GameHelperInventoryOffsets.TryParseStdVectorHeader(vectorBytes, sizeof(long), MaxTabs, out var vector)
+        if (!ServerInventoryReader.TryReadPlausibleStdVectorHeader(vectorBytes, 0, MaxTabs, out var vector)
             || vector.Count < 2
-            || !vector.First.ToInt64().IsPlausibleUserPointer()
             || !reader.TryReadBytesExact(vector.First, vector.Count * sizeof(long), out var slots))
         {
             return false;

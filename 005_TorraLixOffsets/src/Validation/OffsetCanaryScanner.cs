@@ -109,13 +109,7 @@ public static class OffsetCanaryScanner
     }
 
     private static bool TryReadVector(ProcessMemoryReader reader, nint address, int elementSize, int maxCount, int minCount, out StdVectorHeader vector)
-    {
-        vector = default;
-        return reader.TryReadBytesExact(address, 24, out var bytes)
-            && GameHelperInventoryOffsets.TryParseStdVectorHeader(bytes, elementSize, maxCount, out vector)
-            && vector.Count >= minCount
-            && vector.First.ToInt64().IsPlausibleUserPointer();
-    }
+        => ServerInventoryReader.TryReadStdVector(reader, address, elementSize, maxCount, out vector) && vector.Count >= minCount;
 
     private static ServerInventoryHeader? ReadFirstInventoryHeader(ProcessMemoryReader reader, StdVectorHeader inventoryArray)
     {
