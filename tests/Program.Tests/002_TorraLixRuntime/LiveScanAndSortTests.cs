@@ -16,7 +16,7 @@ public class LiveScanAndSortTests
     [Fact]
     public void ScanStopsAtItsAnchorLookupWithThePlaceholderStrings()
     {
-        using var game = new StandInGame(StashExportTests.Records(new DemoImage()));
+        using var game = new StandInGame(new DemoImage().Records.AsImageRecords());
 
         var result = LiveStashScanner.Scan(game.Process, new LiveStashScanOptions("orb", ""));
 
@@ -60,7 +60,7 @@ public class LiveScanAndSortTests
     [Fact]
     public void OpenedSessionPlansAndRereadsTheBackpackUntilDisposed()
     {
-        using var game = new StandInGame(StashExportTests.Records(new DemoImage()));
+        using var game = new StandInGame(new DemoImage().Records.AsImageRecords());
 
         var session = LiveInventorySortScanner.Open(game.Process);
 
@@ -85,7 +85,7 @@ public class LiveScanAndSortTests
     {
         var image = new DemoImage();
         image.WriteInt64(image.IngameState + O.InGameStateAreaInstanceOffset, 0);
-        using var game = new StandInGame(StashExportTests.Records(image));
+        using var game = new StandInGame(image.Records.AsImageRecords());
         var folder = StashExportTests.NewFolder();
 
         var export = StashExport.Export(game.Process, folder);

@@ -13,8 +13,6 @@ namespace Program.Tests.Runtime;
 /// </summary>
 public class StashExportTests
 {
-    internal static IEnumerable<ImageRecord> Records(DemoImage image) => image.Records.Select(record => new ImageRecord(record.Address, record.Bytes));
-
     internal static string NewFolder() => Path.Combine(Path.GetTempPath(), "torralix-" + Path.GetRandomFileName());
 
     [Fact]
@@ -24,7 +22,7 @@ public class StashExportTests
         // The armour's stack component gets a foreign vtable, so its stack size is not read.
         var armour = image.Entities[3];
         image.WriteInt64(image.ReadInt64(image.ReadInt64(armour + O.EntityComponentListOffset)), 0);
-        using var game = new StandInGame(Records(image));
+        using var game = new StandInGame(image.Records.AsImageRecords());
         var folder = NewFolder();
 
         var result = StashExport.Export(game.Process, folder);
@@ -78,7 +76,7 @@ public class StashExportTests
         // The stash tab's inventory id becomes one that no stash tab has.
         var table = image.ReadInt64(image.PlayerData + O.PlayerDataInventoriesVectorOffset);
         image.WriteInt32(table + 7 * O.InventoryArrayStructSize, 8);
-        using var game = new StandInGame(Records(image));
+        using var game = new StandInGame(image.Records.AsImageRecords());
         var folder = NewFolder();
 
         var noTabs = StashExport.Export(game.Process, folder);

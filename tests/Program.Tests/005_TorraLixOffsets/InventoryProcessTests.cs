@@ -10,8 +10,7 @@ namespace Program.Tests.Offsets;
 /// <summary>The readers against the stand-in game running the example's image of eight inventories.</summary>
 public class InventoryProcessTests
 {
-    private static StandInGame Start(DemoImage image)
-        => new(image.Records.Select(record => new ImageRecord(record.Address, record.Bytes)));
+    private static StandInGame Start(DemoImage image) => new(image.Records.AsImageRecords());
 
     private static nint IngameState(StandInGame game)
         => AnchorScanRunner.Run(game.Process).Anchors.Single(a => a.Name == OffsetCanaryScanner.InventoryAnchorName).ResolvedPointer;
@@ -102,7 +101,7 @@ public class InventoryProcessTests
         image.WriteInt64(vector + 8, first);
         image.WriteInt64(vector + 16, last);
         image.WriteInt64(vector + 24, end);
-        game.Apply(image.Records.Select(record => new ImageRecord(record.Address, record.Bytes)));
+        game.Apply(image.Records.AsImageRecords());
 
         var moved = OffsetCanaryScanner.Scan(reader, module);
         var report = ServerInventoryReader.TryRead(reader, (nint)image.IngameState)!;
