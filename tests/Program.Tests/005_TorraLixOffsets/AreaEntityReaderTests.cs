@@ -22,15 +22,7 @@ public sealed class AreaFixture : IDisposable
         Area.Image.WriteInt32(P1["Life"] + E.LifeHealthOffset, 40);
         Area.Image.WriteInt32(P1["Life"] + E.LifeHealthOffset + 4, 50);
         Area.Image.WriteBytes(P1["Player"] + E.PlayerLevelOffset, [12]);
-        var skills = new[] { (0, "BasicAttackPlayer"), (-1, "HiddenPlayer"), (3, "ColdSnapPlayer") }.Select(skill =>
-        {
-            var at = Area.Image.Alloc(0x100);
-            Area.Image.WriteInt32(at + E.SkillBarSlotOffset, skill.Item1);
-            Area.Image.WriteWString(at + E.SkillInternalIdOffset, skill.Item2);
-            return at;
-        }).ToArray();
-        Area.Image.WriteInt64(P1["Actor"] + E.ActorSkillsVectorOffset, Area.Image.Store(skills));
-        Area.Image.WriteInt64(P1["Actor"] + E.ActorSkillsVectorOffset + 8, Area.Image.ReadInt64(P1["Actor"] + E.ActorSkillsVectorOffset) + 24);
+        Area.AddSkills(P1, (0, "BasicAttackPlayer"), (-1, "HiddenPlayer"), (3, "ColdSnapPlayer"));
 
         Monster = Area.Add(20, "Metadata/Monsters/Bandit", Map.Live, "Positioned", "Render", "Targetable", "Life", "ObjectMagicProperties");
         Area.Position(Monster, 110, 205);
