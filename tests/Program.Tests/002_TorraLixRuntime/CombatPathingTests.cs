@@ -5,7 +5,7 @@ namespace Program.Tests.Runtime;
 public class CombatPathingTests
 {
     // 7×5 open grid with a wall in column 3 on rows 0..3, so only row 4 joins the two halves.
-    private static byte[] WalledGrid()
+    internal static byte[] WalledGrid()
     {
         var cells = Enumerable.Repeat((byte)1, 35).ToArray();
         for (var y = 0; y < 4; y++) cells[y * 7 + 3] = 0;

@@ -1,4 +1,5 @@
 using MultiPilotRadar;
+using Program.Tests.Runtime;
 using TorraLix.Runtime;
 using ValmeRio.Radar;
 
@@ -12,12 +13,7 @@ public class RoutePlannerTests
         => new(x, y, MapEntityKind.Monster, MonsterRarity.Unique, path, name, alive, false, MinimapIcon: icon, EntityId: id);
 
     // The self-test's grid: 7x5, a wall in column 3 over rows 0-3, so only row 4 passes.
-    private static TerrainSnapshot WalledGrid()
-    {
-        var cells = Enumerable.Repeat((byte)1, 35).ToArray();
-        for (var y = 0; y < 4; y++) cells[y * 7 + 3] = 0;
-        return new TerrainSnapshot(7, 5, cells, 17);
-    }
+    private static TerrainSnapshot WalledGrid() => new(7, 5, CombatPathingTests.WalledGrid(), 17);
 
     private static AreaMonsterSnapshot Snapshot(TerrainSnapshot? terrain, params MapEntity[] entities)
         => new(true, "test", "area", 17, 1, 1, [], terrain) { Entities = entities };
