@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using TorraLix.Offsets.Example;
 using ProbeProgram = global::MultiPilot.MemoryProbe.Program;
+using static Program.Tests.MultiPilot.ProbeFeedTests;
 
 namespace Program.Tests.MultiPilot;
 
@@ -11,8 +12,6 @@ namespace Program.Tests.MultiPilot;
 /// </summary>
 public class InventorySelectionTests
 {
-    private static string Text(JsonElement element, params string[] path) => path.Aggregate(element, (at, name) => at.GetProperty(name)).ToString();
-
     private static JsonElement Selection(ProbeSession probe) => JsonDocument.Parse(ProbeProgram.Serialize(probe.CaptureFeedTick().Selection!)).RootElement;
 
     private static long Address(JsonElement element, string name) => Convert.ToInt64(element.GetProperty(name).GetString(), 16);

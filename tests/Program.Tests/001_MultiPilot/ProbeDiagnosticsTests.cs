@@ -3,6 +3,7 @@ using TorraLix.Offsets.Example;
 using E = TorraLix.Offsets.Reading.AreaEntityOffsets;
 using O = TorraLix.Offsets.Reading.GameHelperInventoryOffsets;
 using ProbeProgram = global::MultiPilot.MemoryProbe.Program;
+using static Program.Tests.MultiPilot.ProbeFeedTests;
 
 namespace Program.Tests.MultiPilot;
 
@@ -47,8 +48,6 @@ public class ProbeDiagnosticsTests
     }
 
     private static JsonElement[] Items(JsonElement element, string name) => element.GetProperty(name).EnumerateArray().ToArray();
-
-    private static string Text(JsonElement element, params string[] path) => path.Aggregate(element, (at, name) => at.GetProperty(name)).ToString();
 
     [Fact]
     public void CharacterSelectFindsTheNamedRowListAndWatchesReportALastingChange()

@@ -16,9 +16,9 @@ public class ProbeFeedTests
         return output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToArray();
     }
 
-    private static JsonElement Feed(ProbeSession probe) => JsonDocument.Parse(ProbeProgram.Serialize(probe.CaptureFeedTick().Feed)).RootElement;
+    internal static JsonElement Feed(ProbeSession probe) => JsonDocument.Parse(ProbeProgram.Serialize(probe.CaptureFeedTick().Feed)).RootElement;
 
-    private static string Text(JsonElement element, params string[] path) => path.Aggregate(element, (at, name) => at.GetProperty(name)).ToString();
+    internal static string Text(JsonElement element, params string[] path) => path.Aggregate(element, (at, name) => at.GetProperty(name)).ToString();
 
     [Fact]
     public void AStreamPassListsBothPlayersInSlotOrderWithTheirBackpacks()

@@ -1,9 +1,9 @@
 using System.Text;
 using System.Text.Json;
 using TorraLix.Offsets.Example;
-using ProbeProgram = global::MultiPilot.MemoryProbe.Program;
 using E = TorraLix.Offsets.Reading.AreaEntityOffsets;
 using Map = TorraLix.Offsets.Example.AreaImage.EntityMap;
+using static Program.Tests.MultiPilot.ProbeFeedTests;
 
 namespace Program.Tests.MultiPilot;
 
@@ -11,8 +11,6 @@ namespace Program.Tests.MultiPilot;
 public class ProbeRadarTests
 {
     private const string Totem = "Metadata/Monsters/Totems/Totem", Boss = "Metadata/Monsters/Lord/LordBoss";
-
-    private static JsonElement Feed(ProbeSession probe) => JsonDocument.Parse(ProbeProgram.Serialize(probe.CaptureFeedTick().Feed)).RootElement;
 
     private static JsonElement[] Radar(JsonElement feed) => feed.GetProperty("radar").EnumerateArray().ToArray();
 
