@@ -111,15 +111,19 @@ public sealed class DemoImage
         return playerData;
     }
 
-    /// <summary>Each record: u64 address, u64 length, u32 protection (read-write), then its bytes.</summary>
+    /// <summary>The image file of the records (by default this image's), each read-write.</summary>
     public void WriteFile(string path, IEnumerable<(long Address, byte[] Bytes)>? records = null)
+        => WriteRecords(path, (records ?? Records).Select(record => (record.Address, record.Bytes, 4u)));
+
+    /// <summary>The stand-in game's image file. Each record: u64 address, u64 length, u32 protection (a Win32 PAGE_* value), then its bytes.</summary>
+    public static void WriteRecords(string path, IEnumerable<(long Address, byte[] Bytes, uint Protection)> records)
     {
         using var writer = new BinaryWriter(File.Create(path));
-        foreach (var (address, bytes) in records ?? Records)
+        foreach (var (address, bytes, protection) in records)
         {
             writer.Write(address);
             writer.Write((long)bytes.Length);
-            writer.Write(4u);
+            writer.Write(protection);
             writer.Write(bytes);
         }
     }

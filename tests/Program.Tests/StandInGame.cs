@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using TorraLix.Memory.Processes;
+using TorraLix.Offsets.Example;
 
 namespace Program.Tests;
 
@@ -50,20 +51,9 @@ public sealed class StandInGame : IDisposable
         WaitUntilReady();
     }
 
-    /// <summary>
-    /// Each record: u64 address, u64 length, u32 protection, then the bytes, all little-endian.
-    /// </summary>
+    /// <summary>The image file, written as the 005 example writes it (DemoImage.WriteRecords).</summary>
     public static void WriteImage(string path, IEnumerable<ImageRecord> records)
-    {
-        using var writer = new BinaryWriter(File.Create(path));
-        foreach (ImageRecord record in records)
-        {
-            writer.Write(record.Address);
-            writer.Write((long)record.Bytes.Length);
-            writer.Write(record.Protection);
-            writer.Write(record.Bytes);
-        }
-    }
+        => DemoImage.WriteRecords(path, records.Select(record => (record.Address, record.Bytes, record.Protection)));
 
     public void Dispose()
     {
