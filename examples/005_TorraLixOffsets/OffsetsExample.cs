@@ -2,6 +2,7 @@ using TorraLix.Memory.Processes;
 using TorraLix.Memory.Reading;
 using TorraLix.Offsets.Reading;
 using TorraLix.Offsets.Scanning;
+using TorraLix.Offsets.Validation;
 
 namespace TorraLix.Offsets.Example;
 
@@ -13,7 +14,7 @@ public static class OffsetsExample
         var process = ProcessInfo.FromProcessId(processId);
         var scan = AnchorScanRunner.Run(process);
         output.WriteLine(scan.Summary);
-        var ingameState = scan.Anchors.FirstOrDefault(anchor => anchor.Name == "IngameState.Data.ServerData")?.ResolvedPointer ?? 0;
+        var ingameState = scan.Anchors.FirstOrDefault(anchor => anchor.Name == OffsetCanaryScanner.InventoryAnchorName)?.ResolvedPointer ?? 0;
         if (ingameState == 0)
         {
             output.WriteLine("inventory anchor unresolved");
