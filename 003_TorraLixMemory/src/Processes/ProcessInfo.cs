@@ -8,7 +8,8 @@ namespace TorraLix.Memory.Processes;
 public sealed record ProcessInfo(int ProcessId, string Name, nint BaseAddress, int ModuleSize)
 {
     /// <summary>
-    /// Throws ArgumentException when no process has that id, and when its main module can't be read.
+    /// Throws ArgumentException when no process has that id; reading its main module can throw
+    /// Win32Exception, and a process without one gives InvalidOperationException.
     /// </summary>
     public static ProcessInfo FromProcessId(int processId)
     {
