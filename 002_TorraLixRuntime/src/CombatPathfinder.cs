@@ -214,8 +214,8 @@ public static class CombatPathfinder
     }
 
     /// <summary>Line-of-sight in grid coordinates (passed as doubles). Samples the segment and
-    /// rounds each point to the nearest grid tile; returns false on any non-walkable tile or
-    /// out-of-bounds sample. Segments shorter than 1.5 tiles are always clear.</summary>
+    /// rounds each point to the nearest grid tile; returns false without a grid, on any
+    /// non-walkable tile or out-of-bounds sample. Segments shorter than 1.5 tiles are always clear.</summary>
     public static bool SegmentClear(byte[]? walkable, int cols, int rows,
         double x0, double y0, double x1, double y1)
     {
@@ -225,6 +225,7 @@ public static class CombatPathfinder
         // Short segments return true without checking bounds or walkability, even at the
         // endpoints.
         if (dist < 1.5) return true;
+        if (walkable == null) return false;
         // Sampling is about one per tile and excludes the start point. A length of 4.2 gives 5
         // samples at t = 0.2 … 1.0.
         var steps = (int)Math.Ceiling(dist);
@@ -250,6 +251,7 @@ public static class CombatPathfinder
         ox = gx;
         oy = gy;
         // The centre tile itself is never tested. On failure, ox/oy keep the input point.
+        if (walkable == null) return false;
         for (var r = 1; r <= radius; r++)
         for (var dy = -r; dy <= r; dy++)
         for (var dx = -r; dx <= r; dx++)

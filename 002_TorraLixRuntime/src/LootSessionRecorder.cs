@@ -45,7 +45,7 @@ public sealed class LootSessionRecorder
             // Written as UTC round-trip ISO 8601 text, independent of the machine's culture.
             var iso = DateTimeOffset.FromUnixTimeMilliseconds(e.TimestampMs).UtcDateTime.ToString("O", CultureInfo.InvariantCulture);
             sb.Append(iso).Append(',')
-              .Append(e.AreaHash).Append(',')
+              .Append(e.AreaHash.ToString(CultureInfo.InvariantCulture)).Append(',')
               .Append(Csv(e.Name)).Append(',')
               .Append(e.Tier).Append(',')
               .Append(e.Stack.ToString(CultureInfo.InvariantCulture)).Append(',')

@@ -82,6 +82,9 @@ public class CombatPathingTests
         Assert.True(CombatPathfinder.SegmentClear(startOnWall, 5, 1, 0, 0, 4.2, 0));
         Assert.True(CombatPathfinder.SegmentClear(startOnWall, 5, 1, -5, -5, -4, -4));
         Assert.False(CombatPathfinder.SegmentClear(startOnWall, 5, 1, 4, 0, 0, 0));
+        // Without a grid nothing longer than 1.5 tiles is clear, and no tile is near.
+        Assert.False(CombatPathfinder.SegmentClear(null, 5, 1, 0, 0, 4, 0));
+        Assert.False(CombatPathfinder.TryNearestWalkable(null, 5, 1, 0, 0, 1, out _, out _));
     }
 
     [Fact]
