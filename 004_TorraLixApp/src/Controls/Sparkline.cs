@@ -75,12 +75,13 @@ public class Sparkline : FrameworkElement
         if (d is not Sparkline sparkline) return;
 
         // Detaching from the replaced collection keeps its change events from redrawing this
-        // control.
+        // control. The handler is held weakly, so a longer-lived collection does not keep a
+        // discarded control alive.
         if (e.OldValue is INotifyCollectionChanged oldCollection)
-            oldCollection.CollectionChanged -= sparkline.OnValuesCollectionChanged;
+            CollectionChangedEventManager.RemoveHandler(oldCollection, sparkline.OnValuesCollectionChanged);
 
         if (e.NewValue is INotifyCollectionChanged newCollection)
-            newCollection.CollectionChanged += sparkline.OnValuesCollectionChanged;
+            CollectionChangedEventManager.AddHandler(newCollection, sparkline.OnValuesCollectionChanged);
 
         sparkline.InvalidateVisual();
     }
