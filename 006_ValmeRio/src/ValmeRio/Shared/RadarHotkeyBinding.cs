@@ -152,7 +152,7 @@ public static class RadarHotkeyBinding
             return false;
 
         var key = value.Trim();
-        if (key.Length == 1 && char.IsLetter(key[0]))
+        if (key.Length == 1 && char.IsAsciiLetter(key[0]))
         {
             display = char.ToUpperInvariant(key[0]).ToString();
             // For A–Z the virtual-key code equals the uppercase character code, so "q" gives "Q"
@@ -161,7 +161,7 @@ public static class RadarHotkeyBinding
             return true;
         }
 
-        if (key.Length == 1 && char.IsDigit(key[0]))
+        if (key.Length == 1 && char.IsAsciiDigit(key[0]))
         {
             display = key;
             virtualKey = key[0];
@@ -169,7 +169,7 @@ public static class RadarHotkeyBinding
         }
 
         // Accepts the D0–D9 form of digit keys, which maps to the same code as the bare digit.
-        if (key.Length == 2 && key[0] is 'D' or 'd' && char.IsDigit(key[1]))
+        if (key.Length == 2 && key[0] is 'D' or 'd' && char.IsAsciiDigit(key[1]))
         {
             display = key[1].ToString();
             virtualKey = key[1];
