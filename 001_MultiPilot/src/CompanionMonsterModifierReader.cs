@@ -311,8 +311,9 @@ internal sealed class CompanionMonsterModifierReader
         if (!reader.TryReadBytesPartial(address, maxReadBytes, out byte[] bytes, out _) || bytes.Length < 8) return false;
         int length = 0;
         bool terminated = false;
-        // The terminator must appear within the first 64 code units actually read.
-        for (; length < MaximumModifierIdCharacters && (length * 2) + 1 < bytes.Length; length++)
+        // The terminator must appear within the first 65 code units actually read, right after at
+        // most 64 characters.
+        for (; length <= MaximumModifierIdCharacters && (length * 2) + 1 < bytes.Length; length++)
         {
             ushort code = BitConverter.ToUInt16(bytes, length * 2);
             if (code == 0) { terminated = true; break; }

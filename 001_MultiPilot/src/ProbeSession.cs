@@ -129,7 +129,8 @@ internal sealed partial class ProbeSession
                     tracking = new InventorySelectionTrackingDto(grid is not null, tickMs,
                         grid?.JoinedCards ?? 0,
                         selectionChanges.Count(a => a.Grid.Binding.Player == player),
-                        _currentInventoryUi.Status, pairedArrival, pairedArrival),
+                        _currentInventoryUi.Status,
+                        selectionChanges.Any(a => a.Grid.Binding.Player == player) ? pairedArrival : null, pairedArrival),
                     ui = PairedCursorDto(snapshot)
                 };
             }).ToArray(),

@@ -351,11 +351,10 @@ internal static class QuestMapMarkers
                 int firstRowTiles = cells.Count(p => p.Y == cells[0].Y);
                 if (firstRowTiles < 20) gy += 300; else gx += 300;
             }
-            // Both coordinates must lie strictly inside the grid. A tile in row 0 or column 0 has
-            // coordinate 0 and is dropped, as is the (-1, -1) empty result. An unshifted tile
-            // never reaches the upper limits, since its largest origin is (columns - 1) * 23, so
-            // those checks only reject shifted points.
-            if (gx <= 0 || gy <= 0 || gx >= columns * CellsPerTile || gy >= rows * CellsPerTile)
+            // Both coordinates must lie inside the grid, so the (-1, -1) empty result is dropped. An
+            // unshifted tile never reaches the upper limits, since its largest origin is
+            // (columns - 1) * 23, so those checks only reject shifted points.
+            if (gx < 0 || gy < 0 || gx >= columns * CellsPerTile || gy >= rows * CellsPerTile)
                 continue;
             // Ids run -1000, -1001, … in emission order, so the first marker gets -1000 because of
             // the post-increment. The position adds half a tile, 11.5 cells, to the origin,

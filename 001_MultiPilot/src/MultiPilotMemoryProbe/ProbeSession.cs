@@ -464,7 +464,7 @@ internal sealed partial class ProbeSession
                 mode = report.ScanMode,
                 cachedPages = report.CachedPageCount,
                 superblocks4M = _interactionItemCardAllocatorSuperblocks.Count,
-                slabs64K = _interactionItemCardAllocatorSlabs.Count * 16L,
+                slabs64K = _interactionItemCardAllocatorSlabs.Count,
                 dynamicCachedSlabs64K = 0,
                 dynamicPersistentSlabs64K = 0,
                 allocatorSlabs64K = _interactionItemCardAllocatorSlabs.Count,

@@ -27,13 +27,14 @@ public class QuestMapMarkersTests
     }
 
     [Fact]
-    public void TilesOnTheGridEdgeOtherAreasAndShortGridsGiveNoMarker()
+    public void TilesOnTheGridEdgeGiveAMarkerOtherAreasAndShortGridsNone()
     {
         var tiles = new string[50];
         tiles[3] = Arena;
 
-        Assert.Empty(QuestMapMarkers.Build("MapTrenches", tiles, 10, 5, out var matched));
-        Assert.Equal(1, matched);
+        // Tile 3 lies in row 0, so its origin is (69, 0).
+        var marker = Assert.Single(QuestMapMarkers.Build("MapTrenches", tiles, 10, 5, out var matched));
+        Assert.Equal((80.5, 11.5, 1), (marker.GridX, marker.GridY, matched));
         Assert.Empty(QuestMapMarkers.Build("MapHeadland", tiles, 10, 5, out matched));
         Assert.Equal(0, matched);
         Assert.Empty(QuestMapMarkers.Build("MapTrenches", tiles, 10, 6, out _));
