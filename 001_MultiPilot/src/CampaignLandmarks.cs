@@ -20,10 +20,10 @@ internal static class CampaignLandmarks
     internal static bool IsCampaign(string area) => area.Length > 1 && area[0] is 'G' or 'P' && char.IsDigit(area[1]) || area == "Abyss_Intro";
     internal static List<TerrainPlacementMarker> Build(string area, string[] names, byte[] records, int stride, int columns)
     {
-        var empty = new List<TerrainPlacementMarker>();
+        var markers = new List<TerrainPlacementMarker>();
         // Each record must reach the three sub-cell bytes read below, and there must be a record
         // for every name; otherwise no markers.
-        if (columns <= 0 || stride < TerrainPlacementReader.SubCellOffset + 4 || records.Length / stride < names.Length) return empty;
+        if (columns <= 0 || stride < TerrainPlacementReader.SubCellOffset + 4 || records.Length / stride < names.Length) return markers;
         var rules = Rules.Where(r => r.Area.Equals(area, StringComparison.OrdinalIgnoreCase)).GroupBy(r => r.Path, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.ToArray(), StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < names.Length; ++i) if (names[i] is { } path && rules.TryGetValue(path, out Rule[]? candidates))
         {
@@ -34,9 +34,9 @@ internal static class CampaignLandmarks
             Rule? match = candidates.FirstOrDefault(r => r.X == x && r.Y == y);
             // The negative handle is unique per index and stays apart from real addresses. The
             // position is the cell centre: index 1 of 3 columns gives GridX 34.5.
-            if (match is not null) empty.Add(new TerrainPlacementMarker((IntPtr)(-1_000_000 - i), TerrainPlacementKind.Campaign, path, i % columns * TerrainPlacementReader.SubCellsPerCell + TerrainPlacementReader.SubCellsPerCell / 2.0, i / columns * TerrainPlacementReader.SubCellsPerCell + TerrainPlacementReader.SubCellsPerCell / 2.0, match.Label));
+            if (match is not null) markers.Add(new TerrainPlacementMarker((IntPtr)(-1_000_000 - i), TerrainPlacementKind.Campaign, path, i % columns * TerrainPlacementReader.SubCellsPerCell + TerrainPlacementReader.SubCellsPerCell / 2.0, i / columns * TerrainPlacementReader.SubCellsPerCell + TerrainPlacementReader.SubCellsPerCell / 2.0, match.Label));
         }
-        return empty;
+        return markers;
     }
     internal static int SelfTest()
     {

@@ -52,31 +52,31 @@ internal static class CurrentInventoryUiReaderTests
             var inventory = new InventoryUiItem(item, "CurrencyIdentification", "Wisdom", 2, 3, 3, 4);
             var owner = new InventoryUiOwner(1, player, backpack, bag, new[] { inventory });
             var read = Read(owner);
-            Aor(read.Length == 1 && read[0].Selected.Count == 1 && read[0].JoinedCards == 1, "exact attached card must join backpack owner and cell");
+            Assert(read.Length == 1 && read[0].Selected.Count == 1 && read[0].JoinedCards == 1, "exact attached card must join backpack owner and cell");
             // Only the low byte of the highlight counts, so 0x2D42_5501 selects and 0x2D42_5500
             // does not.
             W32(card, 1576, 0x2D42_5501);
-            Aor(Read(owner).Single().Selected.Count == 1, "one-byte highlight must ignore live Lesser Jeweller padding bytes");
+            Assert(Read(owner).Single().Selected.Count == 1, "one-byte highlight must ignore live Lesser Jeweller padding bytes");
             W32(card, 1576, 0x2D42_5500);
-            Aor(Read(owner).Single().Selected.Count == 0, "nonzero padding must not activate an unselected card");
+            Assert(Read(owner).Single().Selected.Count == 0, "nonzero padding must not activate an unselected card");
 
             // Stash focus retains the open root/stack only when cached focus still owns the root.
             W64(grid, 848, 0); W32(card, 1576, 0); W32(grid, 992, 0);
             read = Read(owner);
-            Aor(read.Length == 1 && read[0].JoinedCards == 1 && read[0].Selected.Count == 0 && read[0].Owner == 0, "stash focus must retain open surface without selection authority");
+            Assert(read.Length == 1 && read[0].JoinedCards == 1 && read[0].Selected.Count == 0 && read[0].Owner == 0, "stash focus must retain open surface without selection authority");
             W32(grid, 992, 1);
 
             // A focused empty backpack cell is a legitimate player state.
-            Aor(Read(owner).Single() is { BackpackFocused: true, Owner: 0, Selected.Count: 0 }, "empty backpack cell remains focused without an item child");
+            Assert(Read(owner).Single() is { BackpackFocused: true, Owner: 0, Selected.Count: 0 }, "empty backpack cell remains focused without an item child");
 
             // Wrong-player, wrong-inventory, detached, closed and inconsistent
             // cursor mirrors are rejected.
-            W64(grid, 848, card); W32(card, 1576, 1); W64(card, 1856, bag + 8); Aor(Read(owner).Single().Selected.Count == 0, "wrong-inventory card rejected");
-            W64(card, 1856, bag); W64(card, 1256, player + 8); Aor(Read(owner).Single().Selected.Count == 0, "wrong-player card rejected");
-            W64(card, 1256, player); W32(grid, 864, 9); Aor(Read(owner).Length == 0, "inconsistent cursor mirrors rejected");
-            W32(grid, 864, 2); W32(card, 1576, 0); Aor(Read(owner).Single().Selected.Count == 0, "cached item pointer without highlight rejected");
-            W32(card, 1576, 1); W64(grid, 184, 0); Aor(Read(owner).Length == 0, "detached UI rejected");
-            W64(grid, 184, scene); W32(scene, 360, 0); Aor(Read(owner).Length == 0, "closed UI rejected");
+            W64(grid, 848, card); W32(card, 1576, 1); W64(card, 1856, bag + 8); Assert(Read(owner).Single().Selected.Count == 0, "wrong-inventory card rejected");
+            W64(card, 1856, bag); W64(card, 1256, player + 8); Assert(Read(owner).Single().Selected.Count == 0, "wrong-player card rejected");
+            W64(card, 1256, player); W32(grid, 864, 9); Assert(Read(owner).Length == 0, "inconsistent cursor mirrors rejected");
+            W32(grid, 864, 2); W32(card, 1576, 0); Assert(Read(owner).Single().Selected.Count == 0, "cached item pointer without highlight rejected");
+            W32(card, 1576, 1); W64(grid, 184, 0); Assert(Read(owner).Length == 0, "detached UI rejected");
+            W64(grid, 184, scene); W32(scene, 360, 0); Assert(Read(owner).Length == 0, "closed UI rejected");
             W32(scene, 360, 2048);
 
             read = Read(owner);
@@ -84,20 +84,20 @@ internal static class CurrentInventoryUiReaderTests
             // A lock needs seeds with new revisions at two different positions. A new revision at
             // the same cell does not count.
             var seed = new CursorExactSeed(1, bag, 2, 3, 4, 100, 1);
-            Aor(!binding.Snapshot(read, seed).Locked, "first exact seed must not lock");
-            Aor(!binding.Snapshot(read, seed with { Revision = 2 }).Locked, "same position cannot satisfy second seed");
+            Assert(!binding.Snapshot(read, seed).Locked, "first exact seed must not lock");
+            Assert(!binding.Snapshot(read, seed with { Revision = 2 }).Locked, "same position cannot satisfy second seed");
             var item3 = inventory with { X = 3, EndX = 4 };
             var second = read[0] with { X = 3, Selected = new[] { new InventoryUiSelection(card, item3) } };
             var moved = binding.Snapshot(new[] { second }, seed with { X = 3, Revision = 3 });
-            Aor(moved.Locked && moved.BackpackFocused && moved.OwnershipJoined, "two positions lock the attached cursor");
+            Assert(moved.Locked && moved.BackpackFocused && moved.OwnershipJoined, "two positions lock the attached cursor");
             // Once locked, seedless snapshots keep the lock and report the grid address as owner
             // even with nothing selected.
             var navigated = binding.Snapshot(new[] { second with { Owner = 0, Selected = Array.Empty<InventoryUiSelection>() } });
-            Aor(navigated.Locked && navigated.BackpackFocused && navigated.Owner == grid, "empty-cell navigation retains verified backpack focus");
+            Assert(navigated.Locked && navigated.BackpackFocused && navigated.Owner == grid, "empty-cell navigation retains verified backpack focus");
             var backgrounded = binding.Snapshot(new[] { second with { Owner = 0, Selected = Array.Empty<InventoryUiSelection>(), BackpackFocused = false } });
-            Aor(backgrounded.Locked && backgrounded.StructuralValid && !backgrounded.BackpackFocused, "off-backpack cursor acknowledges safely without granting deposit focus");
-            Aor(!binding.Snapshot(Array.Empty<InventoryUiGrid>()).Locked, "missing UI invalidates cursor lock");
-            Aor(!binding.Snapshot(new[] { second }, seed with { Player = 2, Revision = 4 }).Locked, "player change cannot reuse lock");
+            Assert(backgrounded.Locked && backgrounded.StructuralValid && !backgrounded.BackpackFocused, "off-backpack cursor acknowledges safely without granting deposit focus");
+            Assert(!binding.Snapshot(Array.Empty<InventoryUiGrid>()).Locked, "missing UI invalidates cursor lock");
+            Assert(!binding.Snapshot(new[] { second }, seed with { Player = 2, Revision = 4 }).Locked, "player change cannot reuse lock");
 
             // A measured exchange or tooltip occlusion may only be bridged
             // while the same UI object and verified cursor identity persist.
@@ -107,18 +107,18 @@ internal static class CurrentInventoryUiReaderTests
             // Samples at 20, 40 and 100 fit the short window. The absence recorded at 1000 does
             // not, so 1001 must calibrate again.
             gapped.Snapshot(read, seed, at: 0);
-            Aor(gapped.Snapshot(new[] { second }, seed with { X = 3, Revision = 2 }, at: 20).Locked, "gap-test setup must calibrate two positions");
+            Assert(gapped.Snapshot(new[] { second }, seed with { X = 3, Revision = 2 }, at: 20).Locked, "gap-test setup must calibrate two positions");
             var bridged = gapped.Snapshot(Array.Empty<InventoryUiGrid>(), at: 40);
-            Aor(!bridged.Locked && !bridged.StructuralValid && !bridged.BackpackFocused && !bridged.OwnershipJoined, "a missing UI sample must never grant input authority");
-            Aor(gapped.Snapshot(new[] { second with { X = 4, Selected = Array.Empty<InventoryUiSelection>(), Owner = 0 } }, at: 100).Locked, "a short UI gap may resume only the same verified backpack/cursor binding at its actual new cell");
+            Assert(!bridged.Locked && !bridged.StructuralValid && !bridged.BackpackFocused && !bridged.OwnershipJoined, "a missing UI sample must never grant input authority");
+            Assert(gapped.Snapshot(new[] { second with { X = 4, Selected = Array.Empty<InventoryUiSelection>(), Owner = 0 } }, at: 100).Locked, "a short UI gap may resume only the same verified backpack/cursor binding at its actual new cell");
             gapped.Snapshot(Array.Empty<InventoryUiGrid>(), at: 1000);
-            Aor(!gapped.Snapshot(new[] { second }, at: 1001).Locked, "a prolonged gap requires calibration again");
+            Assert(!gapped.Snapshot(new[] { second }, at: 1001).Locked, "a prolonged gap requires calibration again");
             var replaced = new CurrentInventoryCursorBinding();
             replaced.Snapshot(read, seed, at: 0);
             replaced.Snapshot(new[] { second }, seed with { X = 3, Revision = 2 }, at: 20);
             // The address 0x23_1000 is a different object from grid, so it gets no calibration
             // even inside the window.
-            Aor(!replaced.Snapshot(new[] { second with { Address = 0x23_1000 } }, at: 50).Locked, "a different UI object cannot inherit calibration through a gap");
+            Assert(!replaced.Snapshot(new[] { second with { Address = 0x23_1000 } }, at: 50).Locked, "a different UI object cannot inherit calibration through a gap");
 
             // Two exact focused cards, with opposite-order discovery, calibrate
             // independently. There is no shared active-owner collection.
@@ -130,14 +130,14 @@ internal static class CurrentInventoryUiReaderTests
             cursors[0].Snapshot(new[] { left, ownerB }, seed, at: 0);
             cursors[1].Snapshot(new[] { left, ownerB }, seedB, at: 0);
             var leftMovedNode = left with { X = 3, Selected = new[] { new InventoryUiSelection(card, item3) } };
-            Aor(cursors[0].Snapshot(new[] { leftMovedNode, ownerB }, seed with { X = 3, Revision = 2 }, at: 20).Locked, "P1 locks independently");
-            Aor(!cursors[1].Snapshot(new[] { leftMovedNode, ownerB }, at: 20).Locked, "P1 movement cannot calibrate P2");
+            Assert(cursors[0].Snapshot(new[] { leftMovedNode, ownerB }, seed with { X = 3, Revision = 2 }, at: 20).Locked, "P1 locks independently");
+            Assert(!cursors[1].Snapshot(new[] { leftMovedNode, ownerB }, at: 20).Locked, "P1 movement cannot calibrate P2");
             var ownerMoved = ownerB with { X = 3, Selected = new[] { new InventoryUiSelection(0x24_1000, item3) } };
-            Aor(cursors[1].Snapshot(new[] { leftMovedNode, ownerMoved }, seedB with { X = 3, Revision = 3 }, at: 40).Locked, "P2 locks independently");
-            Aor(cursors[0].Snapshot(new[] { leftMovedNode, ownerMoved }, at: 40).Locked, "P2 calibration preserves P1");
+            Assert(cursors[1].Snapshot(new[] { leftMovedNode, ownerMoved }, seedB with { X = 3, Revision = 3 }, at: 40).Locked, "P2 locks independently");
+            Assert(cursors[0].Snapshot(new[] { leftMovedNode, ownerMoved }, at: 40).Locked, "P2 calibration preserves P1");
             // Each binding follows only its own grid. Removing the left grid unlocks P1 and leaves
             // P2 locked.
-            Aor(!cursors[0].Snapshot(new[] { ownerMoved }, at: 100).Locked && cursors[1].Snapshot(new[] { ownerMoved }, at: 100).Locked, "closing P1 cannot invalidate P2");
+            Assert(!cursors[0].Snapshot(new[] { ownerMoved }, at: 100).Locked && cursors[1].Snapshot(new[] { ownerMoved }, at: 100).Locked, "closing P1 cannot invalidate P2");
             Console.Error.WriteLine("Current inventory UI tests passed: owner/item joins, highlight, open surface, stale/closed UI, mirrors and two-position cursor binding.");
             return 0;
         }
@@ -146,5 +146,5 @@ internal static class CurrentInventoryUiReaderTests
     /// <summary>
     /// Throwing stops the run at the first failed check, and Run then returns 1.
     /// </summary>
-    internal static void Aor(bool ok, string why) { if (!ok) throw new InvalidOperationException(why); }
+    internal static void Assert(bool ok, string why) { if (!ok) throw new InvalidOperationException(why); }
 }

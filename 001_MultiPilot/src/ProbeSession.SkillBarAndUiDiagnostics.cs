@@ -90,22 +90,22 @@ internal sealed partial class ProbeSession
                         var pointerCount = (int)((end - begin) / 8);
                         if (pointerCount is < 1 or > 64 || !reader.TryReadBytesExact((IntPtr)begin, pointerCount * 8, out var vectorBuffer))
                             continue;
-                        var bestByteOffset = new Dictionary<int, int>();
-                        var containerByteOffset = new List<(IntPtr Pointer, byte[] ContainerBytes)>();
+                        var idHitsByOffset = new Dictionary<int, int>();
+                        var readContainers = new List<(IntPtr Pointer, byte[] ContainerBytes)>();
                         for (var pointerIndex = 0; pointerIndex < pointerCount; pointerIndex++)
                         {
                             var container = BitConverter.ToInt64(vectorBuffer, pointerIndex * 8);
                             if (!container.IsPlausibleUserPointer() || !reader.TryReadBytesPartial((IntPtr)container, 0x80, out var containerBytes, out _) || containerBytes.Length < 8)
                                 continue;
-                            containerByteOffset.Add(((IntPtr)container, containerBytes));
+                            readContainers.Add(((IntPtr)container, containerBytes));
                             for (var containerOffset = 0; containerOffset + 2 <= containerBytes.Length; containerOffset += 2)
                             {
                                 var id = BitConverter.ToUInt16(containerBytes, containerOffset);
                                 if (containerScanIds.Contains(id))
-                                    bestByteOffset[containerOffset] = bestByteOffset.GetValueOrDefault(containerOffset) + 1;
+                                    idHitsByOffset[containerOffset] = idHitsByOffset.GetValueOrDefault(containerOffset) + 1;
                             }
                         }
-                        var best = bestByteOffset.OrderByDescending(kv => kv.Value).FirstOrDefault();
+                        var best = idHitsByOffset.OrderByDescending(kv => kv.Value).FirstOrDefault();
                         // At least two containers must agree on the offset. An empty tally yields
                         // a default pair with value 0, which is rejected here.
                         if (best.Value < 2) continue;
@@ -115,7 +115,7 @@ internal sealed partial class ProbeSession
                             vectorCount = pointerCount,
                             baseContainerOffset = $"0x{best.Key:X}",
                             nonZeroIds = best.Value,
-                            containers = containerByteOffset.Select(container => new
+                            containers = readContainers.Select(container => new
                             {
                                 pointer = Hex(container.Pointer),
                                 firstBytes = Convert.ToHexString(container.ContainerBytes, 0, Math.Min(64, container.ContainerBytes.Length)),

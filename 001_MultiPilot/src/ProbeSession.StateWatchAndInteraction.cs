@@ -250,9 +250,9 @@ internal sealed partial class ProbeSession
             // is not found, it is retried on the next call.
             if (_interactionCanaries == null && _process != null)
             {
-                var process = TorraLix.Offsets.Validation.OffsetCanaryScanner.FindGameModule(_process.ProcessId);
-                if (process != null)
-                    _interactionCanaries = TorraLix.Offsets.Validation.OffsetCanaryScanner.Scan(_reader!, process);
+                var gameModule = TorraLix.Offsets.Validation.OffsetCanaryScanner.FindGameModule(_process.ProcessId);
+                if (gameModule != null)
+                    _interactionCanaries = TorraLix.Offsets.Validation.OffsetCanaryScanner.Scan(_reader!, gameModule);
             }
 
             var graph = ReadInteractionPointerGraph(player, playerPath, pointerAliases);
@@ -343,7 +343,7 @@ internal sealed partial class ProbeSession
         if (!playerSlots.IsReliable) return Array.Empty<StashInteractionAuthorityDto>();
 
         // The exact target must also appear in the caller's entity list before it is accepted.
-        var railPointers = new HashSet<nint>(entityPointers);
+        var listedEntities = new HashSet<nint>(entityPointers);
         var stashes = new List<(nint Pointer, string Path, bool Targetable, double X, double Y)>();
         foreach (var entity in entityPointers.Distinct())
         {
@@ -379,7 +379,7 @@ internal sealed partial class ProbeSession
             {
                 var targetEntityId = MonsterEntityReader.ReadId(_reader!, world);
                 var targetPath = _pathCache!.GetOrRead(_reader!, world, targetEntityId);
-                var railTarget = railPointers.Contains(world);
+                var targetListed = listedEntities.Contains(world);
                 var stashTarget = IsSupportedStashPath(targetPath);
                 _cache!.BeginScan();
                 var targetRead = MonsterEntityReader.Read(_reader!, world, _cache, _pathCache);
@@ -388,7 +388,7 @@ internal sealed partial class ProbeSession
                     : double.PositiveInfinity;
                 // The target must be within 20 grid units. If either position is missing, the
                 // distance is +Infinity, which always fails this test.
-                if (railTarget && stashTarget && targetRead.IsTargetable && targetDistance <= 20.0)
+                if (targetListed && stashTarget && targetRead.IsTargetable && targetDistance <= 20.0)
                 {
                     result.Add(new StashInteractionAuthorityDto(
                         tickMs, slotOrdinal, Hex(player), Hex(client), Hex(world),

@@ -154,12 +154,12 @@ internal static class StrictInventoryChainResolver
 
         // Four entries against two ordered players, with small non-pointer values mixed in. This
         // must fail on the count check.
-        var inventoriesField64Falsefour = new long[]
+        var falseFourEntryVector = new long[]
         {
             0x3073A3F19C0L, 0x0b, 0x10, 0x0058000400000000L
         };
         if (TryValidatePlayerVectorEntries(
-                inventoriesField64Falsefour,
+                falseFourEntryVector,
                 [p1, p2, p1, p2],
                 [p1, p2],
                 out _, out _))

@@ -28,7 +28,7 @@ internal sealed class CurrentInventoryUiReader
             {
                 using var stream = File.OpenRead(path);
                 using var pe = new PEReader(stream);
-                var code = new HashSet<long>();
+                var matches = new HashSet<long>();
                 foreach (var section in pe.PEHeaders.SectionHeaders.Where(s => (s.SectionCharacteristics & SectionCharacteristics.MemExecute) != 0))
                 {
                     var raw = pe.GetSectionData(section.VirtualAddress).GetContent().ToArray();
@@ -54,10 +54,10 @@ internal sealed class CurrentInventoryUiReader
                         // subtraction is unsigned, so values below ImageBase wrap high and fail.
                         if (Enumerable.Range(0, 3).All(j => pe.PEHeaders.SectionHeaders.Any(s => (s.SectionCharacteristics & SectionCharacteristics.MemExecute) != 0
                             && BitConverter.ToUInt64(table, j * 8) - pe.PEHeaders.PEHeader!.ImageBase >= (ulong)s.VirtualAddress
-                            && BitConverter.ToUInt64(table, j * 8) - pe.PEHeaders.PEHeader.ImageBase < (ulong)(s.VirtualAddress + s.VirtualSize)))) code.Add(rva);
+                            && BitConverter.ToUInt64(table, j * 8) - pe.PEHeaders.PEHeader.ImageBase < (ulong)(s.VirtualAddress + s.VirtualSize)))) matches.Add(rva);
                     }
                 }
-                return code.Count == 1 ? code.Single() : 0;
+                return matches.Count == 1 ? matches.Single() : 0;
             });
         }
         catch { return 0; }
@@ -67,13 +67,13 @@ internal sealed class CurrentInventoryUiReader
         Func<long, int, byte[]?> read, long image, long imageSize, long ingame, long cardRva,
         long now, IReadOnlyList<InventoryUiOwner> owners)
     {
-        // The cache lives for one call only, so E sees one snapshot per node, while U always
-        // rereads live memory.
+        // The cache lives for one call only, so ReadNode sees one snapshot per node, while
+        // ReadInt64 always rereads live memory.
         var cache = new Dictionary<long, byte[]?>();
-        long U(long a) { var b = Pointer(a) ? read(a, 8) : null; return b?.Length == 8 ? BitConverter.ToInt64(b) : 0; }
+        long ReadInt64(long a) { var b = Pointer(a) ? read(a, 8) : null; return b?.Length == 8 ? BitConverter.ToInt64(b) : 0; }
         // A node is accepted only if its first qword lies in the module, its second qword equals
         // its own address, and bit 0x800 at 360 is set.
-        byte[]? E(long a)
+        byte[]? ReadNode(long a)
         {
             if (!Pointer(a)) return null;
             if (!cache.TryGetValue(a, out var b)) { b = read(a, 368); if (b is null || b.Length != 368) return null; cache[a] = b; }
@@ -83,17 +83,17 @@ internal sealed class CurrentInventoryUiReader
         }
         long[] Children(long a)
         {
-            var e = E(a); if (e is null) return Array.Empty<long>();
+            var e = ReadNode(a); if (e is null) return Array.Empty<long>();
             long h = BitConverter.ToInt64(e, 16), t = BitConverter.ToInt64(e, 24);
             // The child array is a begin/end pair: non-empty, a whole number of 8-byte pointers,
             // at most 1024 of them.
             if (t <= h || t - h > 8192 || (t - h) % 8 != 0 || !Pointer(h)) return Array.Empty<long>();
             var data = read(h, (int)(t - h)); return data is null || data.Length != t - h ? Array.Empty<long>() : Enumerable.Range(0, data.Length / 8).Select(i => BitConverter.ToInt64(data, i * 8)).ToArray();
         }
-        long gui = U(ingame + 784);
-        long scene = U(gui + 1672);
+        long gui = ReadInt64(ingame + 784);
+        long scene = ReadInt64(gui + 1672);
         // The scene must point back to the gui, or all state is reset.
-        if (E(scene) is null || U(scene + 144) != gui)
+        if (ReadNode(scene) is null || ReadInt64(scene + 144) != gui)
         { _paths.Clear(); _scene = 0; Status = "backpack UI closed or unavailable"; return Array.Empty<InventoryUiGrid>(); }
         if (_scene != scene) { _scene = scene; _paths.Clear(); _nextDiscovery = 0; }
         if (now >= _nextDiscovery)
@@ -111,11 +111,11 @@ internal sealed class CurrentInventoryUiReader
             {
                 var path = pending.Pop();
                 long node = path[^1];
-                if (path.Length > 24 || !seen.Add(node) || E(node) is null) continue;
+                if (path.Length > 24 || !seen.Add(node) || ReadNode(node) is null) continue;
                 bool card = false;
                 foreach (var child in Children(node))
                 {
-                    var c = E(child);
+                    var c = ReadNode(child);
                     if (c is null || BitConverter.ToInt64(c, 184) != node) continue;
                     if (BitConverter.ToInt64(c) == image + cardRva) card = true;
                     else pending.Push([.. path, child]);
@@ -133,43 +133,43 @@ internal sealed class CurrentInventoryUiReader
         var grids = new List<InventoryUiGrid>();
         foreach (var path in _paths)
         {
-            if (path.Where((a, i) => E(a) is null || i > 0 && (U(a + 184) != path[i - 1] || !Children(path[i - 1]).Contains(a))).Any())
+            if (path.Where((a, i) => ReadNode(a) is null || i > 0 && (ReadInt64(a + 184) != path[i - 1] || !Children(path[i - 1]).Contains(a))).Any())
                 continue;
             long grid = path[^1];
             // 1792 is the end of the furthest grid field read (1784 + 8); cards likewise use 1856
             // + 8 = 1864.
-            if (U(grid + 136) < 1792) continue;
-            long data = U(grid + 792), inventory = U(grid + 1784);
-            var candidates = owners.Where(o => o.PlayerData == data && o.Inventory == inventory && U(data + 768) == o.PlayerEntity).ToArray();
+            if (ReadInt64(grid + 136) < 1792) continue;
+            long data = ReadInt64(grid + 792), inventory = ReadInt64(grid + 1784);
+            var candidates = owners.Where(o => o.PlayerData == data && o.Inventory == inventory && ReadInt64(data + 768) == o.PlayerEntity).ToArray();
             if (candidates.Length != 1) continue;
             var owner = candidates[0];
-            var bb = read(grid + 848, 24); if (bb is null || bb.Length != 24) continue;
-            var primitive = read(grid + 992, 1); if (primitive is null || primitive.Length != 1 || primitive[0] > 1) continue;
-            bool focused = primitive[0] == 1;
-            long selectedEntity = BitConverter.ToInt64(bb);
-            int bx = BitConverter.ToInt32(bb, 8), by = BitConverter.ToInt32(bb, 12);
+            var cursor = read(grid + 848, 24); if (cursor is null || cursor.Length != 24) continue;
+            var focus = read(grid + 992, 1); if (focus is null || focus.Length != 1 || focus[0] > 1) continue;
+            bool focused = focus[0] == 1;
+            long selectedEntity = BitConverter.ToInt64(cursor);
+            int bx = BitConverter.ToInt32(cursor, 8), by = BitConverter.ToInt32(cursor, 12);
             // The cursor must be within 12×5, and the pair at 16/20 must equal the pair at 8/12.
-            if (bx is < 0 or > 11 || by is < 0 or > 4 || BitConverter.ToInt32(bb, 16) != bx || BitConverter.ToInt32(bb, 20) != by) continue;
+            if (bx is < 0 or > 11 || by is < 0 or > 4 || BitConverter.ToInt32(cursor, 16) != bx || BitConverter.ToInt32(cursor, 20) != by) continue;
             var children = Children(grid);
             var selected = new List<InventoryUiSelection>();
             int joined = 0;
             foreach (var child in children)
             {
-                var c = E(child); if (c is null || BitConverter.ToInt64(c) != image + cardRva || U(child + 136) < 1864 || U(child + 184) != grid || U(child + 1256) != data || U(child + 1856) != inventory) continue;
-                long entity = U(child + 1248);
+                var c = ReadNode(child); if (c is null || BitConverter.ToInt64(c) != image + cardRva || ReadInt64(child + 136) < 1864 || ReadInt64(child + 184) != grid || ReadInt64(child + 1256) != data || ReadInt64(child + 1856) != inventory) continue;
+                long entity = ReadInt64(child + 1248);
                 var item = owner.Items.Where(i => i.Entity == entity).ToArray(); if (item.Length != 1) continue;
                 joined++;
                 var sel = read(child + 1576, 1); if (sel is null || sel.Length != 1 || sel[0] != 1) continue;
                 // Card fields are reread so a card that changed during the pass is not reported.
                 if (focused && selectedEntity == child && bx >= item[0].X && bx < item[0].EndX && by >= item[0].Y && by < item[0].EndY &&
-                    U(child + 1248) == entity && U(child + 1256) == data && U(child + 1856) == inventory && read(child + 1576, 1) is { Length: 1 } s && s[0] == 1)
+                    ReadInt64(child + 1248) == entity && ReadInt64(child + 1256) == data && ReadInt64(child + 1856) == inventory && read(child + 1576, 1) is { Length: 1 } s && s[0] == 1)
                     selected.Add(new(child, item[0]));
             }
-            if (selectedEntity != 0 && (!children.Contains(selectedEntity) || E(selectedEntity) is null || U(selectedEntity + 184) != grid)) continue;
+            if (selectedEntity != 0 && (!children.Contains(selectedEntity) || ReadNode(selectedEntity) is null || ReadInt64(selectedEntity + 184) != grid)) continue;
             // The grid fields are reread after the cards; if any changed, the grid is skipped for
             // this call.
-            if (U(grid + 848) != selectedEntity || U(grid + 856) != BitConverter.ToInt64(bb, 8) || U(grid + 792) != data || U(grid + 1784) != inventory) continue;
-            var after = read(grid + 992, 1); if (after?.Length != 1 || after[0] != primitive[0]) continue;
+            if (ReadInt64(grid + 848) != selectedEntity || ReadInt64(grid + 856) != BitConverter.ToInt64(cursor, 8) || ReadInt64(grid + 792) != data || ReadInt64(grid + 1784) != inventory) continue;
+            var after = read(grid + 992, 1); if (after?.Length != 1 || after[0] != focus[0]) continue;
             grids.Add(new(grid, selectedEntity, owner, bx, by, selected) { JoinedCards = joined, BackpackFocused = focused });
         }
         // A player with more than one grid gets none.
