@@ -17,16 +17,16 @@ internal static class CurrentLootCardReaderTests
             // zero.
             Func<long, int, byte[]> read = (a, n) => memory.ContainsKey(a) ? Enumerable.Range(0, n).Select(i => memory.GetValueOrDefault(a + i)).ToArray() : null;
             Action<long, long> node = (at, value) => long64(at, value);
-            Action<long, long, long, long[]> tree = (at, Table, Ancestor, children) =>
+            Action<long, long, long, long[]> tree = (at, vtable, parent, children) =>
             {
                 // Zero-fill all 864 bytes first so every field not set below reads as zero.
                 write(at, new byte[864]);
-                long64(at, Table);
+                long64(at, vtable);
                 // Self identity: the node's own address, cleared later to test rejection.
                 long64(at + 8, at);
                 long64(at + 136, 848);
                 long64(at + 144, 0x30000);
-                long64(at + 184, Ancestor);
+                long64(at + 184, parent);
                 long64(at + 360, 2048);
                 // Child vector begin and end pointers, 8 bytes per child; two children at 0x50000
                 // give 0x50200 to 0x50210.
