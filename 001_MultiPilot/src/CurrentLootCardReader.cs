@@ -146,10 +146,10 @@ internal sealed class CurrentLootCardReader
                 // The value at 0x88 must be at least 0x300, past the 0x2f0 and 0x2f8 fields read
                 // next.
                 var card = At(child); if (card == null || !Forward(card) || BitConverter.ToInt64(card, 0) != expected || BitConverter.ToInt64(card, ParentOffset) != viewport || BitConverter.ToInt64(card, 0x88) < 0x300) continue;
-                long context = ReadPtr(child + 0x2f0), item = ReadPtr(child + 0x2f8), source = Pointer(context) ? ReadPtr(context + 0x300) : 0;
+                long context = ReadPtr(child + ContextOffset), item = ReadPtr(child + ItemOffset), source = Pointer(context) ? ReadPtr(context + 0x300) : 0;
                 // Fresh 8-byte reads must agree with the cached header and with the first reads of
                 // context and item. A node rewritten meanwhile is dropped.
-                if (!Pointer(item) || !Pointer(source) || ReadPtr(child) != expected || ReadPtr(child + 8) != child || ReadPtr(child + 0xb8) != viewport || ReadPtr(child + 0x2f0) != context || ReadPtr(child + 0x2f8) != item) continue;
+                if (!Pointer(item) || !Pointer(source) || ReadPtr(child) != expected || ReadPtr(child + 8) != child || ReadPtr(child + ParentOffset) != viewport || ReadPtr(child + ContextOffset) != context || ReadPtr(child + ItemOffset) != item) continue;
                 result.Add(new(child, item, source));
             }
         }

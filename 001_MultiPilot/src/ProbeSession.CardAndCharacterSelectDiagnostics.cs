@@ -87,18 +87,18 @@ internal sealed partial class ProbeSession
             // +0x100 still equals the referenced pointer on the fresh read, its player is 1 or 2,
             // its stride is 1792 and its offset is 800.
             var sharedCells = reverse.References
-                .Where(reference => reference.OwnerOffset == 0x100 &&
+                .Where(reference => reference.OwnerOffset == CardSelectedItemOffset &&
                     TryParseHexPointer(reference.Owner, out _))
                 .Select(reference =>
                 {
                     TryParseHexPointer(reference.Owner, out var ownerAddress);
                     TryParseHexPointer(reference.Pointer, out var referencedPointer);
-                    _reader!.TryReadInt64((nint)(ownerAddress + 0x10), out var ownerItemPointer);
+                    _reader!.TryReadInt64((nint)(ownerAddress + CardOwnerItemOffset), out var ownerItemPointer);
                     var ownerItemPointerValid = ProcessMemoryReaderExtensions.IsPlausibleUserPointer(ownerItemPointer);
                     long ownerItemBase = 0;
                     if (ownerItemPointerValid)
-                        _reader.TryReadInt64((nint)(ownerItemPointer + 0x300), out ownerItemBase);
-                    _reader.TryReadInt64((nint)(ownerAddress + 0x100), out var ownerDirectPointer);
+                        _reader.TryReadInt64((nint)(ownerItemPointer + InventoryFeedDecoder.OwnerEntityOffset), out ownerItemBase);
+                    _reader.TryReadInt64((nint)(ownerAddress + CardSelectedItemOffset), out var ownerDirectPointer);
                     // The owner address is split three ways: a 32 MiB slot base, a 64 KiB page,
                     // and the page index from slot base to page. For example, 0x1_2345_6780 gives
                     // slot base 0x1_2200_0000, page 0x1_2345_0000 and index 0x145 (325). The
@@ -153,7 +153,7 @@ internal sealed partial class ProbeSession
                     };
                 })
                 .Where(card => card.exactSelectedItemLink && card.player is 1 or 2 &&
-                    card.allocator.slotSizeBytes == 1792 && card.subobjectOffset == 800)
+                    card.allocator.slotSizeBytes == CardSlotSize && card.subobjectOffset == CardSubobjectOffset)
                 .ToArray();
 
             // Objects without a BaseId are dropped. An object address that does not parse gets an
@@ -375,7 +375,7 @@ internal sealed partial class ProbeSession
                         // At most 512 byte changes are kept per row. Offsets are shifted by 4096,
                         // so buffer byte 0 is reported as -4096.
                         if (byteChanges.Count < 512)
-                            byteChanges.Add(new CharacterSelectByteDiffDto(offset - 4096, old[offset], bytes[offset]));
+                            byteChanges.Add(new CharacterSelectByteDiffDto(offset - CharacterRowWindowBefore, old[offset], bytes[offset]));
                     }
                     if (byteChanges.Count == 0)
                         continue;

@@ -103,12 +103,12 @@ internal sealed partial class ProbeSession
         {
             // The 8-byte field at playerData+0x300 must hold a plausible pointer. One unreadable
             // field leaves all slots unresolved.
-            if (!_reader.TryReadInt64(playerDataPointers[i] + 0x300, out ownerFields[i]) ||
+            if (!_reader.TryReadInt64(playerDataPointers[i] + InventoryFeedDecoder.OwnerEntityOffset, out ownerFields[i]) ||
                 !ownerFields[i].IsPlausibleUserPointer())
             {
                 return UnresolvedInventoryOwners(
                     playerDataPointers.Count,
-                    $"playerData[{i}]+0x{0x300:X} owner field was unreadable");
+                    $"playerData[{i}]+0x{InventoryFeedDecoder.OwnerEntityOffset:X} owner field was unreadable");
             }
         }
 
@@ -118,7 +118,7 @@ internal sealed partial class ProbeSession
                 out var mappedPlayersByDataIndex))
             return UnresolvedInventoryOwners(
                 playerDataPointers.Count,
-                $"playerData+0x{0x300:X} did not form a one-to-one ordered-player mapping");
+                $"playerData+0x{InventoryFeedDecoder.OwnerEntityOffset:X} did not form a one-to-one ordered-player mapping");
 
         // The mapped values are 1-based player numbers, hence player - 1 when indexing
         // orderedPlayers. Output stays in playerData order.
@@ -127,7 +127,7 @@ internal sealed partial class ProbeSession
                 player,
                 orderedPlayers[player - 1],
                 true,
-                $"validated ordered-player pointer at playerData+0x{0x300:X}"))
+                $"validated ordered-player pointer at playerData+0x{InventoryFeedDecoder.OwnerEntityOffset:X}"))
             .ToArray();
     }
 
@@ -191,10 +191,10 @@ internal sealed partial class ProbeSession
         for (var i = 0; i < candidate.PlayerDataPointers.Count; i++)
         {
             if (!_reader.TryReadInt64(
-                    candidate.PlayerDataPointers[i] + 0x300,
+                    candidate.PlayerDataPointers[i] + InventoryFeedDecoder.OwnerEntityOffset,
                     out latestOwnerFields[i]))
             {
-                status = $"stale: playerData[{i}]+0x{0x300:X} owner field was unreadable after inventory traversal";
+                status = $"stale: playerData[{i}]+0x{InventoryFeedDecoder.OwnerEntityOffset:X} owner field was unreadable after inventory traversal";
                 return false;
             }
         }
@@ -203,7 +203,7 @@ internal sealed partial class ProbeSession
                 latestOwnerFields,
                 candidate.OwnerFields))
         {
-            status = $"stale: playerData+0x{0x300:X} owner fields changed during inventory traversal";
+            status = $"stale: playerData+0x{InventoryFeedDecoder.OwnerEntityOffset:X} owner fields changed during inventory traversal";
             return false;
         }
 

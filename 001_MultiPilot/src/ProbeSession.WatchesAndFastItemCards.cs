@@ -20,7 +20,7 @@ internal sealed partial class ProbeSession
         var reader = _reader!;
         if (_uiWatchNodes is null)
         {
-            var gameBase = (nint)_process!.BaseAddress.ToInt64();
+            var gameBase = _process!.BaseAddress;
             var root = 0L;
             // Either read failing returns before _uiWatchNodes is set, so the next call retries
             // discovery from scratch.
@@ -42,7 +42,7 @@ internal sealed partial class ProbeSession
                 if (reader.TryReadInt32(anchorNode + 0x88, out var anchorClassId)
                     && (anchorClassId == 0xEB8 || anchorClassId == 0x1300))
                 {
-                    ingameUi = (long)anchorNode;
+                    ingameUi = anchorNode;
                     ingameUiPath = anchorPath;
                     break;
                 }
