@@ -28,12 +28,12 @@ public static class StashExport
     {
         // Every return path below goes through the finally, so the attached reader is always
         // released.
-        var process2 = ProcessMemoryReader.Attach(process);
+        var reader = ProcessMemoryReader.Attach(process);
         try
         {
-            var composed = AnchorScanRunner.Run(process);
+            var anchors = AnchorScanRunner.Run(process);
             // A missing anchor and an unresolved pointer both end up as 0 and stop the read.
-            var inventoryAnchor = composed.Anchors.FirstOrDefault(a => a.Name == "IngameState.Data.ServerData");
+            var inventoryAnchor = anchors.Anchors.FirstOrDefault(a => a.Name == "IngameState.Data.ServerData");
             var serverData = inventoryAnchor?.ResolvedPointer ?? 0;
             if (serverData == 0)
             {
@@ -45,13 +45,13 @@ public static class StashExport
             var module = OffsetCanaryScanner.FindGameModule(process.ProcessId);
             // With no game module the report is null, and ShouldBlockInventoryRead decides whether
             // that blocks.
-            var canaryReport = module is null ? null : OffsetCanaryScanner.Scan(process2, module);
+            var canaryReport = module is null ? null : OffsetCanaryScanner.Scan(reader, module);
             if (LiveStashScanner.ShouldBlockInventoryRead(canaryReport))
             {
                 return (null, LiveStashScanner.InventoryCanaryBlockSummary(canaryReport) + " Update offsets before exporting.");
             }
 
-            var inventory = ServerInventoryReader.TryRead(process2, serverData);
+            var inventory = ServerInventoryReader.TryRead(reader, serverData);
             if (inventory is null)
             {
                 return (null, "no inventories data");
@@ -60,16 +60,16 @@ public static class StashExport
             // Stack/rarity component addresses: resolved from the game module, falling back to
             // the built-in values when they can't be resolved.
             var stackComponentVtable = ComponentVtableResolver.ResolveOrFallback(
-                process2, module, GameHelperInventoryOffsets.StackComponentTypeName, GameHelperInventoryOffsets.StackComponentVtableRva).Address;
+                reader, module, GameHelperInventoryOffsets.StackComponentTypeName, GameHelperInventoryOffsets.StackComponentVtableRva).Address;
             // The module may be null here; ResolveOrFallback receives it as is.
             var modsComponentVtable = ComponentVtableResolver.ResolveOrFallback(
-                process2, module, GameHelperInventoryOffsets.ModsComponentTypeName, GameHelperInventoryOffsets.ModsComponentVtableRva).Address;
+                reader, module, GameHelperInventoryOffsets.ModsComponentTypeName, GameHelperInventoryOffsets.ModsComponentVtableRva).Address;
 
             // BuildTabs ends in ToArray at both levels, so every stack and rarity read runs here,
             // before the finally disposes the reader the lambdas capture.
             var tabs = BuildTabs(inventory,
-                item => ServerInventoryReader.ReadStackSize(process2, item.ItemEntityPointer, stackComponentVtable),
-                item => ServerInventoryReader.ReadRarity(process2, item.ItemEntityPointer, modsComponentVtable) ?? ItemRarity.None);
+                item => ServerInventoryReader.ReadStackSize(reader, item.ItemEntityPointer, stackComponentVtable),
+                item => ServerInventoryReader.ReadRarity(reader, item.ItemEntityPointer, modsComponentVtable) ?? ItemRarity.None);
             // Value everything now so the snapshot carries its prices.
             var valuation = Valuate(tabs, PriceCatalog.Default.League, PriceCatalog.Default.DivinePrice);
             // CapturedAt is taken after all reads finish, and Export builds the file names from
@@ -78,7 +78,7 @@ public static class StashExport
         }
         finally
         {
-            process2?.Dispose();
+            reader?.Dispose();
         }
     }
 
@@ -176,8 +176,7 @@ public static class StashExport
     /// <summary>Captures the whole stash and writes it as JSON, SQLite and HTML files in <paramref name="folder"/>.</summary>
     public static StashExportResult Export(ProcessInfo process, string folder)
     {
-        var (ss, note) = Read(process);
-        var snap = ss;
+        var (snap, note) = Read(process);
         // A failed read passes Read's note through and writes no files.
         if (snap == null)
         {
@@ -401,7 +400,7 @@ renderTop();renderTabs();render();
         var league = snap.Valuation is { } l && !string.IsNullOrEmpty(l.League)
             ? $"{l.League} · {l.PricedItemCount} items priced"
             : "";
-        var years = JsonSerializer.Serialize(snap.Tabs.Select(tab => new
+        var dataJson = JsonSerializer.Serialize(snap.Tabs.Select(tab => new
         {
             tab.Name, tab.InventoryId,
             Items = tab.Items.Select(i => new
@@ -413,7 +412,7 @@ renderTop();renderTabs();render();
         // The divine price uses the invariant culture so the script always gets a dot as its
         // decimal separator. A comma would break the JavaScript constant.
         var html = ViewerTemplate
-            .Replace("{{DATA}}", years).Replace("{{TOP}}", topJson).Replace("{{TABVALS}}", tabValuesJson)
+            .Replace("{{DATA}}", dataJson).Replace("{{TOP}}", topJson).Replace("{{TABVALS}}", tabValuesJson)
             .Replace("{{DIVPRICE}}", divine.ToString(System.Globalization.CultureInfo.InvariantCulture))
             .Replace("{{VALUE}}", Esc(totalText))
             .Replace("{{LEAGUE}}", Esc(league))
