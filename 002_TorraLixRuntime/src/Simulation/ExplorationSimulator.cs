@@ -188,7 +188,7 @@ public static class SimMaps
         {
             // The horizontal arm lies on row midY, crossing the 8-cell band between the quadrant
             // rooms.
-            w[midX * 0 + midY * cols + x] = 1; // horizontal arm
+            w[midY * cols + x] = 1; // horizontal arm
         }
         for (var y = 4; y < rows - 4; y++)
         {
@@ -262,7 +262,7 @@ public static class SimMaps
     public static SimMap Doors(int cols, int rows)
     {
         var w = new byte[cols * rows];
-        var tw = new byte[cols * rows]; // east-door hazard cells
+        var phantom = new byte[cols * rows]; // east-door hazard cells
         int zone = 0;
         for (var gy = 2; gy + 34 < rows; gy += 40)
         {
@@ -282,7 +282,7 @@ public static class SimMaps
                         // Offset 3 falls inside the 6-cell door (gx+34..gx+39). Walk stays 1
                         // there, so only TrueReachableMask sees it. With the door 1 tall and walls
                         // above and below, this cell closes that east door for the true flood.
-                        tw[doorY * cols + gx + 34 + 3] = 1;
+                        phantom[doorY * cols + gx + 34 + 3] = 1;
                     }
                 }
                 if (gy + 34 + 6 < rows)
@@ -293,7 +293,7 @@ public static class SimMaps
             }
             zone++;
         }
-        return new SimMap("doors", w, cols, rows, 19, 19, Phantom: tw);
+        return new SimMap("doors", w, cols, rows, 19, 19, Phantom: phantom);
     }
 
     private static byte[] Fill(int cols, int rows)
