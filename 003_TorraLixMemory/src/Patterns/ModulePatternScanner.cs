@@ -65,14 +65,13 @@ public static class ModulePatternScanner
         if (patterns.Count == 0)
             return [];
 
-        var moduleLabel = moduleName;
         var patternStates = patterns.Select(pattern => new PatternScanState(pattern)).ToArray();
         // No reads are made. Each pattern gets an Empty detail carrying the note.
         if (moduleSize <= 0)
         {
             return patternStates.Select(state => PatternScanDetail.Empty(
                 state.Pattern.Name,
-                moduleLabel,
+                moduleName,
                 moduleBase,
                 moduleSize,
                 "module size is zero")).ToArray();
@@ -127,8 +126,7 @@ public static class ModulePatternScanner
             var scanBoundary = rva + ScanChunkBytes >= moduleSize ? bytes.Length : Math.Min(bytes.Length, ScanChunkBytes);
             foreach (var state in patternStates)
             {
-                var raw = MaskedAobScanner.FindAll(bytes, state.Pattern);
-                foreach (var localOffset in raw)
+                foreach (var localOffset in MaskedAobScanner.FindAll(bytes, state.Pattern))
                 {
                     if (localOffset >= scanBoundary)
                         continue;
@@ -186,7 +184,7 @@ public static class ModulePatternScanner
 
             return new PatternScanDetail(
                 state.Pattern.Name,
-                moduleLabel,
+                moduleName,
                 moduleBase,
                 moduleSize,
                 bytesRequested,
