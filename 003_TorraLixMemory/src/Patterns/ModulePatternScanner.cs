@@ -21,7 +21,7 @@ public static class ModulePatternScanner
         int moduleSize,
         MaskedAobPattern pattern)
     {
-        // Only the hits are returned. The module name appears only in notes and details.
+        // Only the hits are returned. The module name appears only in the details, never in a note.
         return ScanDetailed(reader, moduleBase, moduleSize, pattern, "eqgame.exe").Hits;
     }
 
