@@ -74,7 +74,7 @@ public partial class LoadingWindow : Window
     bool _victory;
     bool _closed;
     int _victoryTick = -1;
-    readonly Stopwatch _shown = new(); // fight clock, started when the arena is built
+    readonly Stopwatch _fightClock = new(); // started when the arena is built
     const double FightMs = 3600;
 
     public LoadingWindow(Func<Task>? preload = null)
@@ -91,7 +91,7 @@ public partial class LoadingWindow : Window
         _arena = new WriteableBitmap(AW, AH, 96, 96, PixelFormats.Bgra32, null);
         ArenaImage.Source = _arena;
         // The fight clock starts in the constructor, so time before Loaded counts toward FightMs.
-        _shown.Restart();
+        _fightClock.Restart();
         _anim = new DispatcherTimer(DispatcherPriority.Render)
         {
             Interval = TimeSpan.FromMilliseconds(70),
@@ -158,7 +158,7 @@ public partial class LoadingWindow : Window
         if (!_victory || _victoryTick < 0 || _tick - _victoryTick < 4)
         {
             // mob health bar
-            double pct = Math.Clamp(_shown.Elapsed.TotalMilliseconds / FightMs, 0.0, 0.95);
+            double pct = Math.Clamp(_fightClock.Elapsed.TotalMilliseconds / FightMs, 0.0, 0.95);
             double hp = _victory ? 0.0 : 1.0 - pct;
             for (int x = 50; x < 50 + 16; x++) Px(x, 3, unchecked((int)0xFF301008));
             int fill = (int)Math.Round(hp * 16);
@@ -243,7 +243,7 @@ public partial class LoadingWindow : Window
         catch { }
 
         // Let the fight run for at least FightMs before the victory.
-        int remaining = (int)(FightMs - _shown.ElapsedMilliseconds);
+        int remaining = (int)(FightMs - _fightClock.ElapsedMilliseconds);
         if (remaining > 0) await Task.Delay(remaining);
         flavorTimer.Stop();
         StageText.Text = "Victory! Entering TorraLix…";
