@@ -170,12 +170,12 @@ public partial class LoadingWindow : Window
 
         DrawSprite(Knight, kx, ky, 0);
         var (hx, hy) = (kx + 9, ky + 7); // handle
-        // θ rises from 0 to 1 over c = 4 to 7 (windup to full swing), falls back over c = 8 to 12,
+        // swing rises from 0 to 1 over c = 4 to 7 (windup to full swing), falls back over c = 8 to 12,
         // and is -1 after victory, which holds the sword upright.
-        double θ = _victory ? -1 : c <= 4 ? 0 : c <= 7 ? (c - 4) / 3.0 : c <= 12 ? 1.0 - (c - 7) / 5.0 : 0;
-        // θ = 0 points the blade straight up (-π/2) and θ = 1 points it right (0). At c = 7 the 9
+        double swing = _victory ? -1 : c <= 4 ? 0 : c <= 7 ? (c - 4) / 3.0 : c <= 12 ? 1.0 - (c - 7) / 5.0 : 0;
+        // swing = 0 points the blade straight up (-π/2) and swing = 1 points it right (0). At c = 7 the 9
         // px tip lands at (hx + 9, hy), level with the goblin.
-        double ang = θ < 0 ? -Math.PI / 2 : -Math.PI / 2 * (1 - θ);
+        double ang = swing < 0 ? -Math.PI / 2 : -Math.PI / 2 * (1 - swing);
         int tipx = hx + (int)Math.Round(Math.Cos(ang) * 9), tipy = hy + (int)Math.Round(Math.Sin(ang) * 9);
         Line(hx, hy, tipx, tipy, Pal['w']);
         Px(hx, hy, Pal['h']); Px(tipx, tipy, unchecked((int)0xFFFFFFFF));
