@@ -717,7 +717,7 @@ public static class ServerInventoryReader
         // A non-12x12 pick is dropped when a non-empty 12x12 stash inventory sits near it in the
         // vector. A 12x12 pick is always kept.
         if (!IsLikelyReusableSingletonStashShape(selected)
-            && ContainsSameInventoryId(inventories, selected))
+            && HasFilledSingletonStashNearby(inventories, selected))
         {
             return Array.Empty<VisibleStashInventory>();
         }
@@ -753,11 +753,11 @@ public static class ServerInventoryReader
         return maxSlots >= 4 && inventory.ItemPointerSlots >= maxSlots;
     }
 
-    private static bool ContainsSameInventoryId(
+    private static bool HasFilledSingletonStashNearby(
         IReadOnlyList<ServerInventoryEntry> inventories,
         ServerInventoryEntry candidate)
     {
-        // This does not compare inventory ids. It matches any other stash-id, plausibly shaped,
+        // True for any other stash-id, plausibly shaped,
         // non-empty 12x12 inventory whose vector index is at most 8 below the candidate's, or any
         // such inventory when either side has no index. For example, with the candidate at index
         // 40, a match at 32 counts and one at 31 does not.
