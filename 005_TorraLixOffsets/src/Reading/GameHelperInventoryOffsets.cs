@@ -58,12 +58,12 @@ public static class GameHelperInventoryOffsets
     /// </summary>
     public static bool TryParseStdVectorHeader(
         ReadOnlySpan<byte> bytes,
-        int minStructAlignment,
-        int maxAlignment,
+        int elementSize,
+        int maxCount,
         out StdVectorHeader header)
     {
         header = default;
-        if (bytes.Length < 24 || minStructAlignment <= 0)
+        if (bytes.Length < 24 || elementSize <= 0)
         {
             return false;
         }
@@ -71,13 +71,13 @@ public static class GameHelperInventoryOffsets
         var first = BinaryPrimitives.ReadInt64LittleEndian(bytes);
         var last = BinaryPrimitives.ReadInt64LittleEndian(bytes[8..]);
         var end = BinaryPrimitives.ReadInt64LittleEndian(bytes[16..]);
-        if (first > last || last > end || (last - first) % minStructAlignment != 0)
+        if (first > last || last > end || (last - first) % elementSize != 0)
         {
             return false;
         }
 
-        var count = (last - first) / minStructAlignment;
-        if (count > maxAlignment)
+        var count = (last - first) / elementSize;
+        if (count > maxCount)
         {
             return false;
         }

@@ -1219,16 +1219,16 @@ public static class ServerInventoryReader
     internal static bool TryReadStdVector(
         ProcessMemoryReader reader,
         nint address,
-        int minStructAlignment,
-        int maxAlignment,
+        int elementSize,
+        int maxCount,
         out StdVectorHeader vector)
     {
         vector = default;
         if (!reader.TryReadBytesPartial(address, StdVectorHeaderSize, out var headerBytes, out _)
             || !GameHelperInventoryOffsets.TryParseStdVectorHeader(
                 headerBytes,
-                minStructAlignment,
-                maxAlignment,
+                elementSize,
+                maxCount,
                 out var parsed))
         {
             return false;
@@ -1294,7 +1294,7 @@ public static class ServerInventoryReader
     internal static bool TryReadPlausibleStdVectorHeader(
         ReadOnlySpan<byte> bytes,
         int vectorOffset,
-        int maxAlignment,
+        int maxCount,
         out StdVectorHeader vector)
     {
         vector = default;
@@ -1305,8 +1305,8 @@ public static class ServerInventoryReader
 
         if (!GameHelperInventoryOffsets.TryParseStdVectorHeader(
                 bytes.Slice(vectorOffset, StdVectorHeaderSize),
-                minStructAlignment: sizeof(long),
-                maxAlignment: Math.Max(0, maxAlignment),
+                elementSize: sizeof(long),
+                maxCount: Math.Max(0, maxCount),
                 out var parsed))
         {
             return false;
