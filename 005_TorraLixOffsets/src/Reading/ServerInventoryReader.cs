@@ -332,8 +332,7 @@ public static class ServerInventoryReader
         }
 
         var count = (int)((clusterEnd.ToInt64() - cluster.ToInt64()) / 8);
-        // 64 is the same cap as MaxComponentLookupResults.
-        if (count <= 0 || count > 64)
+        if (count <= 0 || count > MaxComponentLookupResults)
         {
             return new ComponentFieldProbe(false, false);
         }
@@ -1087,7 +1086,7 @@ public static class ServerInventoryReader
         }
 
         var items = ReadItemsFromHeader(reader, header!.ItemPointerVector);
-        ServerInventoryEntry? model = new(
+        inventory = new(
             arrayEntry.InventoryId,
             arrayEntry.InventoryPointer,
             arrayEntry.SecondaryInventoryPointer,
@@ -1099,7 +1098,6 @@ public static class ServerInventoryReader
             items,
             header!.Layout);
 
-        inventory = model;
         return true;
     }
 
