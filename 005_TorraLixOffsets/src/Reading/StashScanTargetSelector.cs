@@ -40,9 +40,6 @@ public static class StashScanTargetSelector
                 .Where(static c => ServerInventoryReader.IsPlausibleStashInventoryShape(c))
                 .Select((c, i) =>
                 {
-                    // This index is the position among matching, plausible entries, not a game tab
-                    // index.
-                    var resolvedIndex = i;
                     // Names are tried in order: the report's active name, then a special name,
                     // then "inv#" plus the id.
                     var tabName =
@@ -50,7 +47,9 @@ public static class StashScanTargetSelector
                         ?? InferSpecialTabName(c, visibleTabLabels)
                         ?? $"inv#{c.InventoryId}";
                     return new StashScanTarget(
-                        resolvedIndex,
+                        // This index is the position among matching, plausible entries, not a game tab
+                        // index.
+                        i,
                         tabName,
                         c.Items,
                         c.InventoryId,
@@ -68,10 +67,9 @@ public static class StashScanTargetSelector
         return RecentlyLoadedStashTabs(report.Inventories)
             .Select((c, i) =>
             {
-                var resolvedIndex = i;
                 var tabName = InferSpecialTabName(c, visibleTabLabels) ?? $"inv#{c.InventoryId}";
                 return new StashScanTarget(
-                    resolvedIndex,
+                    i,
                     tabName,
                     c.Items,
                     c.InventoryId,
@@ -94,7 +92,7 @@ public static class StashScanTargetSelector
 
         // DefaultIfEmpty keeps Max from throwing when every vector index is negative. The -1 makes
         // the cutoff -17, so every entry passes.
-        var maxSquareVectorIndex = stashLikeInventories
+        var maxVectorIndex = stashLikeInventories
             .Select(static c => c.VectorIndex)
             .Where(static c => c >= 0)
             .DefaultIfEmpty(-1)
@@ -106,7 +104,7 @@ public static class StashScanTargetSelector
         return stashLikeInventories
             .Where(c =>
                 c.VectorIndex < 0 ||
-                c.VectorIndex >= maxSquareVectorIndex - RecentlyLoadedTabIndexWindow)
+                c.VectorIndex >= maxVectorIndex - RecentlyLoadedTabIndexWindow)
             .OrderByDescending(static c => c.VectorIndex >= 0)
             .ThenByDescending(static c => c.VectorIndex >= 0 ? c.VectorIndex : c.InventoryId)
             .ToArray();
