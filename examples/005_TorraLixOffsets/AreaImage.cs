@@ -137,6 +137,7 @@ public sealed class AreaImage
         return page + cell + CardSubobjectOffset;
     }
 
+    /// <summary>
     /// The rows of a character-select list, one object of one class per name, in order; the
     /// selected row's byte is 1. 4 KiB of heap follow, so a window of 4 KiB either side reads whole.
     /// </summary>
