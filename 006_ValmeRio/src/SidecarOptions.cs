@@ -30,7 +30,7 @@ internal sealed record SidecarOptions(
         double height = 820;
         string? feedPath = null;
         var hidden = false;
-        var hotkey = "Tab";
+        var hotkey = RadarHotkeyBinding.Default;
         string? supplementalMotionMap = null;
         int? supplementalPid = null;
         string? supplementalMotionMap2 = null;
@@ -72,8 +72,7 @@ internal sealed record SidecarOptions(
                 activePlayerCount = parsedPlayerCount is >= 1 and <= 6 ? parsedPlayerCount : null;
             else if (arg == "--active-player-mask" && index + 1 < args.Length)
             {
-                var parsedPlayerMask = args[++index];
-                if (TryParsePlayerMask(parsedPlayerMask, out var mask))
+                if (TryParsePlayerMask(args[++index], out var mask))
                     activePlayerMask = mask;
             }
         }
@@ -110,8 +109,7 @@ internal sealed record SidecarOptions(
         bool parsed;
         if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
         {
-            var hex = text[2..];
-            parsed = int.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out mask);
+            parsed = int.TryParse(text[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out mask);
         }
         else
         {
