@@ -78,23 +78,23 @@ internal sealed class EfficiencyRoutePlanner
         var cells = Enumerable.Repeat((byte)1, 35).ToArray();
         for (var y = 0; y < 4; y++) cells[y * 7 + 3] = 0;
         var terrain = new TerrainSnapshot(7, 5, cells, 17);
-        var island = new EfficiencyObjective(EfficiencyObjectiveKind.Ritual, 5, 1, 1, "Ritual");
-        var terrainPlan = FindRoute(terrain, 1.0, new EfficiencyGridPoint(1, 1), [island]);
-        var plan = SpeedMappingRouteSettings.Parse(true, "P2", "Midpoint", true, true, true, true,
+        var ritual = new EfficiencyObjective(EfficiencyObjectiveKind.Ritual, 5, 1, 1, "Ritual");
+        var terrainPlan = FindRoute(terrain, 1.0, new EfficiencyGridPoint(1, 1), [ritual]);
+        var settings = SpeedMappingRouteSettings.Parse(true, "P2", "Midpoint", true, true, true, true,
             "#F45353", "#ECB54A", "#A65BFF", "#F17737", 200, 0, "dash-dot");
-        var template = SpeedMappingRouteSettings.Parse(true, "p6", "p5", true, true, true, true,
+        var lowerCaseSettings = SpeedMappingRouteSettings.Parse(true, "p6", "p5", true, true, true, true,
             "#F45353", "#ECB54A", "#A65BFF", "#F17737", 85, 3, "solid");
         return terrainPlan is not null
             && terrainPlan.TerrainAware
             && terrainPlan.Target.Kind == EfficiencyObjectiveKind.Ritual
             && terrainPlan.Waypoints.Count >= 2
             && terrainPlan.Waypoints.Any(point => point.Y >= 3.5)
-            && plan.Player == "P2"
-            && template.Player == "P6"
-            && template.RadarCenter == "P5"
-            && plan.LineStyle == "Dash dot"
-            && Math.Abs(plan.Opacity - 1.0) < 0.001
-            && Math.Abs(plan.Thickness - 1.0) < 0.001
+            && settings.Player == "P2"
+            && lowerCaseSettings.Player == "P6"
+            && lowerCaseSettings.RadarCenter == "P5"
+            && settings.LineStyle == "Dash dot"
+            && Math.Abs(settings.Opacity - 1.0) < 0.001
+            && Math.Abs(settings.Thickness - 1.0) < 0.001
             && IsActivatedRitual(ActivatedRitualIcon)
             && !IsActivatedRitual("custom-ritual");
     }
