@@ -1,10 +1,6 @@
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using TorraLix.Runtime;
 using ValmeRio.Shared;
 
@@ -144,7 +140,7 @@ internal static class CurrencyMarkerRules
 {
     public static bool IsGold(params string[] values)
     {
-        var value = string.Join('|', values.Where(value => !string.IsNullOrWhiteSpace(value)));
+        var value = string.Join('|', values.Where(item => !string.IsNullOrWhiteSpace(item)));
         return value.Contains("/GoldCoin", StringComparison.OrdinalIgnoreCase) ||
             value.Equals("Gold", StringComparison.OrdinalIgnoreCase) ||
             value.EndsWith("|Gold", StringComparison.OrdinalIgnoreCase);
