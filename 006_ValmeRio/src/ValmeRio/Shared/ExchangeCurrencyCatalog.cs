@@ -732,8 +732,8 @@ public static class ExchangeCurrencyCatalog
         // rather than an exception. Unknown ids also give null, so this method never throws for a
         // bad id. The result is the same instance held in All: for ids that repeat ignoring case,
         // it is the earliest row. Its Id keeps the catalogue's spelling, so Find(id)?.Id turns an
-        // id typed in any casing into the canonical one, e.g. "chaos"-cased input
-        // "CURRENCYREROLLRARE" gives "CurrencyRerollRare". Lookup goes by id only, so a display
+        // id typed in any casing into the canonical one, e.g. input "CURRENCYREROLLRARE" gives
+        // "CurrencyRerollRare". Lookup goes by id only, so a display
         // name such as "Chaos Orb" is not a key and gives null.
         return !string.IsNullOrWhiteSpace(id) && ById.TryGetValue(id, out var definition)
             ? definition
