@@ -17,8 +17,8 @@ if (options.FeedPath is null)
     return 2;
 }
 
-var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
-var snapshot = JsonSerializer.Deserialize<AreaMonsterSnapshot>(File.ReadAllText(options.FeedPath), json)!;
+var jsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
+var snapshot = JsonSerializer.Deserialize<AreaMonsterSnapshot>(File.ReadAllText(options.FeedPath), jsonOptions)!;
 var plan = new EfficiencyRoutePlanner().Plan(snapshot, SpeedMappingRouteSettings.Default, 1.0, snapshot.AreaHash);
 if (plan is null)
 {
