@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace TorraLix.Licensing;
 
 // Wrapped offset key envelope returned by the backend on activation.
